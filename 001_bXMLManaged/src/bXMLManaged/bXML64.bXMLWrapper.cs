@@ -1,0 +1,304 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+
+namespace bXMLManaged
+{
+	public partial class bXMLWrapper : IDisposable
+	{
+		private unsafe bXMLDoc* bXMLDocUnman;
+
+		private unsafe bXMLFile* bXMLFileUnman;
+
+		private unsafe int* Tags;
+
+		private unsafe bXMLNav* bXMLNavUnman;
+
+		public double conversionFactor;
+
+		/// <summary>
+		/// Allocates the tag buffer, a document and a file, attaches the document to the file and
+		/// gives the file its name.
+		/// </summary>
+		public unsafe bXMLWrapper(string fileName, int TagCount)
+		{
+			bXMLFile* fileMemory = null;
+			bXMLDoc* docMemory = null;
+			ulong count = (ulong)TagCount;
+			// Caps the element count so the byte size cannot overflow; anything above
+			// 4611686018427387903 asks for ulong.MaxValue, e.g. 10 tags need 40 bytes.
+			ulong byteCount = ((count <= 4611686018427387903uL) ? (count * 4) : ulong.MaxValue);
+			Tags = (int*)Module1.@new(byteCount);
+			docMemory = (bXMLDoc*)Module1.@new(72uL);
+			// The flag stays false only if the native constructor throws, so the finally block
+			// frees the raw memory just in that case.
+			bool constructed = false;
+			try
+			{
+				if (docMemory != null)
+				{
+					bXMLDoc* doc = Module1.lt(docMemory, 0L, 0L);
+					constructed = true;
+					bXMLDocUnman = doc;
+				}
+				else
+				{
+					bXMLDocUnman = null;
+					constructed = true;
+				}
+			}
+			finally
+			{
+				if (!constructed)
+				{
+					Module1.delete(docMemory);
+				}
+			}
+			fileMemory = (bXMLFile*)Module1.@new(184uL);
+			constructed = false;
+			try
+			{
+				if (fileMemory != null)
+				{
+					bXMLFile* file = Module1.nc(fileMemory);
+					constructed = true;
+					bXMLFileUnman = file;
+				}
+				else
+				{
+					bXMLFileUnman = null;
+					constructed = true;
+				}
+			}
+			finally
+			{
+				if (!constructed)
+				{
+					Module1.delete(fileMemory);
+				}
+			}
+			// The document must exist before it is attached, and the file name is set only after
+			// the file holds the document.
+			Module1.nk(bXMLFileUnman, bXMLDocUnman, 1);
+			string s2 = fileName;
+			char* fileNameChars = (char*)(void*)Marshal.StringToHGlobalUni(s2);
+			Module1.ng(bXMLFileUnman, fileNameChars);
+			// The unmanaged copy of the name is freed right after the native call, so the native
+			// side must not keep this pointer.
+			Marshal.FreeHGlobal(new IntPtr(fileNameChars));
+		}
+
+		/// <summary>
+		/// Builds only a document; the file pointer stays null until Create_bXMLFile is called.
+		/// </summary>
+		public unsafe bXMLWrapper()
+		{
+			bXMLDoc* docMemory = (bXMLDoc*)Module1.@new(72uL);
+			bool constructed = false;
+			bXMLDoc* doc;
+			try
+			{
+				if (docMemory != null)
+				{
+					bXMLDoc* created = Module1.lt(docMemory, 0L, 0L);
+					constructed = true;
+					doc = created;
+				}
+				else
+				{
+					doc = null;
+					constructed = true;
+				}
+			}
+			finally
+			{
+				if (!constructed)
+				{
+					Module1.delete(docMemory);
+				}
+			}
+			bXMLDocUnman = doc;
+			bXMLFileUnman = null;
+			Initialise();
+		}
+
+		private void OnFinalize()
+		{
+			Dispose();
+		}
+
+		/// <summary>
+		/// Each pointer is set to null after it is freed, so a second call does nothing.
+		/// </summary>
+		private unsafe void ReleaseNative()
+		{
+			bXMLFile* file = bXMLFileUnman;
+			if (file != null)
+			{
+				bXMLDoc* doc = bXMLDocUnman;
+				// When the file reports this wrapper's document as its own, deleting the file is
+				// taken to release the document too, so the document pointer is cleared and not
+				// deleted again below.
+				if (Module1.nl(file) == doc)
+				{
+					bXMLFile* ownedFile = bXMLFileUnman;
+					if (ownedFile != null)
+					{
+						Module1.nd(ownedFile);
+						Module1.delete(ownedFile);
+					}
+					bXMLFileUnman = null;
+					bXMLDocUnman = null;
+				}
+				else
+				{
+					bXMLFile* otherFile = bXMLFileUnman;
+					if (otherFile != null)
+					{
+						Module1.nd(otherFile);
+						Module1.delete(otherFile);
+					}
+					bXMLFileUnman = null;
+				}
+			}
+			bXMLDoc* remainingDoc = bXMLDocUnman;
+			if (remainingDoc != null)
+			{
+				bXMLDoc* docToDelete = remainingDoc;
+				Module1.lu(docToDelete);
+				Module1.delete(docToDelete);
+				bXMLDocUnman = null;
+			}
+			int* tags = Tags;
+			if (tags != null)
+			{
+				Module1.delete(tags);
+				Tags = null;
+			}
+		}
+
+		/// <summary>
+		/// The pointer must be a live native element; it is passed through unchecked.
+		/// </summary>
+		public unsafe int ChildCount(IntPtr ElementPtr)
+		{
+			return Module1.mo((bXMLElement*)(void*)ElementPtr);
+		}
+
+		public unsafe void Unlock(IntPtr ElementPtr, [MarshalAs(UnmanagedType.U1)] bool Keepchanges)
+		{
+			Module1.mw((bXMLElement*)(void*)ElementPtr, Keepchanges ? 1 : 0);
+		}
+
+		public unsafe void Lock(IntPtr ElementPtr)
+		{
+			Module1.mv((bXMLElement*)(void*)ElementPtr);
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public unsafe bool bXMLElement_Compress(IntPtr ElementPtr, [MarshalAs(UnmanagedType.U1)] bool keepkids)
+		{
+			return Module1.mt((bXMLElement*)(void*)ElementPtr, keepkids ? 1 : 0) != 0;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public unsafe bool bXMLElement_Compress(IntPtr ElementPtr)
+		{
+			return Module1.mt((bXMLElement*)(void*)ElementPtr, 0) != 0;
+		}
+
+		/// <summary>
+		/// Replaces the file pointer without freeing an earlier file.
+		/// </summary>
+		public unsafe void Create_bXMLFile()
+		{
+			bXMLFile* fileMemory = (bXMLFile*)Module1.@new(184uL);
+			bool constructed = false;
+			bXMLFile* file;
+			try
+			{
+				if (fileMemory != null)
+				{
+					bXMLFile* created = Module1.nc(fileMemory);
+					constructed = true;
+					file = created;
+				}
+				else
+				{
+					file = null;
+					constructed = true;
+				}
+			}
+			finally
+			{
+				if (!constructed)
+				{
+					Module1.delete(fileMemory);
+				}
+			}
+			bXMLFileUnman = file;
+			Module1.nk(file, bXMLDocUnman, 1);
+		}
+
+		public unsafe void bXMLFile_AddKeyElement(string Name)
+		{
+			string s = Name;
+			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(s);
+			Module1.nf(bXMLFileUnman, nameChars);
+			Marshal.FreeHGlobal(new IntPtr(nameChars));
+		}
+
+		public unsafe void bXMLFile_SetFilename(string Name)
+		{
+			string s = Name;
+			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(s);
+			Module1.ng(bXMLFileUnman, nameChars);
+			Marshal.FreeHGlobal(new IntPtr(nameChars));
+		}
+
+		public unsafe void bXMLFile_WriteXML()
+		{
+			Module1.nh(bXMLFileUnman, 0, null, 0, null);
+		}
+
+		public unsafe void bXMLFile_WriteBinary()
+		{
+			Module1.ni(bXMLFileUnman);
+		}
+
+		public unsafe void bXMLFile_ReadBinary()
+		{
+			Module1.nj(bXMLFileUnman);
+		}
+
+		public unsafe void bXMLFile_SetDocument()
+		{
+			Module1.nk(bXMLFileUnman, bXMLDocUnman, 1);
+		}
+
+		public unsafe int bXMLDoc_GetSize()
+		{
+			// The native size is narrowed to int and can truncate for large values.
+			return (int)Module1.lz(bXMLDocUnman);
+		}
+
+		[HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool f)
+		{
+			// Managed disposal frees native memory; the other path calls Dispose, which reaches
+			// this method again with true.
+			if (f)
+			{
+				ReleaseNative();
+				return;
+			}
+			OnFinalize();
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}
