@@ -18,6 +18,7 @@ namespace RVTFabExchange.Export
     using Autodesk.Revit.UI;
     using bXMLManaged;
     using Exception = System.Exception;
+    using Application = RVTFabExchange.Application;
 
     #endregion
 

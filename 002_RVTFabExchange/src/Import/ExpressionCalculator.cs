@@ -29,7 +29,7 @@ namespace RVTFabExchange.Import
             var cp = new CompilerParameters();
             cp.GenerateInMemory = true;
             cp.GenerateExecutable = false;
-            cp.ReferencedAssemblies.Add("system.dll");
+            cp.ReferencedAssemblies.Add("System.dll");
             // The expression is spliced into a method body as text, so it has to be a valid C#
             // expression that can be converted to double.
             var text = "using System; " +

@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Action = System.Action;
+using Application = RVTFabExchange.Application;
     internal class MappingUI : System.Windows.Forms.Form
     {
         private RIFReader RIFFile;

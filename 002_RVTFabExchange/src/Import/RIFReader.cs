@@ -908,7 +908,7 @@ namespace RVTFabExchange.Import
                                     {
                                         if (!connectorDictionary.ContainsKey(connector.Origin))
                                         {
-                                            connectorDictionary.Add(connector.Origin, new CreatedConnector(connector, fitting ? CreatedConnector.ModelType.NeedMEPCurve : CreatedConnector.ModelType.NeedFitting));
+                                            connectorDictionary.Add(connector.Origin, new CreatedConnector(connector, fitting ? CreatedConnector.ModelType.Fitting : CreatedConnector.ModelType.Family));
                                         }
 
                                         // A 1.0-long probe along the Revit connector's outward
@@ -2175,7 +2175,7 @@ namespace RVTFabExchange.Import
             {
                 paraName = mapItem.RevitDimName;
                 paraValue = double.NaN;
-                if (mapItem.DimTypeItem == DimType.Real)
+                if (mapItem.DimTypeItem == DimType.Dimension)
                 {
                     ImpDimension item = impItem.ItemDimensions.Find(x => x.Equals(mapItem.ImpDimName));
                     if (item != null)
