@@ -253,6 +253,15 @@ namespace RVTFabExchange
             ExportButton = panel.AddItem(exportButton);
             ExportButton.ToolTip = "Saves currently stored elements to RIF file format.";
 
+            PushButtonData importButton = new PushButtonData(
+                "In",
+                "In",
+                AssemblyPath,
+                "RVTFabExchange.ImportCmd");
+            importButton.LargeImage = getBitmapSource("RVTFabExchange.Resources.import.ico");
+            ImportButton = panel.AddItem(importButton);
+            ImportButton.ToolTip = "Reads a RIF file and creates its elements in the current document.";
+
             // Export, display and clear start disabled. Something must enable them once elements
             // are stored, or they stay unusable.
             ExportButton.Enabled = false;

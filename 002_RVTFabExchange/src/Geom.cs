@@ -265,6 +265,18 @@ namespace RVTFabExchange
 			return false;
 		}
 
+		/// <summary>
+		/// True when p lies within tol of the segment. linePoint is p projected onto the line,
+		/// segmentPoint the nearest point of the segment and offset the vector from segmentPoint to p.
+		/// </summary>
+		public bool IsOnLineSegment(XYZ p, out XYZ linePoint, out XYZ segmentPoint, out XYZ offset, double tol)
+		{
+			ClosestLinePointTo(p, out linePoint);
+			ClosestLineSegmentPointTo(p, out segmentPoint);
+			offset = p - segmentPoint;
+			return Geom.IsZero(offset.GetLength(), tol);
+		}
+
 		public bool IsOnLine(XYZ p)
 		{
 			double d = LineDistanceTo(p);

@@ -272,6 +272,77 @@ namespace RVTFabExchange
     }
 
     /// <summary>
+    /// Looks for a host object with a planar face that points along outVec and lies at most one
+    /// foot behind the origin, under it. Ceiling faces are horizontal, wall faces vertical, and
+    /// MEPCurve asks for a run. Returns null, with a null face, when no host has such a face.
+    /// </summary>
+    public static Element lookForHostObject(out Face face, HostFaceType hostFaceType, XYZ origin, XYZ outVec, XYZ widthVec, XYZ heightVec)
+    {
+      face = null;
+      XYZ normal = outVec.Normalize();
+      bool horizontal = Geom.IsEqual(Math.Abs(normal.Z), 1.0, 0.000001);
+
+      if (hostFaceType != HostFaceType.MEPCurve && hostFaceType != HostFaceType.WallOrCeiling
+          && (hostFaceType == HostFaceType.Ceiling) != horizontal)
+        return null;
+
+      Options options = ImportCmd.UIApplication.Application.Create.NewGeometryOptions();
+
+      foreach (Element element in genericElementLookup(new ElementClassFilter(typeof(HostObject)), ImportCmd.ActiveDocument))
+      {
+        if ((element is MEPCurve) != (hostFaceType == HostFaceType.MEPCurve))
+          continue;
+
+        foreach (GeometryObject geometryObject in element.get_Geometry(options).Objects)
+        {
+          Solid solid = geometryObject as Solid;
+
+          if (null == solid)
+            continue;
+
+          foreach (Face candidate in solid.Faces)
+          {
+            PlanarFace planarFace = candidate as PlanarFace;
+
+            if (null == planarFace || !planarFace.Normal.IsCodirectionalTo(normal, 0.000001))
+              continue;
+
+            double distance = (origin - planarFace.Origin).DotProduct(normal);
+
+            if (distance > -0.000001 && distance <= 1.0 && isOnFace(planarFace, origin - distance * normal))
+            {
+              face = planarFace;
+              return element;
+            }
+          }
+        }
+      }
+
+      return null;
+    }
+
+    private static bool isOnFace(Face face, XYZ point)
+    {
+      Mesh mesh = face.Triangulate();
+
+      for (int i = 0; i < mesh.NumTriangles; i++)
+      {
+        MeshTriangle triangle = mesh.get_Triangle(i);
+        XYZ a = triangle.get_Vertex(0);
+        XYZ b = triangle.get_Vertex(1);
+        XYZ c = triangle.get_Vertex(2);
+        XYZ n = (b - a).CrossProduct(c - a);
+
+        if ((b - a).CrossProduct(point - a).DotProduct(n) > -0.000001
+            && (c - b).CrossProduct(point - b).DotProduct(n) > -0.000001
+            && (a - c).CrossProduct(point - c).DotProduct(n) > -0.000001)
+          return true;
+      }
+
+      return false;
+    }
+
+    /// <summary>
     /// Creates a one-foot probe curve from the origin along X for the given type. Returns null for
     /// a type it does not handle, or for a cable tray type that Revit rejects. The caller must have
     /// a transaction open.

@@ -1,0 +1,103 @@
+// Stand-in for WPF imaging (PresentationCore), which Mono does not have: just the types the
+// add-in's ribbon code uses. The decoder reads an icon file's header to know its frames' sizes;
+// it draws nothing.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+
+namespace System.Windows.Media
+{
+    public abstract class ImageSource
+    {
+    }
+}
+
+namespace System.Windows.Media.Imaging
+{
+    public enum BitmapCreateOptions
+    {
+        None = 0
+    }
+
+    public enum BitmapCacheOption
+    {
+        Default = 0,
+        OnDemand = 0,
+        OnLoad = 1,
+        None = 2
+    }
+
+    public abstract class BitmapSource : ImageSource
+    {
+        public abstract int PixelWidth { get; }
+        public abstract int PixelHeight { get; }
+    }
+
+    public class BitmapFrame : BitmapSource
+    {
+        private readonly int width;
+        private readonly int height;
+
+        internal BitmapFrame(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+        }
+
+        public override int PixelWidth { get { return width; } }
+        public override int PixelHeight { get { return height; } }
+    }
+
+    public class BitmapDecoder
+    {
+        private readonly ReadOnlyCollection<BitmapFrame> frames;
+
+        private BitmapDecoder(IList<BitmapFrame> frames)
+        {
+            this.frames = new ReadOnlyCollection<BitmapFrame>(frames);
+        }
+
+        public ReadOnlyCollection<BitmapFrame> Frames { get { return frames; } }
+
+        /// <summary>
+        /// Reads an icon (ICONDIR header and its 16-byte entries); a width or height byte of 0
+        /// means 256 pixels.
+        /// </summary>
+        public static BitmapDecoder Create(Stream bitmapStream, BitmapCreateOptions createOptions, BitmapCacheOption cacheOption)
+        {
+            if (bitmapStream == null)
+            {
+                throw new ArgumentNullException("bitmapStream");
+            }
+            BinaryReader reader = new BinaryReader(bitmapStream);
+            List<BitmapFrame> frames = new List<BitmapFrame>();
+            try
+            {
+                int reserved = reader.ReadUInt16();
+                int type = reader.ReadUInt16();
+                int count = reader.ReadUInt16();
+                if (reserved != 0 || type != 1 || count == 0)
+                {
+                    throw new NotSupportedException("No imaging component suitable to complete this operation was found.");
+                }
+                for (int i = 0; i < count; i++)
+                {
+                    byte[] entry = reader.ReadBytes(16);
+                    if (entry.Length < 16)
+                    {
+                        throw new EndOfStreamException();
+                    }
+                    int width = entry[0] == 0 ? 256 : entry[0];
+                    int height = entry[1] == 0 ? 256 : entry[1];
+                    frames.Add(new BitmapFrame(width, height));
+                }
+            }
+            catch (EndOfStreamException)
+            {
+                throw new NotSupportedException("No imaging component suitable to complete this operation was found.");
+            }
+            return new BitmapDecoder(frames);
+        }
+    }
+}

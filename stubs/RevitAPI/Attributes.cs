@@ -1,0 +1,41 @@
+// Stand-in for the host program's API (the attributes an add-in class carries), written so that
+// the add-in can run without the host.
+using System;
+
+namespace Autodesk.Revit.Attributes
+{
+    public enum TransactionMode
+    {
+        Automatic,
+        Manual,
+        ReadOnly
+    }
+
+    public enum RegenerationOption
+    {
+        Manual,
+        Automatic
+    }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public class TransactionAttribute : Attribute
+    {
+        public TransactionAttribute(TransactionMode mode)
+        {
+            Mode = mode;
+        }
+
+        public TransactionMode Mode { get; private set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public class RegenerationAttribute : Attribute
+    {
+        public RegenerationAttribute(RegenerationOption option)
+        {
+            Option = option;
+        }
+
+        public RegenerationOption Option { get; private set; }
+    }
+}

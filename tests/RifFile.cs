@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Autodesk.Revit.DB;
+using bXMLManaged;
+
+namespace RVTFabExchange.Tests
+{
+    /// <summary>
+    /// Writes a RIF file through bXMLWrapper with the RIF tag table, in the layout the import
+    /// reads: a list of objects, each with a GUID, name, service, matrix, level, connectors,
+    /// insulation and dimensions. Lengths are written in the file's units.
+    /// </summary>
+    internal class RifFile : IDisposable
+    {
+        private readonly bXMLWrapper writer;
+        private readonly IntPtr objects;
+        private readonly Dictionary<IntPtr, IntPtr> connectorLists = new Dictionary<IntPtr, IntPtr>();
+        private readonly Dictionary<IntPtr, IntPtr> dimensionLists = new Dictionary<IntPtr, IntPtr>();
+
+        public RifFile(string fileName)
+        {
+            writer = new bXMLWrapper(fileName, (int)XmlTags.NO_OF_TAGS);
+            bXmlUtils.InitTagArray(writer);
+            IntPtr root = writer.AddRootElement((int)XmlTags.SLX_DOC);
+            objects = writer.AddChildElement(root, (int)XMLTokenIndex.Byte_XILoaderObjectList);
+        }
+
+        /// <summary>
+        /// Adds an object placed by a matrix with the given axes and origin.
+        /// </summary>
+        public IntPtr AddObject(string guid, string name, string service, string level, XYZ origin, XYZ basisX, XYZ basisY)
+        {
+            IntPtr obj = writer.AddChildElement(objects, (int)XmlTags.SLX_OBJECT);
+            writer.SetTextAttribute(obj, (int)XMLAttributeIndex.Byte_XILoaderGuid, guid);
+            SetText(obj, XMLTokenIndex.Byte_XILoaderName, name);
+            IntPtr dataLink = writer.AddChildElement(obj, (int)XMLTokenIndex.Byte_XILoaderDataLink);
+            writer.SetText(writer.AddChildElement(dataLink, (int)XmlTags.SLX_NAME), service);
+            SetText(obj, XMLTokenIndex.Byte_LevelLink, level);
+            XYZ basisZ = basisX.CrossProduct(basisY);
+            SetReals(obj, XMLTokenIndex.Byte_XILoaderMatrix,
+                basisX.X, basisX.Y, basisX.Z, 0,
+                basisY.X, basisY.Y, basisY.Z, 0,
+                basisZ.X, basisZ.Y, basisZ.Z, 0,
+                origin.X, origin.Y, origin.Z, 1);
+            return obj;
+        }
+
+        /// <summary>
+        /// Adds a connector; connectionGuid, when given, names the part it is joined to and
+        /// connectionIndex that part's connector.
+        /// </summary>
+        public void AddConnector(IntPtr obj, int index, string shape, double width, double height, XYZ origin, XYZ outDir, XYZ widthDir, string connectionGuid = null, int connectionIndex = 0)
+        {
+            IntPtr list;
+            if (!connectorLists.TryGetValue(obj, out list))
+            {
+                list = writer.AddChildElement(obj, (int)XMLTokenIndex.Byte_XILoaderConnector);
+                connectorLists.Add(obj, list);
+            }
+            IntPtr connector = writer.AddChildElement(list, (int)XmlTags.SLX_CONNECTOR);
+            writer.SetTextAttribute(connector, (int)XMLAttributeIndex.Byte_XILoaderConnectorIndex, index.ToString());
+            SetReals(connector, XMLTokenIndex.ByteOrigin, origin.X, origin.Y, origin.Z);
+            SetReals(connector, XMLTokenIndex.Byte_XILoaderOutDir, outDir.X, outDir.Y, outDir.Z);
+            SetReals(connector, XMLTokenIndex.Byte_XILoaderWidDir, widthDir.X, widthDir.Y, widthDir.Z);
+            writer.SetReal(writer.AddChildElement(connector, (int)XMLTokenIndex.Byte_XILoaderWidth), width);
+            writer.SetReal(writer.AddChildElement(connector, (int)XMLTokenIndex.Byte_XILoaderHeight), height);
+            SetText(connector, XMLTokenIndex.Byte_XILoaderProfile, shape);
+            if (connectionGuid != null)
+            {
+                IntPtr connection = writer.AddChildElement(connector, (int)XMLTokenIndex.Byte_XILoaderConnection);
+                writer.SetTextAttribute(connection, (int)XMLAttributeIndex.Byte_XILoaderGuid, connectionGuid);
+                writer.SetTextAttribute(connection, (int)XMLAttributeIndex.Byte_XILoaderConnectorIndex, connectionIndex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Adds the insulation ("Outside") or lining of an object.
+        /// </summary>
+        public void AddInsulation(IntPtr obj, string type, double thickness)
+        {
+            IntPtr lining = writer.AddChildElement(obj, (int)XMLTokenIndex.Byte_XILoaderLiningAssembly);
+            SetText(lining, XMLTokenIndex.Byte_XILoaderNameEx, type);
+            writer.SetReal(writer.AddChildElement(lining, (int)XMLTokenIndex.Byte_XILoaderParameter), thickness);
+        }
+
+        public void AddDimension(IntPtr obj, string name, double value)
+        {
+            IntPtr list;
+            if (!dimensionLists.TryGetValue(obj, out list))
+            {
+                list = writer.AddChildElement(obj, (int)XMLTokenIndex.Byte_XILoaderDimension);
+                dimensionLists.Add(obj, list);
+            }
+            IntPtr dimension = writer.AddChildElement(list, (int)XmlTags.SLX_PROPERTY);
+            writer.SetTextAttribute(dimension, (int)XMLAttributeIndex.Byte_XILoaderDimensionIndex, name);
+            writer.SetReal(dimension, value);
+        }
+
+        public void Dispose()
+        {
+            writer.bXMLFile_WriteBinary();
+            writer.Dispose();
+        }
+
+        private void SetText(IntPtr parent, XMLTokenIndex tag, string text)
+        {
+            writer.SetText(writer.AddChildElement(parent, (int)tag), text);
+        }
+
+        private unsafe void SetReals(IntPtr parent, XMLTokenIndex tag, params double[] values)
+        {
+            IntPtr element = writer.AddChildElement(parent, (int)tag);
+            fixed (double* data = values)
+            {
+                writer.SetRealArray(element, data, values.Length);
+            }
+        }
+
+        /// <summary>
+        /// The sample in inches: two 12x8 rectangular ducts meeting at a 90° elbow, a 2" round
+        /// pipe and an air terminal on a round 8" connector.
+        /// </summary>
+        public static void WriteSample(string fileName)
+        {
+            XYZ x = new XYZ(1, 0, 0);
+            XYZ y = new XYZ(0, 1, 0);
+            XYZ z = new XYZ(0, 0, 1);
+            using (RifFile rif = new RifFile(fileName))
+            {
+                IntPtr duct1 = rif.AddObject("D1", Sample.Duct, "Supply Air", "Level 1", new XYZ(0, 0, 120), x, y);
+                rif.AddConnector(duct1, 0, "Rectangular", 12, 8, new XYZ(0, 0, 120), -x, y);
+                rif.AddConnector(duct1, 1, "Rectangular", 12, 8, Sample.ElbowEnd0, x, y, "E1", 0);
+                rif.AddInsulation(duct1, "Outside", 1);
+
+                IntPtr elbow = rif.AddObject("E1", Sample.Elbow, "Supply Air", "Level 1", Sample.ElbowOrigin, x, y);
+                rif.AddConnector(elbow, 0, "Rectangular", 12, 8, Sample.ElbowEnd0, -x, y, "D1", 1);
+                rif.AddConnector(elbow, 1, "Rectangular", 12, 8, Sample.ElbowEnd1, y, -x, "D2", 0);
+
+                IntPtr duct2 = rif.AddObject("D2", Sample.Duct, "Supply Air", "Level 1", Sample.ElbowEnd1, y, -x);
+                rif.AddConnector(duct2, 0, "Rectangular", 12, 8, Sample.ElbowEnd1, -y, -x, "E1", 1);
+                rif.AddConnector(duct2, 1, "Rectangular", 12, 8, Sample.ElbowEnd1 + 60 * y, y, -x);
+                rif.AddInsulation(duct2, "Outside", 1);
+
+                IntPtr pipe = rif.AddObject("P1", Sample.Pipe, "Domestic Cold Water", "Level 1", new XYZ(0, 48, 96), x, y);
+                rif.AddConnector(pipe, 0, "Round", 2, 2, new XYZ(0, 48, 96), -x, y);
+                rif.AddConnector(pipe, 1, "Round", 2, 2, new XYZ(48, 48, 96), x, y);
+
+                IntPtr terminal = rif.AddObject("T1", Sample.Terminal, "Supply Air", "Level 1", new XYZ(-24, 24, 108), x, y);
+                rif.AddConnector(terminal, 0, "Round", 8, 8, new XYZ(-24, 24, 114), z, x);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Names and positions of the sample file (inches).
+    /// </summary>
+    internal static class Sample
+    {
+        public const string Duct = "Rectangular Duct";
+        public const string Elbow = "Rectangular Elbow";
+        public const string Pipe = "Pipe";
+        public const string Terminal = "Supply Diffuser";
+        /// <summary>
+        /// A file of the repository, found above the test assembly or the current directory.
+        /// </summary>
+        public static string RepositoryPath(string relativePath)
+        {
+            foreach (string start in new[] { AppDomain.CurrentDomain.BaseDirectory, Directory.GetCurrentDirectory() })
+            {
+                for (DirectoryInfo dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                {
+                    string path = Path.Combine(dir.FullName, relativePath);
+                    if (File.Exists(path))
+                        return path;
+                }
+            }
+            return relativePath;
+        }
+
+        public static readonly XYZ ElbowOrigin = new XYZ(72, 0, 120);
+        public static readonly XYZ ElbowEnd0 = new XYZ(60, 0, 120);
+        public static readonly XYZ ElbowEnd1 = new XYZ(72, 12, 120);
+    }
+}
