@@ -119,7 +119,7 @@ namespace RVTFabExchange.Tests
 
         /// <summary>
         /// The sample in inches: two 12x8 rectangular ducts meeting at a 90° elbow, a 2" round
-        /// pipe and an air terminal on a round 8" connector.
+        /// pipe and an air terminal turned a quarter about Z.
         /// </summary>
         public static void WriteSample(string fileName)
         {
@@ -128,26 +128,28 @@ namespace RVTFabExchange.Tests
             XYZ z = new XYZ(0, 0, 1);
             using (RifFile rif = new RifFile(fileName))
             {
-                IntPtr duct1 = rif.AddObject("D1", Sample.Duct, "Supply Air", "Level 1", new XYZ(0, 0, 120), x, y);
-                rif.AddConnector(duct1, 0, "Rectangular", 12, 8, new XYZ(0, 0, 120), -x, y);
-                rif.AddConnector(duct1, 1, "Rectangular", 12, 8, Sample.ElbowEnd0, x, y, "E1", 0);
+                IntPtr duct1 = rif.AddObject("D1", Sample.Duct, "Supply Air", "Level 1", Sample.Duct1Start, y, -x);
+                rif.AddConnector(duct1, 0, "Rectangular", 12, 8, Sample.Duct1Start, -y, x);
+                rif.AddConnector(duct1, 1, "Rectangular", 12, 8, Sample.ElbowEnd0, y, x, "E1", 0);
                 rif.AddInsulation(duct1, "Outside", 1);
 
-                IntPtr elbow = rif.AddObject("E1", Sample.Elbow, "Supply Air", "Level 1", Sample.ElbowOrigin, x, y);
-                rif.AddConnector(elbow, 0, "Rectangular", 12, 8, Sample.ElbowEnd0, -x, y, "D1", 1);
-                rif.AddConnector(elbow, 1, "Rectangular", 12, 8, Sample.ElbowEnd1, y, -x, "D2", 0);
+                IntPtr elbow = rif.AddObject("E1", Sample.Elbow, "Supply Air", "Level 1", Sample.ElbowOrigin, y, x);
+                rif.AddConnector(elbow, 0, "Rectangular", 12, 8, Sample.ElbowEnd0, -y, x, "D1", 1);
+                rif.AddConnector(elbow, 1, "Rectangular", 12, 8, Sample.ElbowEnd1, x, y, "D2", 0);
+                rif.AddDimension(elbow, "Width", 12);
+                rif.AddDimension(elbow, "Depth", 8);
 
-                IntPtr duct2 = rif.AddObject("D2", Sample.Duct, "Supply Air", "Level 1", Sample.ElbowEnd1, y, -x);
-                rif.AddConnector(duct2, 0, "Rectangular", 12, 8, Sample.ElbowEnd1, -y, -x, "E1", 1);
-                rif.AddConnector(duct2, 1, "Rectangular", 12, 8, Sample.ElbowEnd1 + 60 * y, y, -x);
+                IntPtr duct2 = rif.AddObject("D2", Sample.Duct, "Supply Air", "Level 1", Sample.ElbowEnd1, x, y);
+                rif.AddConnector(duct2, 0, "Rectangular", 12, 8, Sample.ElbowEnd1, -x, y, "E1", 1);
+                rif.AddConnector(duct2, 1, "Rectangular", 12, 8, Sample.Duct2End, x, y);
                 rif.AddInsulation(duct2, "Outside", 1);
 
-                IntPtr pipe = rif.AddObject("P1", Sample.Pipe, "Domestic Cold Water", "Level 1", new XYZ(0, 48, 96), x, y);
-                rif.AddConnector(pipe, 0, "Round", 2, 2, new XYZ(0, 48, 96), -x, y);
-                rif.AddConnector(pipe, 1, "Round", 2, 2, new XYZ(48, 48, 96), x, y);
+                IntPtr pipe = rif.AddObject("P1", Sample.Pipe, "Domestic Cold Water", "Level 1", Sample.PipeStart, x, y);
+                rif.AddConnector(pipe, 0, "Round", 2, 2, Sample.PipeStart, -x, y);
+                rif.AddConnector(pipe, 1, "Round", 2, 2, Sample.PipeEnd, x, y);
 
-                IntPtr terminal = rif.AddObject("T1", Sample.Terminal, "Supply Air", "Level 1", new XYZ(-24, 24, 108), x, y);
-                rif.AddConnector(terminal, 0, "Round", 8, 8, new XYZ(-24, 24, 114), z, x);
+                IntPtr terminal = rif.AddObject("T1", Sample.Terminal, "Supply Air", "Level 1", Sample.TerminalOrigin, y, -x);
+                rif.AddConnector(terminal, 0, "Rectangular", 12, 12, Sample.TerminalConnector, z, y);
             }
         }
     }
@@ -161,6 +163,24 @@ namespace RVTFabExchange.Tests
         public const string Elbow = "Rectangular Elbow";
         public const string Pipe = "Pipe";
         public const string Terminal = "Supply Diffuser";
+        public static readonly XYZ Duct1Start = new XYZ(0, 0, 120);
+        public static readonly XYZ ElbowEnd0 = new XYZ(0, 60, 120);
+        public static readonly XYZ ElbowOrigin = new XYZ(0, 72, 120);
+        public static readonly XYZ ElbowEnd1 = new XYZ(12, 72, 120);
+        public static readonly XYZ Duct2End = new XYZ(72, 72, 120);
+        public static readonly XYZ PipeStart = new XYZ(0, 48, 96);
+        public static readonly XYZ PipeEnd = new XYZ(48, 48, 96);
+        public static readonly XYZ TerminalOrigin = new XYZ(-24, 24, 108);
+        public static readonly XYZ TerminalConnector = new XYZ(-24, 24, 111);
+
+        // What the sample maps to in a new document with the example families loaded.
+        public const string DuctType = "Rectangular Duct: Mitered Elbows";
+        public const string PipeType = "Pipe Types: Standard";
+        public const string ElbowFamily = "Rect Duct Elbow";
+        public const string ElbowType = "Standard";
+        public const string TerminalFamily = "Supply Diffuser";
+        public const string TerminalType = "600 x 600";
+
         /// <summary>
         /// A file of the repository, found above the test assembly or the current directory.
         /// </summary>
@@ -177,9 +197,5 @@ namespace RVTFabExchange.Tests
             }
             return relativePath;
         }
-
-        public static readonly XYZ ElbowOrigin = new XYZ(72, 0, 120);
-        public static readonly XYZ ElbowEnd0 = new XYZ(60, 0, 120);
-        public static readonly XYZ ElbowEnd1 = new XYZ(72, 12, 120);
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the host program's API (families, family types, placed family instances), written
 // so that the add-in can run without the host. A family comes from a family file (FamilyFile.cs);
 // an instance is the family's connectors, parameters and box carried by its placement transform.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -76,7 +75,8 @@ namespace Autodesk.Revit.DB
         public XYZ HandOrientation { get { return m_placement.BasisX.Normalize(); } }
         public XYZ FacingOrientation { get { return m_placement.BasisY.Normalize(); } }
 
-        // Null for a family without connectors; a MechanicalFitting for a family with a part type.
+        // Null for a family without connectors; a MechanicalFitting for a duct or pipe fitting
+        // (a family with a part type); cable tray fittings keep their part type on the family only.
         public MEPModel MEPModel
         {
             get
@@ -86,7 +86,8 @@ namespace Autodesk.Revit.DB
                     return null;
                 }
                 FamilyDef def = m_symbol.Family.m_def;
-                return def.PartType.HasValue ? new MechanicalFitting(this, def.PartType.Value) : new MEPModel(this);
+                bool fitting = def.PartType.HasValue && m_connectors[0].Domain != Domain.DomainCableTrayConduit;
+                return fitting ? new MechanicalFitting(this, def.PartType.Value) : new MEPModel(this);
             }
         }
 

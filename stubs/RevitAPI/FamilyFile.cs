@@ -7,7 +7,7 @@
 //                                   "Mechanical Equipment")
 //   parttype Elbow                  fittings only: a PartType member name or its number; gives the
 //                                   family the FABRICATION_PART_TYPE parameter and its instances a
-//                                   MechanicalFitting
+//                                   MechanicalFitting (not for cable tray connectors)
 //   placement OneLevelBased         a FamilyPlacementType member name (HOST_PLACEMENT_TYPE);
 //                                   OneLevelBased if absent
 //   type "Standard"                 a family type (FamilySymbol); one line each, at least one

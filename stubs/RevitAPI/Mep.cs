@@ -3,8 +3,6 @@
 // its width axis; its two End connectors sit at the first and last point.
 using System;
 using System.Collections.Generic;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.DB
 {

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -15,7 +14,7 @@ namespace RVTFabExchange.Import
         private string directory;
 
         [XmlArrayItem("Category")]
-        public List<string> Families { get; set; }
+        public string[] Families { get; set; }
 
         public ExcludeFamilies()
         {

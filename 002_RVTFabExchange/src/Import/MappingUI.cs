@@ -238,6 +238,7 @@ using Application = RVTFabExchange.Application;
             if (Utils.GetMappingDefinitionFileName(null, ref this.BIXfamilyMappingFile))
             {
                 this.initializeFamilyMapData();
+                this.itemList_SelectedIndexChanged(null, null);
                 this.familyLoader.ShowMessages();
                 this.toolStripStatusBIXFile.Text = this.BIXfamilyMappingFile;
             }

@@ -466,6 +466,7 @@ namespace RVTFabExchange.Import
                                         }
                                     }
                                     setCurveConnectorParameter(curve, impItem, impConnectors[0], swap);
+                                    ReadParameters(child_xml, curve, impItem);
 
                                     // Check and correct offsets
                                     try // to avoid transaction.Commit() throws
@@ -1913,7 +1914,7 @@ namespace RVTFabExchange.Import
             XYZ handOrientation = familyInstance.HandOrientation;
             // Turns the instance about the imported Z axis through its connector so that
             // HandOrientation matches the imported X axis.
-            double angle = Geom.AngleFromTo(handOrientation, impTransform.BasisZ, impTransform.BasisX);
+            double angle = Geom.AngleFromTo(handOrientation, impTransform.BasisX, impTransform.BasisZ);
             if (!Geom.IsZero(angle))
             {
                 Line axis = Line.get_Unbound(connector.Origin, impTransform.BasisZ);

@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using RVTFabExchange.Import;
+using Xunit;
+
+namespace RVTFabExchange.Tests
+{
+    /// <summary>
+    /// The import as the In command joins it: the command's setup, the reader's mappings, the
+    /// items mapped as the mapping dialog maps them, then ReadItems in the import transaction.
+    /// ReadItems shows its progress window owned by the host window, so a real window plays it.
+    /// </summary>
+    public class ImportTests : IDisposable
+    {
+        private const double Inch = 1.0 / 12.0;
+        private readonly Form hostWindow = new Form();
+        private readonly string rifFile = Path.GetTempFileName();
+
+        public ImportTests()
+        {
+            hostWindow.Show();
+            Application.Revit_hWnd = hostWindow.Handle;
+        }
+
+        public void Dispose()
+        {
+            hostWindow.Close();
+            File.Delete(rifFile);
+        }
+
+        [Fact]
+        public void SampleBuildsDuctsJoinedByAnElbowAndAPipeAtTheFilePositions()
+        {
+            RifFile.WriteSample(rifFile);
+            Document doc = NewDocument(Sample.ElbowFamily, Sample.TerminalFamily);
+            RIFReader reader = ReadMappings();
+            Map(reader, Sample.Duct, Sample.DuctType, "MEPCurveType");
+            Map(reader, Sample.Pipe, Sample.PipeType, "MEPCurveType");
+            MappingDimensions elbowDimensions = Map(reader, Sample.Elbow, Sample.ElbowFamily, Sample.ElbowType);
+            elbowDimensions.Add(new MappingDimension("Width", "Width"));
+            elbowDimensions.Add(new MappingDimension("Height", "Depth"));
+            Map(reader, Sample.Terminal, Sample.TerminalFamily, Sample.TerminalType);
+
+            Import(reader);
+
+            List<Duct> ducts = Elements<Duct>(doc);
+            Assert.Equal(2, ducts.Count);
+            Duct duct1 = ducts.Single(d => HasConnectorAt(d.ConnectorManager, Sample.Duct1Start * Inch));
+            Duct duct2 = ducts.Single(d => d != duct1);
+            AssertConnectorsAt(duct1.ConnectorManager, Sample.Duct1Start * Inch, Sample.ElbowEnd0 * Inch);
+            AssertConnectorsAt(duct2.ConnectorManager, Sample.ElbowEnd1 * Inch, Sample.Duct2End * Inch);
+            foreach (Duct duct in ducts)
+            {
+                Assert.Equal(12 * Inch, duct.get_Parameter("Width").AsDouble(), 9);
+                Assert.Equal(8 * Inch, duct.get_Parameter("Height").AsDouble(), 9);
+                Assert.Equal(1 * Inch, duct.get_Parameter("Insulation Thickness").AsDouble(), 9);
+            }
+
+            Pipe pipe = Elements<Pipe>(doc).Single();
+            AssertConnectorsAt(pipe.ConnectorManager, Sample.PipeStart * Inch, Sample.PipeEnd * Inch);
+            Assert.Equal(2 * Inch, pipe.get_Parameter("Diameter").AsDouble(), 9);
+
+            FamilyInstance elbow = Elements<FamilyInstance>(doc).Single(f => f.Symbol.Family.Name == Sample.ElbowFamily);
+            Assert.Equal(PartType.Elbow, ((MechanicalFitting)elbow.MEPModel).PartType);
+            Assert.Equal(12 * Inch, elbow.get_Parameter("Width").AsDouble(), 9);
+            Assert.Equal(8 * Inch, elbow.get_Parameter("Height").AsDouble(), 9);
+            List<Element> joined = new List<Element>();
+            foreach (Connector connector in elbow.MEPModel.ConnectorManager.Connectors)
+                foreach (Connector other in connector.AllRefs)
+                    if (other.Owner.Id != elbow.Id)
+                        joined.Add(other.Owner);
+            Assert.Equal(duct1.Id.IntegerValue + " " + duct2.Id.IntegerValue, string.Join(" ", joined.Select(e => e.Id.IntegerValue).OrderBy(i => i)));
+
+            FamilyInstance terminal = Elements<FamilyInstance>(doc).Single(f => f.Symbol.Family.Name == Sample.TerminalFamily);
+            AssertConnectorsAt(terminal.MEPModel.ConnectorManager, Sample.TerminalConnector * Inch);
+            Assert.True(terminal.HandOrientation.IsAlmostEqualTo(new XYZ(0, 1, 0)), "hand " + terminal.HandOrientation);
+            string report = ImportCmd.Reports.ToString();
+            Assert.False(report.Contains("not imported"), report);
+        }
+
+        [Fact]
+        public void ItemWithoutMappingIsReportedAsNotImported()
+        {
+            using (RifFile rif = new RifFile(rifFile))
+            {
+                IntPtr duct = rif.AddObject("D1", Sample.Duct, "Supply Air", "Level 1", XYZ.Zero, new XYZ(1, 0, 0), new XYZ(0, 1, 0));
+                rif.AddConnector(duct, 0, "Rectangular", 12, 8, XYZ.Zero, new XYZ(-1, 0, 0), new XYZ(0, 1, 0));
+                rif.AddConnector(duct, 1, "Rectangular", 12, 8, new XYZ(60, 0, 0), new XYZ(1, 0, 0), new XYZ(0, 1, 0));
+            }
+            Document doc = NewDocument();
+            RIFReader reader = ReadMappings();
+
+            Import(reader);
+
+            Assert.Empty(Elements<Duct>(doc));
+            string report = ImportCmd.Reports.ToString();
+            Assert.True(report.Contains("'" + Sample.Duct + "' not imported."), report);
+        }
+
+        [Fact]
+        public void ExampleSampleIsTheSampleTheHelperWrites()
+        {
+            RifFile.WriteSample(rifFile);
+            Assert.Equal(File.ReadAllBytes(Sample.RepositoryPath("example/sample.RIF")), File.ReadAllBytes(rifFile));
+        }
+
+        /// <summary>
+        /// A new project with the named families loaded, made the active document of the import.
+        /// </summary>
+        private static Document NewDocument(params string[] families)
+        {
+            Autodesk.Revit.ApplicationServices.Application application = new Autodesk.Revit.ApplicationServices.Application();
+            Document doc = application.NewProjectDocument("");
+            UIApplication uiApplication = new UIApplication(application);
+            uiApplication.ActiveUIDocument = new UIDocument(doc);
+            ImportCmd.Init(uiApplication);
+            ImportCmd.DrawingFeetFactor = Inch;
+            Transaction transaction = new Transaction(doc, "Load families");
+            transaction.Start();
+            foreach (string family in families)
+            {
+                Family loaded;
+                Assert.True(doc.LoadFamily(Sample.RepositoryPath("example/families/" + family + ".rfa"), out loaded));
+            }
+            transaction.Commit();
+            return doc;
+        }
+
+        private RIFReader ReadMappings()
+        {
+            RIFReader reader = new RIFReader(rifFile);
+            Assert.True(reader.ReadMappings());
+            return reader;
+        }
+
+        /// <summary>
+        /// Maps an item as the mapping dialog does when a family type or a curve type is picked.
+        /// </summary>
+        private static MappingDimensions Map(RIFReader reader, string item, string family, string type)
+        {
+            return reader.MappingFamilyDictionary.DimensionMappings(item, family, type);
+        }
+
+        private static void Import(RIFReader reader)
+        {
+            ImportCmd.importTransaction.Start();
+            reader.ReadItems();
+            ImportCmd.importTransaction.Commit();
+        }
+
+        private static List<T> Elements<T>(Document doc) where T : Element
+        {
+            return new FilteredElementCollector(doc).WherePasses(new ElementClassFilter(typeof(T))).ToElements().OfType<T>().ToList();
+        }
+
+        private static bool HasConnectorAt(ConnectorManager manager, XYZ point)
+        {
+            return manager.Connectors.Cast<Connector>().Any(c => c.Origin.IsAlmostEqualTo(point));
+        }
+
+        private static void AssertConnectorsAt(ConnectorManager manager, params XYZ[] points)
+        {
+            List<Connector> connectors = manager.Connectors.Cast<Connector>().ToList();
+            Assert.Equal(points.Length, connectors.Count);
+            foreach (XYZ point in points)
+                Assert.True(HasConnectorAt(manager, point), "no connector at " + point);
+        }
+    }
+}
