@@ -127,8 +127,7 @@ namespace RVTFabExchange.Tests
             bXMLWrapper reader = new bXMLWrapper(rifFile, (int)XmlTags.NO_OF_TAGS);
             reader.bXMLFile_ReadBinary();
             bXmlUtils.InitTagArray(reader);
-            IntPtr objects = reader.GetChildByIndex(reader.RootElement(), 0);
-            IntPtr[] written = Enumerable.Range(0, reader.ChildCount(objects)).Select(i => reader.GetChildByIndex(objects, i)).ToArray();
+            IntPtr[] written = Children(reader, reader.GetChildByIndex(reader.RootElement(), 0));
             Assert.Equal(new[] { duct1.UniqueId, duct2.UniqueId, pipe.UniqueId, elbow.UniqueId }, written.Select(o => reader.GetTextAttribute(o, bXMLManaged.Attribute.GUID)));
             Assert.Equal(new[] { "Rectangular Duct", "Rectangular Duct", "Pipe", "Rect Duct Elbow_Standard" }, written.Select(o => reader.GetTextData(reader.GetChildByTag(o, bXMLManaged.Tag.FABRICATIONCABLE))));
             Assert.Equal(new[] { "SupplyAir_Mechanical System 1", "SupplyAir_Mechanical System 1", "Undefined", "SupplyAir_Mechanical System 1" },

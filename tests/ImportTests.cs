@@ -36,7 +36,7 @@ namespace RVTFabExchange.Tests
         }
 
         [Fact]
-        public void SampleBuildsDuctsJoinedByAnElbowAndAPipeAtTheFilePositions()
+        public void SampleImportsDuctsElbowPipeAndTerminalAsTheFileDescribesThem()
         {
             RifFile.WriteSample(rifFile);
             Document doc = NewDocument(Sample.ElbowFamily, Sample.TerminalFamily);
@@ -60,8 +60,9 @@ namespace RVTFabExchange.Tests
             {
                 Assert.Equal(12 * Inch, duct.get_Parameter("Width").AsDouble(), 9);
                 Assert.Equal(8 * Inch, duct.get_Parameter("Height").AsDouble(), 9);
-                Assert.Equal(1 * Inch, duct.get_Parameter("Insulation Thickness").AsDouble(), 9);
             }
+            Assert.Equal(1 * Inch, duct1.get_Parameter("Insulation Thickness").AsDouble(), 9);
+            Assert.Equal(1 * Inch, duct2.get_Parameter("Lining Thickness").AsDouble(), 9);
 
             Pipe pipe = Elements<Pipe>(doc).Single();
             AssertConnectorsAt(pipe.ConnectorManager, Sample.PipeStart * Inch, Sample.PipeEnd * Inch);

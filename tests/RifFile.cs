@@ -118,8 +118,9 @@ namespace RVTFabExchange.Tests
         }
 
         /// <summary>
-        /// The sample in inches: two 12x8 rectangular ducts meeting at a 90° elbow, a 2" round
-        /// pipe and an air terminal turned a quarter about Z.
+        /// The sample in inches: two 12x8 rectangular ducts meeting at a 90° elbow, the first
+        /// insulated and the second lined, a 2" round pipe and an air terminal turned a quarter
+        /// about Z.
         /// </summary>
         public static void WriteSample(string fileName)
         {
@@ -132,6 +133,9 @@ namespace RVTFabExchange.Tests
                 rif.AddConnector(duct1, 0, "Rectangular", 12, 8, Sample.Duct1Start, -y, x);
                 rif.AddConnector(duct1, 1, "Rectangular", 12, 8, Sample.ElbowEnd0, y, x, "E1", 0);
                 rif.AddInsulation(duct1, "Outside", 1);
+                rif.AddDimension(duct1, "Width", 12);
+                rif.AddDimension(duct1, "Depth", 8);
+                rif.AddDimension(duct1, "Length", 60);
 
                 IntPtr elbow = rif.AddObject("E1", Sample.Elbow, "Supply Air", "Level 1", Sample.ElbowOrigin, y, x);
                 rif.AddConnector(elbow, 0, "Rectangular", 12, 8, Sample.ElbowEnd0, -y, x, "D1", 1);
@@ -142,14 +146,21 @@ namespace RVTFabExchange.Tests
                 IntPtr duct2 = rif.AddObject("D2", Sample.Duct, "Supply Air", "Level 1", Sample.ElbowEnd1, x, y);
                 rif.AddConnector(duct2, 0, "Rectangular", 12, 8, Sample.ElbowEnd1, -x, y, "E1", 1);
                 rif.AddConnector(duct2, 1, "Rectangular", 12, 8, Sample.Duct2End, x, y);
-                rif.AddInsulation(duct2, "Outside", 1);
+                rif.AddInsulation(duct2, "Inside", 1);
+                rif.AddDimension(duct2, "Width", 12);
+                rif.AddDimension(duct2, "Depth", 8);
+                rif.AddDimension(duct2, "Length", 60);
 
                 IntPtr pipe = rif.AddObject("P1", Sample.Pipe, "Domestic Cold Water", "Level 1", Sample.PipeStart, x, y);
                 rif.AddConnector(pipe, 0, "Round", 2, 2, Sample.PipeStart, -x, y);
                 rif.AddConnector(pipe, 1, "Round", 2, 2, Sample.PipeEnd, x, y);
+                rif.AddDimension(pipe, "Diameter", 2);
+                rif.AddDimension(pipe, "Length", 48);
 
                 IntPtr terminal = rif.AddObject("T1", Sample.Terminal, "Supply Air", "Level 1", Sample.TerminalOrigin, y, -x);
                 rif.AddConnector(terminal, 0, "Rectangular", 12, 12, Sample.TerminalConnector, z, y);
+                rif.AddDimension(terminal, "Neck Width", 12);
+                rif.AddDimension(terminal, "Neck Depth", 12);
             }
         }
     }

@@ -1278,7 +1278,7 @@ namespace RVTFabExchange.Import
                     {
                         RevitUtils.SetInsulationThickness(element, thickness);
                     }
-                    else if (name.Equals("Outside"))
+                    else if (name.Equals("Inside"))
                     {
                         RevitUtils.SetLiningThickness(element, thickness);
                     }
