@@ -52,10 +52,12 @@ namespace RVTFabExchange
 				// where that folder is not writable, which the catch below reports.
 				BIXFileName = Path.Combine(Path.GetDirectoryName(Application.AssemblyPath), "RvtMapDefinition.MAP");
 				try {
-					// File.Create truncates an existing file to zero length, so this runs only
+					// File.Create truncates an existing file to zero length, so it runs only
 					// when the file is absent; Close releases the handle so later code can open
 					// the file.
-					File.Create(BIXFileName).Close();
+					if (!File.Exists(BIXFileName)) {
+						File.Create(BIXFileName).Close();
+					}
 				}
 				catch (Exception) {
 					MessageBox.Show(string.Format("Error Creating Family mapping file\n{0}.", BIXFileName));
