@@ -112,6 +112,27 @@ namespace RVTFabExchange.Tests
             Assert.Equal(File.ReadAllBytes(Sample.RepositoryPath("example/sample.RIF")), File.ReadAllBytes(rifFile));
         }
 
+        [Fact]
+        public void ExistingDefaultMappingFileIsKept()
+        {
+            string assemblyPath = Application.AssemblyPath;
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "RvtMapDefinition.MAP"), "saved");
+            try
+            {
+                Application.AssemblyPath = Path.Combine(folder, "RVTFabExchange.dll");
+                string mapFile;
+                Assert.True(Utils.GetBIXFile(out mapFile));
+                Assert.Equal("saved", File.ReadAllText(mapFile));
+            }
+            finally
+            {
+                Application.AssemblyPath = assemblyPath;
+                Directory.Delete(folder, true);
+            }
+        }
+
         /// <summary>
         /// A new project with the named families loaded, made the active document of the import.
         /// </summary>
