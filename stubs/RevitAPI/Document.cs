@@ -53,7 +53,6 @@ namespace Autodesk.Revit.DB
 
         public ApplicationServices.Application Application { get; private set; }
         public DisplayUnit DisplayUnitSystem { get; set; }
-        public bool IsFamilyDocument { get { return m_editedFamily != null; } }
         public FamilyManager FamilyManager { get { return m_editedFamily == null ? null : new FamilyManager(m_editedFamily); } }
 
         public Creation.Document Create
@@ -339,11 +338,6 @@ namespace Autodesk.Revit.DB
         public bool HasStarted()
         {
             return m_status == TransactionStatus.Started;
-        }
-
-        public TransactionStatus GetStatus()
-        {
-            return m_status;
         }
 
         // An open scope that is disposed rolls back.

@@ -387,11 +387,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public int Erase(Element element)
-        {
-            return m_items.RemoveAll(e => e.Id == element.Id);
-        }
-
         public void Clear()
         {
             m_items.Clear();

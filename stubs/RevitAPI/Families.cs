@@ -73,7 +73,6 @@ namespace Autodesk.Revit.DB
         public Level Level { get { return m_level; } }
         public override Location Location { get { return new LocationPoint(this); } }
         public XYZ HandOrientation { get { return m_placement.BasisX.Normalize(); } }
-        public XYZ FacingOrientation { get { return m_placement.BasisY.Normalize(); } }
 
         // Null for a family without connectors; a MechanicalFitting for a duct or pipe fitting
         // (a family with a part type); cable tray fittings keep their part type on the family only.
@@ -89,11 +88,6 @@ namespace Autodesk.Revit.DB
                 bool fitting = def.PartType.HasValue && m_connectors[0].Domain != Domain.DomainCableTrayConduit;
                 return fitting ? new MechanicalFitting(this, def.PartType.Value) : new MEPModel(this);
             }
-        }
-
-        public Transform GetTotalTransform()
-        {
-            return Copy(m_placement);
         }
 
         // Mirrors the instance through the plane of its hand and up directions.

@@ -237,8 +237,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class Curve
     {
-        public abstract bool IsBound { get; }
-
         public abstract XYZ get_EndPoint(int index);
     }
 
@@ -267,8 +265,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ Origin { get { return origin; } }
         public XYZ Direction { get { return direction; } }
-
-        public override bool IsBound { get { return end != null; } }
 
         public override XYZ get_EndPoint(int index)
         {
