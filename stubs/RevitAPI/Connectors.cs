@@ -242,33 +242,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ConnectorSetIterator : IEnumerator
+    public class ConnectorSetIterator : ListIterator<Connector>
     {
-        private readonly List<Connector> m_items;
-        private int m_position = -1;
-
         internal ConnectorSetIterator(List<Connector> items)
+            : base(items)
         {
-            m_items = items;
-        }
-
-        public object Current
-        {
-            get { return m_position >= 0 && m_position < m_items.Count ? m_items[m_position] : null; }
-        }
-
-        public bool MoveNext()
-        {
-            if (m_position < m_items.Count)
-            {
-                m_position++;
-            }
-            return m_position < m_items.Count;
-        }
-
-        public void Reset()
-        {
-            m_position = -1;
         }
     }
 }

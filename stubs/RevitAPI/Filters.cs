@@ -144,17 +144,26 @@ namespace Autodesk.Revit.DB
     }
 
     // Walks the elements the collector held when the iterator was made.
-    public class FilteredElementIterator : IEnumerator<Element>
+    public class FilteredElementIterator : ListIterator<Element>
     {
-        private readonly List<Element> m_items;
+        internal FilteredElementIterator(List<Element> items)
+            : base(items)
+        {
+        }
+    }
+
+    // Walks a list from before its first item; Current is null off either end.
+    public class ListIterator<T> : IEnumerator<T> where T : class
+    {
+        private readonly List<T> m_items;
         private int m_position = -1;
 
-        internal FilteredElementIterator(List<Element> items)
+        internal ListIterator(List<T> items)
         {
             m_items = items;
         }
 
-        public Element Current
+        public T Current
         {
             get { return m_position >= 0 && m_position < m_items.Count ? m_items[m_position] : null; }
         }
