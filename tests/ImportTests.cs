@@ -7,7 +7,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
+using RVTFabExchange.Export;
 using RVTFabExchange.Import;
+using bXMLManaged;
 using Xunit;
 
 namespace RVTFabExchange.Tests
@@ -84,6 +86,57 @@ namespace RVTFabExchange.Tests
             Assert.True(terminal.HandOrientation.IsAlmostEqualTo(new XYZ(0, 1, 0)), "hand " + terminal.HandOrientation);
             string report = ImportCmd.Reports.ToString();
             Assert.False(report.Contains("not imported"), report);
+        }
+
+        [Fact]
+        public void TapIsJoinedToItsRunAndExportedWithThePointOnTheRunAxis()
+        {
+            // Inches: a 20x10 main along +Y, a tap on its side at Y 60, an 8x8 branch along +X.
+            XYZ x = new XYZ(1, 0, 0);
+            XYZ y = new XYZ(0, 1, 0);
+            XYZ onAxis = new XYZ(0, 60, 120);
+            using (RifFile rif = new RifFile(rifFile))
+            {
+                IntPtr main = rif.AddObject("M1", Sample.Duct, "Supply Air", "Level 1", new XYZ(0, 0, 120), y, -x);
+                rif.AddConnector(main, 0, "Rectangular", 20, 10, new XYZ(0, 0, 120), -y, x);
+                rif.AddConnector(main, 1, "Rectangular", 20, 10, new XYZ(0, 120, 120), y, x);
+                IntPtr tap = rif.AddObject("S1", "Shoe Tap", "Supply Air", "Level 1", new XYZ(10, 60, 120), x, y);
+                rif.AddPOrigin(rif.AddConnector(tap, 0, "Rectangular", 8, 8, new XYZ(10, 60, 120), -x, y), onAxis);
+                rif.AddConnector(tap, 1, "Rectangular", 8, 8, new XYZ(13, 60, 120), x, y, "B1", 0);
+                IntPtr branch = rif.AddObject("B1", Sample.Duct, "Supply Air", "Level 1", new XYZ(13, 60, 120), x, y);
+                rif.AddConnector(branch, 0, "Rectangular", 8, 8, new XYZ(13, 60, 120), -x, y, "S1", 1);
+                rif.AddConnector(branch, 1, "Rectangular", 8, 8, new XYZ(61, 60, 120), x, y);
+            }
+            Document doc = NewDocument("Rect Duct Tap");
+            RIFReader reader = ReadMappings();
+            Map(reader, Sample.Duct, Sample.DuctType, "MEPCurveType");
+            Map(reader, "Shoe Tap", "Rect Duct Tap", "Standard");
+
+            Import(reader);
+
+            string report = ImportCmd.Reports.ToString();
+            Assert.False(report.Contains("Error"), report);
+            FamilyInstance tapInstance = Elements<FamilyInstance>(doc).Single();
+            Duct mainDuct = Elements<Duct>(doc).Single(d => HasConnectorAt(d.ConnectorManager, new XYZ(0, 0, 120) * Inch));
+            Connector onMain = tapInstance.MEPModel.ConnectorManager.Connectors.Cast<Connector>().SelectMany(c => c.AllRefs.Cast<Connector>()).Single(c => c.Owner.Id == mainDuct.Id);
+            Assert.Equal(ConnectorType.Curve, onMain.ConnectorType);
+
+            // Out with the main, the tap and the branch stored, as ExportCmd runs it.
+            ElementSet stored = new ElementSet();
+            foreach (Element element in Elements<Duct>(doc).Concat<Element>(new[] { tapInstance }))
+                stored.Insert(element);
+            ExportCmd.ActiveDocument = doc;
+            new ElementConnectorDataExtractor(new ExternalCommandData(ImportCmd.UIApplication), stored, new ElementSet(), rifFile, false, ".RIF").ExtractData();
+            bXMLWrapper written = new bXMLWrapper(rifFile, (int)XmlTags.NO_OF_TAGS);
+            written.bXMLFile_ReadBinary();
+            bXmlUtils.InitTagArray(written);
+            IntPtr objects = written.GetChildByIndex(written.RootElement(), 0);
+            IntPtr tapObject = Enumerable.Range(0, written.ChildCount(objects)).Select(i => written.GetChildByIndex(objects, i))
+                .Single(o => written.GetTextAttribute(o, bXMLManaged.Attribute.GUID) == tapInstance.UniqueId);
+            IntPtr tapConnectors = written.GetChildByTag(tapObject, bXMLManaged.Tag.CONNECTORSET);
+            IntPtr pOrigin = Enumerable.Range(0, written.ChildCount(tapConnectors))
+                .Select(i => written.GetChildByTag(written.GetChildByIndex(tapConnectors, i), bXMLManaged.Tag.PROJECTORIGIN)).Single(p => p != IntPtr.Zero);
+            Assert.True(new XYZ(written.GetRealData(pOrigin, 0), written.GetRealData(pOrigin, 1), written.GetRealData(pOrigin, 2)).IsAlmostEqualTo(onAxis), "porigin");
         }
 
         [Fact]

@@ -50,7 +50,7 @@ namespace RVTFabExchange.Tests
         /// Adds a connector; connectionGuid, when given, names the part it is joined to and
         /// connectionIndex that part's connector.
         /// </summary>
-        public void AddConnector(IntPtr obj, int index, string shape, double width, double height, XYZ origin, XYZ outDir, XYZ widthDir, string connectionGuid = null, int connectionIndex = 0)
+        public IntPtr AddConnector(IntPtr obj, int index, string shape, double width, double height, XYZ origin, XYZ outDir, XYZ widthDir, string connectionGuid = null, int connectionIndex = 0)
         {
             IntPtr list;
             if (!connectorLists.TryGetValue(obj, out list))
@@ -72,6 +72,15 @@ namespace RVTFabExchange.Tests
                 writer.SetTextAttribute(connection, (int)XMLAttributeIndex.Byte_XILoaderGuid, connectionGuid);
                 writer.SetTextAttribute(connection, (int)XMLAttributeIndex.Byte_XILoaderConnectorIndex, connectionIndex.ToString());
             }
+            return connector;
+        }
+
+        /// <summary>
+        /// Gives a tap's connector on its run the point on the run's axis (its porigin).
+        /// </summary>
+        public void AddPOrigin(IntPtr connector, XYZ point)
+        {
+            SetReals(connector, XMLTokenIndex.Byte_XILoaderpOrigin, point.X, point.Y, point.Z);
         }
 
         /// <summary>

@@ -43,7 +43,14 @@ namespace Autodesk.Revit.DB
         }
 
         public Element Owner { get { return m_owner; } }
-        public ConnectorType ConnectorType { get { return ConnectorType.End; } }
+        public ConnectorType ConnectorType
+        {
+            get
+            {
+                MEPCurve run = m_owner as MEPCurve;
+                return run != null && run.m_taps.Contains(this) ? ConnectorType.Curve : ConnectorType.End;
+            }
+        }
         public Domain Domain { get { return m_def.Domain; } }
         public ConnectorProfileType Shape { get { return m_def.Shape; } }
         public FlowDirectionType Direction { get { return m_def.Flow; } }

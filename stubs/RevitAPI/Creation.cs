@@ -116,7 +116,9 @@ namespace Autodesk.Revit.Creation
         }
 
         // The tap set on the run's type (or else on the branch's), with its first connector on
-        // the branch connector.
+        // the branch connector; its second connector is joined to a new connector on the run. A
+        // type with no tap of its own takes, as a project template's types do, a default: the
+        // first type of the first tap family (Tap or TapAdjustable) loaded for the run's domain.
         public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve)
         {
             MEPCurveType curveType = m_document.GetElement(curve.GetTypeId()) as MEPCurveType;
@@ -125,7 +127,20 @@ namespace Autodesk.Revit.Creation
             {
                 symbol = RoutingSymbol(connector, "Tap");
             }
-            return PlaceFitting(symbol, "Tap", new Connector[] { connector });
+            foreach (Element element in m_document.m_elements)
+            {
+                FamilySymbol tap = element as FamilySymbol;
+                FamilyDef def = tap == null ? null : tap.Family.m_def;
+                if (symbol == null && def != null && (def.PartType == PartType.Tap || def.PartType == PartType.TapAdjustable)
+                    && def.Connectors.Count > 1 && def.Connectors[0].Domain == curveType.m_domain)
+                {
+                    symbol = tap;
+                }
+            }
+            FamilyInstance fitting = PlaceFitting(symbol, "Tap", new Connector[] { connector });
+            Connector mainSide = new List<Connector>(fitting.GetConnectors())[1];
+            mainSide.ConnectTo(curve.AddTapConnector(mainSide));
+            return fitting;
         }
 
         public MechanicalSystem NewMechanicalSystem(Connector baseEquipmentConnector, ConnectorSet connectors, DuctSystemType ductSystemType)

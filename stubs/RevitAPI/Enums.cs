@@ -23,6 +23,7 @@ namespace Autodesk.Revit.DB
     public enum ConnectorType
     {
         End = 1,
+        Curve = 2,
         Physical = 3
     }
 

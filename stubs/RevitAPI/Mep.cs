@@ -1,8 +1,11 @@
 // Stand-in for the host program's API (runs, run types, MEP models and systems), written so that
 // the add-in can run without the host. A run is its list of points (two for a straight run) and
-// its width axis; its two End connectors sit at the first and last point.
+// its width axis; its two End connectors sit at the first and last point. A tap joined to the run
+// adds a Curve connector where the tap meets it, kept in the run's axis frame so that it follows
+// the run; it lasts while the tap is joined to it.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -11,6 +14,7 @@ namespace Autodesk.Revit.DB
         internal List<XYZ> m_points;
         internal XYZ m_widthAxis;
         private readonly Connector[] m_ends;
+        internal readonly List<Connector> m_taps = new List<Connector>();
 
         internal MEPCurve(Document document, MEPCurveType type, IList<XYZ> points)
             : base(document)
@@ -80,11 +84,35 @@ namespace Autodesk.Revit.DB
 
         internal override IEnumerable<Connector> GetConnectors()
         {
-            return m_ends;
+            return m_ends.Concat(m_taps.Where(tap => tap.IsConnected));
+        }
+
+        // A connector on the run at the tap's connector, facing it, of the same shape and size.
+        internal Connector AddTapConnector(Connector tapSide)
+        {
+            Transform inverse = AxisFrame().Inverse;
+            Transform frame = tapSide.CoordinateSystem;
+            ConnectorDef def = new ConnectorDef();
+            def.Origin = inverse.OfPoint(frame.Origin);
+            def.Direction = inverse.OfVector(-frame.BasisZ);
+            def.WidthAxis = inverse.OfVector(frame.BasisX);
+            def.Shape = tapSide.Shape;
+            def.Width = tapSide.Width;
+            def.Height = tapSide.Height;
+            def.Diameter = tapSide.Radius * 2.0;
+            def.Domain = m_ends[0].Domain;
+            Connector connector = new Connector(this, def);
+            m_taps.Add(connector);
+            return connector;
         }
 
         internal override Transform GetConnectorFrame(Connector connector)
         {
+            if (m_taps.Contains(connector))
+            {
+                Transform axis = AxisFrame();
+                return MakeFrame(axis.OfPoint(connector.m_def.Origin), axis.OfVector(connector.m_def.Direction), axis.OfVector(connector.m_def.WidthAxis));
+            }
             int last = m_points.Count - 1;
             if (connector == m_ends[0])
             {
