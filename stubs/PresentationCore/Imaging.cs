@@ -1,6 +1,6 @@
 // Stand-in for WPF imaging (PresentationCore), which Mono does not have: just the types the
-// add-in's ribbon code uses. The decoder reads an icon file's header to know its frames' sizes;
-// it draws nothing.
+// add-in's ribbon code uses. The decoder reads an icon file's header to know how many frames it
+// holds; it draws nothing.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -22,31 +22,18 @@ namespace System.Windows.Media.Imaging
 
     public enum BitmapCacheOption
     {
-        Default = 0,
-        OnDemand = 0,
-        OnLoad = 1,
         None = 2
     }
 
     public abstract class BitmapSource : ImageSource
     {
-        public abstract int PixelWidth { get; }
-        public abstract int PixelHeight { get; }
     }
 
     public class BitmapFrame : BitmapSource
     {
-        private readonly int width;
-        private readonly int height;
-
-        internal BitmapFrame(int width, int height)
+        internal BitmapFrame()
         {
-            this.width = width;
-            this.height = height;
         }
-
-        public override int PixelWidth { get { return width; } }
-        public override int PixelHeight { get { return height; } }
     }
 
     public class BitmapDecoder
@@ -61,8 +48,7 @@ namespace System.Windows.Media.Imaging
         public ReadOnlyCollection<BitmapFrame> Frames { get { return frames; } }
 
         /// <summary>
-        /// Reads an icon (ICONDIR header and its 16-byte entries); a width or height byte of 0
-        /// means 256 pixels.
+        /// Reads an icon (ICONDIR header and its 16-byte entries): one frame for each entry.
         /// </summary>
         public static BitmapDecoder Create(Stream bitmapStream, BitmapCreateOptions createOptions, BitmapCacheOption cacheOption)
         {
@@ -83,14 +69,11 @@ namespace System.Windows.Media.Imaging
                 }
                 for (int i = 0; i < count; i++)
                 {
-                    byte[] entry = reader.ReadBytes(16);
-                    if (entry.Length < 16)
+                    if (reader.ReadBytes(16).Length < 16)
                     {
                         throw new EndOfStreamException();
                     }
-                    int width = entry[0] == 0 ? 256 : entry[0];
-                    int height = entry[1] == 0 ? 256 : entry[1];
-                    frames.Add(new BitmapFrame(width, height));
+                    frames.Add(new BitmapFrame());
                 }
             }
             catch (EndOfStreamException)

@@ -73,9 +73,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class ArgumentNullException : System.ArgumentNullException
     {
-        public ArgumentNullException(string paramName)
-            : base(paramName)
-        {
-        }
     }
 }

@@ -7,14 +7,12 @@ namespace Autodesk.Revit.Attributes
     public enum TransactionMode
     {
         Automatic,
-        Manual,
-        ReadOnly
+        Manual
     }
 
     public enum RegenerationOption
     {
-        Manual,
-        Automatic
+        Manual
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
@@ -22,10 +20,7 @@ namespace Autodesk.Revit.Attributes
     {
         public TransactionAttribute(TransactionMode mode)
         {
-            Mode = mode;
         }
-
-        public TransactionMode Mode { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
@@ -33,9 +28,6 @@ namespace Autodesk.Revit.Attributes
     {
         public RegenerationAttribute(RegenerationOption option)
         {
-            Option = option;
         }
-
-        public RegenerationOption Option { get; private set; }
     }
 }

@@ -26,8 +26,8 @@ namespace Autodesk.Revit.DB
         {
             Application = application;
             DisplayUnitSystem = DisplayUnit.IMPERIAL;
-            AddElement(new Level(this, "Level 1", 0.0));
-            AddElement(new Level(this, "Level 2", 10.0));
+            AddElement(new Level(this, "Level 1"));
+            AddElement(new Level(this, "Level 2"));
             AddElement(new DuctType(this, "Rectangular Duct: Mitered Elbows", ConnectorProfileType.Rectangular));
             AddElement(new DuctType(this, "Round Duct: Tees", ConnectorProfileType.Round));
             AddElement(new DuctType(this, "Oval Duct: Mitered Elbows", ConnectorProfileType.Oval));

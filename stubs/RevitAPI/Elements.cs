@@ -212,15 +212,12 @@ namespace Autodesk.Revit.DB
 
     public class Level : Element
     {
-        internal Level(Document document, string name, double elevation)
+        internal Level(Document document, string name)
             : base(document)
         {
             m_name = name;
             m_category = new Category("Levels");
-            Elevation = elevation;
         }
-
-        public double Elevation { get; private set; }
     }
 
     public class HostObject : Element
@@ -319,16 +316,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool Set(string value)
-        {
-            if (IsReadOnly || StorageType != StorageType.String)
-            {
-                return false;
-            }
-            Store(value);
-            return true;
-        }
-
         public bool Set(ElementId value)
         {
             if (IsReadOnly || StorageType != StorageType.ElementId)
@@ -356,7 +343,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Parameter> m_items = new List<Parameter>();
 
         public bool IsEmpty { get { return m_items.Count == 0; } }
-        public int Size { get { return m_items.Count; } }
 
         public bool Insert(Parameter parameter)
         {
@@ -446,16 +432,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    // Nothing in the stand-in finds references; the add-in's code only names these members.
     public class Reference
     {
-        internal Reference(ElementId elementId, ElementReferenceType referenceType)
-        {
-            ElementId = elementId;
-            ElementReferenceType = referenceType;
-        }
-
-        public ElementId ElementId { get; private set; }
-        public ElementReferenceType ElementReferenceType { get; private set; }
+        public ElementId ElementId { get; }
+        public ElementReferenceType ElementReferenceType { get; }
     }
 
     // A reference found along a ray, with its distance from the ray's origin.
@@ -463,13 +444,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Reference m_reference;
 
-        internal ReferenceWithContext(Reference reference, double proximity)
-        {
-            m_reference = reference;
-            Proximity = proximity;
-        }
-
-        public double Proximity { get; private set; }
+        public double Proximity { get; }
 
         public Reference GetReference()
         {

@@ -70,13 +70,9 @@ namespace Autodesk.Revit.DB
     // -5000125 and -5000113.
     public enum BuiltInParameterGroup
     {
-        INVALID = -1,
         PG_IDENTITY_DATA = -5000100,
         PG_GEOMETRY = -5000101,
         PG_CONSTRAINTS = -5000102,
-        PG_PLUMBING = -5000113,
-        PG_MECHANICAL = -5000119,
-        PG_MECHANICAL_AIRFLOW = -5000125,
         PG_LINING = -5000126,
         PG_INSULATION = -5000127,
         PG_ELECTRICAL_CIRCUITING = -5000140
@@ -134,7 +130,6 @@ namespace Autodesk.Revit.DB
 
     public enum ElementReferenceType
     {
-        REFERENCE_TYPE_NONE = 0,
         REFERENCE_TYPE_SURFACE = 3
     }
 

@@ -119,12 +119,7 @@ namespace Autodesk.Revit.DB
     {
         public UV(double u, double v)
         {
-            U = u;
-            V = v;
         }
-
-        public double U { get; private set; }
-        public double V { get; private set; }
     }
 
     public class Transform
@@ -283,31 +278,19 @@ namespace Autodesk.Revit.DB
 
     public class Outline
     {
-        public Outline(XYZ minimumPoint, XYZ maximumPoint)
-        {
-            MinimumPoint = minimumPoint;
-            MaximumPoint = maximumPoint;
-        }
-
-        public XYZ MinimumPoint { get; set; }
-        public XYZ MaximumPoint { get; set; }
+        public XYZ MinimumPoint { get; }
+        public XYZ MaximumPoint { get; }
     }
 
     public enum ViewDetailLevel
     {
-        Coarse,
-        Medium,
         Fine
     }
 
     public class Options
     {
-        public Options()
-        {
-            DetailLevel = ViewDetailLevel.Medium;
-        }
-
-        public ViewDetailLevel DetailLevel { get; set; }
+        // The stand-in's geometry has one level of detail, so the setting is not kept.
+        public ViewDetailLevel DetailLevel { set { } }
     }
 
     public abstract class GeometryObject
@@ -417,7 +400,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Mesh mesh;
 
-        internal Face(Mesh mesh)
+        internal Face(Mesh mesh = null)
         {
             this.mesh = mesh;
         }
@@ -441,22 +424,14 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; private set; }
     }
 
+    // Nothing in the stand-in makes curved faces; the add-in's code only names these members.
     public class CylindricalFace : Face
     {
         private readonly XYZ radius0;
         private readonly XYZ radius1;
 
-        internal CylindricalFace(Mesh mesh, XYZ origin, XYZ axis, XYZ radius0, XYZ radius1)
-            : base(mesh)
-        {
-            Origin = origin;
-            Axis = axis;
-            this.radius0 = radius0;
-            this.radius1 = radius1;
-        }
-
-        public XYZ Origin { get; private set; }
-        public XYZ Axis { get; private set; }
+        public XYZ Origin { get; }
+        public XYZ Axis { get; }
 
         public XYZ get_Radius(int index)
         {

@@ -349,13 +349,13 @@ namespace Autodesk.Revit.DB.Mechanical
         {
         }
 
-        public FamilySymbol Elbow { get { return GetRouting("Elbow"); } set { SetRouting("Elbow", value); } }
-        public FamilySymbol Tee { get { return GetRouting("Tee"); } set { SetRouting("Tee", value); } }
-        public FamilySymbol Cross { get { return GetRouting("Cross"); } set { SetRouting("Cross", value); } }
-        public FamilySymbol Tap { get { return GetRouting("Tap"); } set { SetRouting("Tap", value); } }
-        public FamilySymbol Transition { get { return GetRouting("Transition"); } set { SetRouting("Transition", value); } }
-        public FamilySymbol Union { get { return GetRouting("Union"); } set { SetRouting("Union", value); } }
-        public FamilySymbol MultiShapeTransition { get { return GetRouting("MultiShapeTransition"); } set { SetRouting("MultiShapeTransition", value); } }
+        public FamilySymbol Elbow { set { SetRouting("Elbow", value); } }
+        public FamilySymbol Tee { set { SetRouting("Tee", value); } }
+        public FamilySymbol Cross { set { SetRouting("Cross", value); } }
+        public FamilySymbol Tap { set { SetRouting("Tap", value); } }
+        public FamilySymbol Transition { set { SetRouting("Transition", value); } }
+        public FamilySymbol Union { set { SetRouting("Union", value); } }
+        public FamilySymbol MultiShapeTransition { set { SetRouting("MultiShapeTransition", value); } }
     }
 
     public class FlexDuctType : MEPCurveType
@@ -418,12 +418,12 @@ namespace Autodesk.Revit.DB.Plumbing
         {
         }
 
-        public FamilySymbol Elbow { get { return GetRouting("Elbow"); } set { SetRouting("Elbow", value); } }
-        public FamilySymbol Tee { get { return GetRouting("Tee"); } set { SetRouting("Tee", value); } }
-        public FamilySymbol Cross { get { return GetRouting("Cross"); } set { SetRouting("Cross", value); } }
-        public FamilySymbol Tap { get { return GetRouting("Tap"); } set { SetRouting("Tap", value); } }
-        public FamilySymbol Transition { get { return GetRouting("Transition"); } set { SetRouting("Transition", value); } }
-        public FamilySymbol Union { get { return GetRouting("Union"); } set { SetRouting("Union", value); } }
+        public FamilySymbol Elbow { set { SetRouting("Elbow", value); } }
+        public FamilySymbol Tee { set { SetRouting("Tee", value); } }
+        public FamilySymbol Cross { set { SetRouting("Cross", value); } }
+        public FamilySymbol Tap { set { SetRouting("Tap", value); } }
+        public FamilySymbol Transition { set { SetRouting("Transition", value); } }
+        public FamilySymbol Union { set { SetRouting("Union", value); } }
     }
 
     public class FlexPipeType : MEPCurveType
@@ -494,9 +494,9 @@ namespace Autodesk.Revit.DB.Electrical
         {
         }
 
-        public FamilySymbol Elbow { get { return GetRouting("Elbow"); } set { SetRouting("Elbow", value); } }
-        public FamilySymbol Tee { get { return GetRouting("Tee"); } set { SetRouting("Tee", value); } }
-        public FamilySymbol Cross { get { return GetRouting("Cross"); } set { SetRouting("Cross", value); } }
-        public FamilySymbol Transition { get { return GetRouting("Transition"); } set { SetRouting("Transition", value); } }
+        public FamilySymbol Elbow { set { SetRouting("Elbow", value); } }
+        public FamilySymbol Tee { set { SetRouting("Tee", value); } }
+        public FamilySymbol Cross { set { SetRouting("Cross", value); } }
+        public FamilySymbol Transition { set { SetRouting("Transition", value); } }
     }
 }

@@ -129,34 +129,32 @@ namespace Autodesk.Revit.UI
         }
     }
 
+    // The stand-in draws no ribbon, so tool tips and images are not kept.
     public abstract class RibbonItemData
     {
-        internal RibbonItemData(string name)
+        internal RibbonItemData()
         {
-            Name = name;
         }
 
-        public string Name { get; private set; }
         public string Text { get; set; }
-        public string ToolTip { get; set; }
+        public string ToolTip { set { } }
     }
 
     public abstract class ButtonData : RibbonItemData
     {
-        internal ButtonData(string name, string text)
-            : base(name)
+        internal ButtonData(string text)
         {
             Text = text;
         }
 
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        public ImageSource Image { set { } }
+        public ImageSource LargeImage { set { } }
     }
 
     public class PushButtonData : ButtonData
     {
         public PushButtonData(string name, string text, string assemblyName, string className)
-            : base(name, text)
+            : base(text)
         {
             AssemblyName = assemblyName;
             ClassName = className;
@@ -170,9 +168,7 @@ namespace Autodesk.Revit.UI
     {
         internal RibbonItem(RibbonItemData itemData)
         {
-            Name = itemData.Name;
             ItemText = itemData.Text;
-            ToolTip = itemData.ToolTip;
             Enabled = true;
         }
 
@@ -186,9 +182,8 @@ namespace Autodesk.Revit.UI
             return new RibbonItem(itemData);
         }
 
-        public string Name { get; private set; }
         public string ItemText { get; set; }
-        public string ToolTip { get; set; }
+        public string ToolTip { set { } }
         public bool Enabled { get; set; }
     }
 
@@ -199,22 +194,15 @@ namespace Autodesk.Revit.UI
         {
             AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
-            Image = data.Image;
-            LargeImage = data.LargeImage;
         }
 
         public string AssemblyName { get; private set; }
         public string ClassName { get; private set; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
     }
 
     public enum TaskDialogResult
     {
-        None,
-        Close,
-        Ok,
-        Cancel
+        Close
     }
 
     public class TaskDialog
