@@ -39,6 +39,10 @@ namespace Host
             IExternalApplication addInApp = (IExternalApplication)Activator.CreateInstance(appType);
             Console.WriteLine("OnStartup: " + addInApp.OnStartup(uiControlled));
 
+            // As in the host, an exception in a dialog's event handler is reported and the dialog
+            // stays open; left to Mono, it would end the message loop and take this window with it.
+            System.Windows.Forms.Application.ThreadException += (sender, e) => Console.WriteLine("exception: " + e.Exception);
+
             // Under Mono the process has no main window handle, so the add-in gets this window's.
             Form mainWindow = new Form();
             mainWindow.Text = "Host";
