@@ -121,12 +121,8 @@ namespace Autodesk.Revit.Creation
         // first type of the first tap family (Tap or TapAdjustable) loaded for the run's domain.
         public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve)
         {
-            MEPCurveType curveType = m_document.GetElement(curve.GetTypeId()) as MEPCurveType;
-            FamilySymbol symbol = curveType == null ? null : curveType.GetRouting("Tap");
-            if (symbol == null)
-            {
-                symbol = RoutingSymbol(connector, "Tap");
-            }
+            MEPCurveType curveType = (MEPCurveType)m_document.GetElement(curve.GetTypeId());
+            FamilySymbol symbol = curveType.GetRouting("Tap") ?? RoutingSymbol(connector, "Tap");
             foreach (Element element in m_document.m_elements)
             {
                 FamilySymbol tap = element as FamilySymbol;
