@@ -27,6 +27,12 @@ namespace Autodesk.Revit.DB
         {
             return (ConnectorDef)MemberwiseClone();
         }
+
+        // The connector's frame when its owner's own coordinates are placed by this transform.
+        public Transform Frame(Transform placement)
+        {
+            return Element.MakeFrame(placement.OfPoint(Origin), placement.OfVector(Direction), placement.OfVector(WidthAxis));
+        }
     }
 
     public class Connector

@@ -121,8 +121,7 @@ namespace Autodesk.Revit.DB
 
         internal override Transform GetConnectorFrame(Connector connector)
         {
-            ConnectorDef def = connector.m_def;
-            return MakeFrame(m_placement.OfPoint(def.Origin), m_placement.OfVector(def.Direction), m_placement.OfVector(def.WidthAxis));
+            return connector.m_def.Frame(m_placement);
         }
 
         // Moves this connector only, within the family's own coordinates.

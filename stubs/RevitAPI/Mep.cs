@@ -110,8 +110,7 @@ namespace Autodesk.Revit.DB
         {
             if (m_taps.Contains(connector))
             {
-                Transform axis = AxisFrame();
-                return MakeFrame(axis.OfPoint(connector.m_def.Origin), axis.OfVector(connector.m_def.Direction), axis.OfVector(connector.m_def.WidthAxis));
+                return connector.m_def.Frame(AxisFrame());
             }
             int last = m_points.Count - 1;
             if (connector == m_ends[0])
