@@ -213,7 +213,7 @@ namespace RVTFabExchange
 
 		public XYZ ParamEval(double t)
 		{
-			return new XYZ(Direction.X * t, Direction.Y * t, Direction.Z * t);
+			return new XYZ(Start.X + Direction.X * t, Start.Y + Direction.Y * t, Start.Z + Direction.Z * t);
 		}
 
 		public double LineDistanceTo(XYZ p)

@@ -66,6 +66,7 @@ namespace RVTFabExchange
 
                 importTransaction.Start();
                 reader.ReadItems();
+                ImpServiceSystem.applySystemToElements();
                 importTransaction.Commit();
 
                 TaskDialog.Show("FAB to RME", Reports.ToString());

@@ -226,14 +226,14 @@ namespace RVTFabExchange
     /// <summary>
     /// Builds a bounding-box filter for the outline, trying the inside filter if the intersect
     /// filter cannot be built, and returns null if neither can. It then returns the first host
-    /// object in the document.
+    /// object that passes that filter.
     /// </summary>
     public static Element lookForHostObject(Outline outline)
     {
       ElementClassFilter elementFilter = new ElementClassFilter(typeof(HostObject));
 
-      BoundingBoxIntersectsFilter intersectFilter;
-      BoundingBoxIsInsideFilter insideFilter;
+      BoundingBoxIntersectsFilter intersectFilter = null;
+      BoundingBoxIsInsideFilter insideFilter = null;
 
       try
       {
@@ -252,6 +252,7 @@ namespace RVTFabExchange
       }
 
       FilteredElementCollector elementCollector = new FilteredElementCollector(ImportCmd.ActiveDocument);
+      elementCollector.WherePasses(intersectFilter != null ? (ElementFilter)intersectFilter : insideFilter);
       IList<Element> elements = elementCollector.WherePasses(elementFilter).ToElements();
 
       FilteredElementIterator iterator = elementCollector.WherePasses(elementFilter).GetElementIterator();
@@ -556,35 +557,44 @@ namespace RVTFabExchange
 
     /// <summary>
     /// Creates a probe curve to list its wanted parameters, deletes it, and commits, so the net
-    /// change is nothing. This starts its own transaction and so cannot run while another
-    /// transaction is open.
+    /// change is nothing; if that throws, the transaction is rolled back. This starts its own
+    /// transaction and so cannot run while another transaction is open.
     /// </summary>
     public static bool lookForMEPCurveParameters(MEPCurveType curveType, Import.MappingDimensions dimensionMappings)
     {
       Transaction transaction = new Transaction(ImportCmd.ActiveDocument, "CurveParams");
       transaction.Start();
 
-      MEPCurve curve = createMEPCurve(curveType);
-
-      bool bValue = false;
-
-      if (null != curve)
+      try
       {
-        bValue = true;
+        MEPCurve curve = createMEPCurve(curveType);
 
-        foreach (Parameter param in curve.Parameters)
+        bool bValue = false;
+
+        if (null != curve)
         {
-          if( IsWantedParameter(param.Definition) )
+          bValue = true;
 
-          dimensionMappings.Add(new Import.MappingDimension(param.Definition.Name, null));
+          foreach (Parameter param in curve.Parameters)
+          {
+            if( IsWantedParameter(param.Definition) )
+
+            dimensionMappings.Add(new Import.MappingDimension(param.Definition.Name, null));
+          }
+
+          ImportCmd.ActiveDocument.Delete(curve);
         }
 
-        ImportCmd.ActiveDocument.Delete(curve);
+        transaction.Commit();
+
+        return bValue;
       }
-
-      transaction.Commit();
-
-      return bValue;
+      catch
+      {
+        // A failed probe leaves no transaction open behind it.
+        transaction.RollBack();
+        throw;
+      }
     }
 
     /// <summary>
@@ -1027,7 +1037,7 @@ namespace RVTFabExchange
 		public static PartType getCableTrayPartType(FamilyInstance familyInstance)
 		{
 			PartType partType;
-			BuiltInParameter builtInParameter = BuiltInParameter.FABRICATION_PART_TYPE;
+			BuiltInParameter builtInParameter = BuiltInParameter.FAMILY_CONTENT_PART_TYPE;
 			Parameter parameter = familyInstance.Symbol.Family.get_Parameter(builtInParameter);
 			partType = (PartType)parameter.AsInteger();
 
@@ -1100,10 +1110,9 @@ namespace RVTFabExchange
     }
 
     /// <summary>
-    /// The cursor is only restored when the finalizer runs, which happens at an unpredictable time
-    /// after the object is no longer used.
+    /// Shows the wait cursor until Dispose restores the earlier one on the same thread.
     /// </summary>
-    private class WaitCursor
+    private class WaitCursor : IDisposable
     {
       System.Windows.Forms.Cursor _oldCursor;
       public WaitCursor()
@@ -1112,7 +1121,7 @@ namespace RVTFabExchange
         System.Windows.Forms.Cursor.Current
           = System.Windows.Forms.Cursors.WaitCursor;
       }
-      ~WaitCursor()
+      public void Dispose()
       {
         System.Windows.Forms.Cursor.Current = _oldCursor;
       }
@@ -1152,6 +1161,7 @@ namespace RVTFabExchange
         }
       }
 
+      crs.Dispose();
       return ret;
     }
 

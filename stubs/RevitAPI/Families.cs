@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
             AddParameter("Host", BuiltInParameter.HOST_PLACEMENT_TYPE, StorageType.Integer, ParameterType.Integer, BuiltInParameterGroup.PG_CONSTRAINTS, (int)def.Placement).IsReadOnly = true;
             if (def.PartType.HasValue)
             {
-                AddParameter("Part Type", BuiltInParameter.FABRICATION_PART_TYPE, StorageType.Integer, ParameterType.Integer, BuiltInParameterGroup.PG_IDENTITY_DATA, (int)def.PartType.Value).IsReadOnly = true;
+                AddParameter("Part Type", BuiltInParameter.FAMILY_CONTENT_PART_TYPE, StorageType.Integer, ParameterType.Integer, BuiltInParameterGroup.PG_IDENTITY_DATA, (int)def.PartType.Value).IsReadOnly = true;
             }
         }
 

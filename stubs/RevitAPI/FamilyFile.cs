@@ -6,7 +6,7 @@
 //   category "Duct Fittings"        the family category (e.g. "Pipe Fittings", "Air Terminals",
 //                                   "Mechanical Equipment")
 //   parttype Elbow                  fittings only: a PartType member name or its number; gives the
-//                                   family the FABRICATION_PART_TYPE parameter and its instances a
+//                                   family the FAMILY_CONTENT_PART_TYPE parameter and its instances a
 //                                   MechanicalFitting (not for cable tray connectors)
 //   placement OneLevelBased         a FamilyPlacementType member name (HOST_PLACEMENT_TYPE);
 //                                   OneLevelBased if absent

@@ -208,10 +208,18 @@ namespace bXMLManaged
 		}
 
 		/// <summary>
-		/// Replaces the file pointer without freeing an earlier file.
+		/// Replaces the file pointer; an earlier file is freed, after it has handed back the
+		/// document that the new file takes over.
 		/// </summary>
 		public unsafe void Create_bXMLFile()
 		{
+			bXMLFile* earlierFile = bXMLFileUnman;
+			if (earlierFile != null)
+			{
+				Module1.nk(earlierFile, null, 0);
+				Module1.nd(earlierFile);
+				Module1.delete(earlierFile);
+			}
 			bXMLFile* fileMemory = (bXMLFile*)Module1.@new(184uL);
 			bool constructed = false;
 			bXMLFile* file;

@@ -141,7 +141,7 @@ namespace RVTFabExchange.Export
       if (!string.IsNullOrEmpty(this.Level))
       {
         IntPtr eleFabLevel = bXMLWriter.AddChildElement(slx_root, bXMLManaged.Tag.FABRICATIONLEVEL);
-        IntPtr eleFabName = bXMLWriter.AddChildElement(eleFabLevel, bXMLManaged.Tag.FABRICATIONCABLE);
+        IntPtr eleFabName = bXMLWriter.AddChildElement(eleFabLevel, bXMLManaged.Tag.STRING);
         bXMLWriter.SetText(eleFabName, this.Level);
       }
 

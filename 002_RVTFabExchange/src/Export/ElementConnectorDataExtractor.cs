@@ -708,9 +708,12 @@ namespace RVTFabExchange.Export
                             this.GetConnectorSystemData(fconSet, data);
                         }
 
-                        // geom_extractor is only created in the tagged-output path, so this line
-                        // and the curve matrix below depend on that mode.
-                        data.matrix = geom_extractor.GetFamilyInstanceMatrix(element);
+                        // geom_extractor is only created in the tagged-output path, the only one
+                        // that writes the matrix; the curve matrix below is guarded the same way.
+                        if (geom_extractor != null)
+                        {
+                            data.matrix = geom_extractor.GetFamilyInstanceMatrix(element);
+                        }
                     }
 
                     // *** MEP CURVES *** //
@@ -776,7 +779,7 @@ namespace RVTFabExchange.Export
                                 csi.MoveNext();
                                 Connector csiCon = (Connector)csi.Current;
 
-                                if (csiCon != null)
+                                if (csiCon != null && geom_extractor != null)
                                 {
                                     // The frame maps the first connector's axes: the negated flow
                                     // normal becomes X, connector X becomes Y, and connector Y

@@ -50,6 +50,10 @@ namespace RVTFabExchange.Export
         public double[] GetFamilyInstanceMatrix(Element element)
         {
             GeometryElement geomElem = element.get_Geometry(options);
+            if (geomElem == null)
+            {
+                return null;
+            }
             foreach (GeometryObject geomObject in geomElem.Objects)
             {
                 if (geomObject as GeometryInstance != null)
@@ -97,7 +101,8 @@ namespace RVTFabExchange.Export
 		private void WriteObjects(GeometryElement gElement, Transform transform, IntPtr slx_root)
 		{
 			// Solids are written with the given transform. Instances recurse into their symbol
-			// geometry with their own transform. All other geometry objects are skipped.
+			// geometry with their own transform composed onto it. All other geometry objects are
+			// skipped.
 			foreach (GeometryObject geoObject in gElement.Objects)
 			{
 				Solid solid = geoObject as Solid;
@@ -111,7 +116,7 @@ namespace RVTFabExchange.Export
 					if (geomInstance != null)
 					{
 						// Family
-						WriteObjects(geomInstance.SymbolGeometry, geomInstance.Transform, slx_root);
+						WriteObjects(geomInstance.SymbolGeometry, transform.Multiply(geomInstance.Transform), slx_root);
 					}
 				}
 			}

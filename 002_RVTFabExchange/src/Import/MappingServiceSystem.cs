@@ -81,7 +81,9 @@ namespace RVTFabExchange.Import
 
         public void addElementToFinalMapping(Element element, String fabServiceName)
         {
-            if (!checkForNullElement(element))
+            // An element whose service has no system mapping is not stored, so it keeps its
+            // system type.
+            if (!checkForNullElement(element) && lstSystemMappings.Exists(item => item.Value == fabServiceName))
             {
                 ElementId elementId = element.Id;
                 // The system id is resolved when the element is added. lstSystemMappings must be
@@ -97,8 +99,7 @@ namespace RVTFabExchange.Import
 
         private ElementId getRevitSystemTypeId(String fabServiceName)
         {
-            // With no mapping for the service, Find returns default(KeyValuePair), so the id is
-            // new ElementId(0).
+            // Only called for a service that has a mapping.
             KeyValuePair<int, String> selectedMapping = lstSystemMappings.Find(item => item.Value == fabServiceName);
             ElementId retval = new ElementId(selectedMapping.Key);
             return retval;

@@ -1268,7 +1268,7 @@ using Application = RVTFabExchange.Application;
                 return;
             }
             impItem.Family = family.Name;
-            impItem.FamilySymbol = symbol.Name;
+            impItem.FamilySymbol = symbol;
             impItem.HostFaceType = HostFaceType.None;
             MappingDimensions mappingDimensions = this.RIFFile.MappingFamilyDictionary.DimensionMappings(impItem.Name, family.Name, symbol.Name);
             mappingDimensions.Clear();

@@ -45,7 +45,7 @@ namespace RVTFabExchange.Import
                     if (dim.Name.Equals(arg, StringComparison.OrdinalIgnoreCase)) { return dim.Value; }
                 }
 
-                return Convert.ToDouble(arg);
+                return Convert.ToDouble(arg, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception e) {
                 throw new Exception("Formula argument can't be evaluated to double: " + e.Message);

@@ -52,6 +52,7 @@ namespace RVTFabExchange.Import
                     notImported.Add(objectName);
                     ImportCmd.Reports.AddNewItem("'" + objectName + "' not imported.");
                 }
+                bXMLReader.Unlock(child_xml, false);
             }
         }
         /// <summary>
@@ -356,6 +357,7 @@ namespace RVTFabExchange.Import
                     {
                         if (progressForm.Canceled)
                         {
+                            bXMLReader.Unlock(child_xml, false);
                             return false;
                         }
                         if (string.IsNullOrEmpty(impItem.Family) || impItem.FamilySymbolName != "MEPCurveType")
@@ -525,9 +527,9 @@ namespace RVTFabExchange.Import
                                     // mappings are tried.
                                     break; // sucess
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
-
+                                    ImportCmd.Reports.AddError(false, impItem, ex.Message);
                                 }
                                 finally // to de-reference marked Elements in error cases.
                                 {
@@ -536,8 +538,8 @@ namespace RVTFabExchange.Import
                             }
                         }
                     }
-                    bXMLReader.Unlock(child_xml, false);
                 }
+                bXMLReader.Unlock(child_xml, false);
             }
             // Connector data is regenerated before the next pass reads it.
             ImportCmd.ActiveDocument.Regenerate(); // needed in RVT2014 for correct connector content
@@ -551,8 +553,6 @@ namespace RVTFabExchange.Import
         /// </summary>
         public bool ReadFamilyItems(IntPtr objects_xml, bool includeFittings, bool includeTakeOffsAndCaps)
         {
-            impSystemCandidates = new List<ImpSystemCandidate>();
-
             int numChilden = bXMLReader.ChildCount(objects_xml);
             for (int i = 0; i < numChilden; i++)
             {
@@ -590,6 +590,7 @@ namespace RVTFabExchange.Import
                     {
                         if (progressForm.Canceled)
                         {
+                            bXMLReader.Unlock(child_xml, false);
                             return false;
                         }
 
@@ -977,9 +978,9 @@ namespace RVTFabExchange.Import
                                     subTransaction.Commit();
                                     break; // success
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
-
+                                    ImportCmd.Reports.AddError(false, impItem, ex.Message);
                                 }
                                 finally // to de-reference marked Elements in error cases.
                                 {
@@ -988,8 +989,8 @@ namespace RVTFabExchange.Import
                             }
                         }
                     }
-                    bXMLReader.Unlock(child_xml, false);
                 }
+                bXMLReader.Unlock(child_xml, false);
             }
             return true;
         }
@@ -1021,6 +1022,7 @@ namespace RVTFabExchange.Import
                     {
                         if (progressForm.Canceled)
                         {
+                            bXMLReader.Unlock(child_xml, false);
                             return false;
                         }
 
@@ -1130,8 +1132,8 @@ namespace RVTFabExchange.Import
                             }
                         }
                     }
-                    bXMLReader.Unlock(child_xml, false);
                 }
+                bXMLReader.Unlock(child_xml, false);
             }
             return true;
         }
@@ -1150,6 +1152,7 @@ namespace RVTFabExchange.Import
             connectorDictionary = new Dictionary<XYZ,CreatedConnector>(new XyzComparer());
             createdCurveSegments = new List<CreatedCurveSegment>();
             createdFamilyInstances = new List<FamilyInstance>();
+            impSystemCandidates = new List<ImpSystemCandidate>();
 
             try
             {
@@ -1598,12 +1601,12 @@ namespace RVTFabExchange.Import
                                     LineSegment corLine2 = new LineSegment(correctConnectorLocation1, correctConnectorLocation1 + correctConnectorOutDir1);
                                     // Pilot Line : Don't look for the shortest segment over, two lines may be T-skew!!!
                                     XYZ proj2;
-                                    corLine2.ClosestLinePointTo(faceLocation0Corrected, out proj2);
-                                    XYZ pl2_cl1 = proj2 - faceLocation0Corrected;
+                                    corLine2.ClosestLinePointTo(faceLocation1Corrected, out proj2);
+                                    XYZ pl2_cl1 = proj2 - faceLocation1Corrected;
                                     XYZ pl2_cl1_XYplane = new XYZ(pl2_cl1.X, pl2_cl1.Y, 0);
 
-                                    // Both projections are the same value, so this rotation
-                                    // condition never holds.
+                                    // The elbow is turned a half when its two faces lie on
+                                    // different sides of the second connector's line.
                                     if (!Geom.IsZero(pl2_cl1_XYplane.GetLength()) &&
                                         !Geom.IsZero(pl1_cl1_XYplane.GetLength()) &&
                                         !pl2_cl1_XYplane.IsCodirectionalTo(pl1_cl1_XYplane))
@@ -2044,7 +2047,7 @@ namespace RVTFabExchange.Import
         }
 
         /// <summary>
-        /// Spline points are not scaled by DrawingFeetFactor. The result is true only when there
+        /// Spline points are scaled to feet by DrawingFeetFactor. The result is true only when there
         /// are more than two points, so a file with just the two ends falls back to the two-stub
         /// path in CreateFlexCurve.
         /// </summary>
@@ -2059,7 +2062,7 @@ namespace RVTFabExchange.Import
                 for (int i = 0; i < numChilden; i++)
                 {
                     IntPtr pointChild = bXMLReader.GetChildByIndex(point_xml, i);
-                    points.Add(GetXmlPointData(pointChild));
+                    points.Add(GetXmlPointData(pointChild).Multiply(ImportCmd.DrawingFeetFactor));
                 }
             }
             ImportCmd.Reports.Add(points != null && points.Count > 0, "Flex pipe doesn't define any spline point");
@@ -2203,7 +2206,7 @@ namespace RVTFabExchange.Import
                                 {
                                     // Replace changes every occurrence in one call, so this loop
                                     // runs only once for each name.
-                                    formulaStr = formulaStr.Replace(dimVal.Name, dimVal.Value.ToString());
+                                    formulaStr = formulaStr.Replace(dimVal.Name, dimVal.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                     index = formulaStr.IndexOf(dimVal.Name);
                                 }
                             }
@@ -2286,7 +2289,7 @@ namespace RVTFabExchange.Import
                                 GetDuctCurveType(curveShape, false) as DuctType);
                             break;
                         case Domain.DomainCableTrayConduit:
-                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, new ElementId(-1), newFirstConnectorOrigin, newSecoundConnectorOrigin, new ElementId(-1));
+                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, new FilteredElementCollector(ImportCmd.ActiveDocument).OfClass(typeof(CableTrayType)).First().Id, newFirstConnectorOrigin, newSecoundConnectorOrigin, new ElementId(-1));
                             break;
                     }
 
@@ -2454,10 +2457,8 @@ namespace RVTFabExchange.Import
                     {
                         XYZ pilotOrigin = pilotConnector.Origin;
                         XYZ pilotEnd = pilotConnector.Origin + pilotConnector.OutVec;
-                        // The pipe branch asks GetDuctCurveType for a type and casts it to
-                        // PipeType.
                         MEPCurve pilotCurve2 = familyInstanceConnector.Domain != Domain.DomainHvac
-                                        ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(pilotOrigin, pilotEnd, GetDuctCurveType(impItem.Shape, false) as PipeType)
+                                        ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(pilotOrigin, pilotEnd, GetPipeCurveType(false) as PipeType)
                                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(pilotOrigin, pilotEnd, GetDuctCurveType(impItem.Shape, false) as DuctType);
                         cuts = pilotCurve2;
                         setCurveConnectorParameter(cuts, impItem, pilotConnector, false);
@@ -2576,7 +2577,7 @@ namespace RVTFabExchange.Import
                     XYZ c0 = impConnectors[0].Origin;
                     XYZ c1 = impConnectors[0].Origin + impConnectors[0].OutVec;
                     MEPCurve tempDuct_0 = flexDuctType == null
-                        ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(c0, c1, GetDuctCurveType(impItem.Shape, false) as PipeType)
+                        ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(c0, c1, GetPipeCurveType(false) as PipeType)
                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(c0, c1, GetDuctCurveType(impItem.Shape, false) as DuctType);
                     MEPCurve tempCurve_0 = tempDuct_0;
                     ReadParameters(object_xml, tempCurve_0, impItem);
@@ -2585,7 +2586,7 @@ namespace RVTFabExchange.Import
                     XYZ c2 = impConnectors[1].Origin;
                     XYZ c3 = impConnectors[1].Origin + impConnectors[1].OutVec;
                     MEPCurve tempDuct_1 = flexDuctType == null
-                        ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(c2, c3, GetDuctCurveType(impItem.Shape, false) as PipeType)
+                        ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(c2, c3, GetPipeCurveType(false) as PipeType)
                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(c2, c3, GetDuctCurveType(impItem.Shape, false) as DuctType);
                     MEPCurve tempCurve_1 = tempDuct_1;
                     ReadParameters(object_xml, tempCurve_1, impItem);

@@ -80,12 +80,13 @@ namespace RVTFabExchange.Import
             int unassignedServiceTypes = 0;
             int numFabSystrems = gvMappings.Rows.Count;
 
-            //clear list / replace entries
+            //clear list / replace entries; answering No below puts the previous entries back
+            List<KeyValuePair<int, String>> previousMappings = new List<KeyValuePair<int, String>>(ImportCmd.ImpServiceSystem.lstSystemMappings);
             ImportCmd.ImpServiceSystem.lstSystemMappings.Clear();
             for (int i = 0; i < gvMappings.Rows.Count; ++i)
             {
                 DataGridViewComboBoxCell comboBoxCell = (DataGridViewComboBoxCell)gvMappings.Rows[i].Cells[(int)ColumnIndex.revitSystemId];
-                if (comboBoxCell.Value == null)
+                if (comboBoxCell.Value == null || (int)(comboBoxCell.Value) == -1)
                 {
                     unassignedServiceTypes++;
                 }
@@ -102,6 +103,10 @@ namespace RVTFabExchange.Import
                 {
                     this.Close();
                 }
+                else
+                {
+                    ImportCmd.ImpServiceSystem.lstSystemMappings = previousMappings;
+                }
                 return;
             }
             else if (unassignedServiceTypes < numFabSystrems &&
@@ -111,6 +116,10 @@ namespace RVTFabExchange.Import
                 {
                     this.Close();
                 }
+                else
+                {
+                    ImportCmd.ImpServiceSystem.lstSystemMappings = previousMappings;
+                }
                 return;
             }
             else
@@ -118,6 +127,10 @@ namespace RVTFabExchange.Import
                 if (MessageBox.Show("All Mappings assigned, Save?", "Information", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
                 {
                     this.Close();
+                }
+                else
+                {
+                    ImportCmd.ImpServiceSystem.lstSystemMappings = previousMappings;
                 }
                 return;
             }
