@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
@@ -24,6 +26,7 @@ namespace RVTFabExchange.Tests
         private const double Inch = 1.0 / 12.0;
         private readonly Form hostWindow = new Form();
         private readonly string rifFile = Path.GetTempFileName();
+        private readonly string familyFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
         public ImportTests()
         {
@@ -35,6 +38,8 @@ namespace RVTFabExchange.Tests
         {
             hostWindow.Close();
             File.Delete(rifFile);
+            if (Directory.Exists(familyFolder))
+                Directory.Delete(familyFolder, true);
         }
 
         [Fact]
@@ -49,6 +54,9 @@ namespace RVTFabExchange.Tests
             elbowDimensions.Add(new MappingDimension("Width", "Width"));
             elbowDimensions.Add(new MappingDimension("Height", "Depth"));
             Map(reader, Sample.Terminal, Sample.TerminalFamily, Sample.TerminalType);
+            // The system mapping dialog maps the ducts' service; the pipe's stays unmapped.
+            ElementId supplyAir = new FilteredElementCollector(doc).OfClass(typeof(MechanicalSystemType)).First(t => t.Name == "Supply Air").Id;
+            ImportCmd.ImpServiceSystem.applyMappingToList(new KeyValuePair<int, string>(supplyAir.IntegerValue, "Supply Air"));
 
             Import(reader);
 
@@ -65,10 +73,12 @@ namespace RVTFabExchange.Tests
             }
             Assert.Equal(1 * Inch, duct1.get_Parameter("Insulation Thickness").AsDouble(), 9);
             Assert.Equal(1 * Inch, duct2.get_Parameter("Lining Thickness").AsDouble(), 9);
+            Assert.All(ducts, d => Assert.Equal(supplyAir, d.get_Parameter(BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM).AsElementId()));
 
             Pipe pipe = Elements<Pipe>(doc).Single();
             AssertConnectorsAt(pipe.ConnectorManager, Sample.PipeStart * Inch, Sample.PipeEnd * Inch);
             Assert.Equal(2 * Inch, pipe.get_Parameter("Diameter").AsDouble(), 9);
+            Assert.Equal(ElementId.InvalidElementId, pipe.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsElementId());
 
             FamilyInstance elbow = Elements<FamilyInstance>(doc).Single(f => f.Symbol.Family.Name == Sample.ElbowFamily);
             Assert.Equal(PartType.Elbow, ((MechanicalFitting)elbow.MEPModel).PartType);
@@ -140,6 +150,131 @@ namespace RVTFabExchange.Tests
         }
 
         [Fact]
+        public void PipeTapWithoutABranchIsJoinedToItsMain()
+        {
+            // Inches: a 4" main along +Y, a tap on its side at Y 60 with nothing on its branch side.
+            XYZ x = new XYZ(1, 0, 0);
+            XYZ y = new XYZ(0, 1, 0);
+            using (RifFile rif = new RifFile(rifFile))
+            {
+                IntPtr mainPipe = rif.AddObject("P1", Sample.Pipe, "Domestic Cold Water", "Level 1", new XYZ(0, 0, 120), y, -x);
+                rif.AddConnector(mainPipe, 0, "Round", 4, 4, new XYZ(0, 0, 120), -y, x);
+                rif.AddConnector(mainPipe, 1, "Round", 4, 4, new XYZ(0, 120, 120), y, x);
+                IntPtr tap = rif.AddObject("T1", "Pipe Tap", "Domestic Cold Water", "Level 1", new XYZ(2, 60, 120), x, y);
+                rif.AddPOrigin(rif.AddConnector(tap, 0, "Round", 2, 2, new XYZ(2, 60, 120), -x, y), new XYZ(0, 60, 120));
+                rif.AddConnector(tap, 1, "Round", 2, 2, new XYZ(5, 60, 120), x, y);
+            }
+            Document doc = NewDocument(WriteFamily("Pipe Tap", "category \"Pipe Fittings\"", "parttype Tap", "type \"Standard\"", "param \"Diameter\" 0.1 length",
+                "connector origin 0 0 0.25 dir 0 0 1 width 1 0 0 shape Round size Diameter domain Piping",
+                "connector origin 0 0 0 dir 0 0 -1 width 1 0 0 shape Round size Diameter domain Piping"));
+            RIFReader reader = ReadMappings();
+            Map(reader, Sample.Pipe, Sample.PipeType, "MEPCurveType");
+            Map(reader, "Pipe Tap", "Pipe Tap", "Standard");
+
+            Import(reader);
+
+            Pipe main = Elements<Pipe>(doc).Single(p => HasConnectorAt(p.ConnectorManager, new XYZ(0, 0, 120) * Inch));
+            FamilyInstance tapInstance = Elements<FamilyInstance>(doc).Single();
+            Assert.Contains(tapInstance.MEPModel.ConnectorManager.Connectors.Cast<Connector>().SelectMany(c => c.AllRefs.Cast<Connector>()), c => c.Owner.Id == main.Id);
+        }
+
+        [Fact]
+        public void EquipmentOfOneServiceFormsASystem()
+        {
+            XYZ x = new XYZ(1, 0, 0);
+            XYZ y = new XYZ(0, 1, 0);
+            XYZ z = new XYZ(0, 0, 1);
+            using (RifFile rif = new RifFile(rifFile))
+            {
+                IntPtr fan = rif.AddObject("F1", "Supply Fan", "Supply Air", "Level 1", new XYZ(0, 0, 108), x, y);
+                rif.AddSystem(rif.AddConnector(fan, 0, "Rectangular", 12, 12, new XYZ(0, 0, 111), z, x), "Supply Air");
+                IntPtr terminal = rif.AddObject("T1", Sample.Terminal, "Supply Air", "Level 1", Sample.TerminalOrigin, x, y);
+                rif.AddSystem(rif.AddConnector(terminal, 0, "Rectangular", 12, 12, Sample.TerminalConnector, z, x), "Supply Air");
+            }
+            Document doc = NewDocument(Sample.TerminalFamily, WriteFamily("Supply Fan", "category \"Mechanical Equipment\"", "type \"Standard\"", "param \"Width\" 1 length",
+                "connector origin 0 0 0.25 dir 0 0 1 width 1 0 0 shape Rectangular size Width Width domain Hvac flow Out system SupplyAir"));
+            RIFReader reader = ReadMappings();
+            Map(reader, "Supply Fan", "Supply Fan", "Standard");
+            Map(reader, Sample.Terminal, Sample.TerminalFamily, Sample.TerminalType);
+
+            Import(reader);
+
+            Assert.Equal(2, Elements<FamilyInstance>(doc).Count);
+            Assert.Single(Elements<MechanicalSystem>(doc));
+        }
+
+        [Fact]
+        public void FlexRunsArePlacedBetweenTheirEndsInFeet()
+        {
+            // Inches: a flex duct along its three spline points, and a flex pipe with none, which
+            // is joined between two stubs at its ends.
+            XYZ x = new XYZ(1, 0, 0);
+            XYZ y = new XYZ(0, 1, 0);
+            XYZ[] points = { new XYZ(0, 0, 120), new XYZ(24, 12, 120), new XYZ(48, 0, 120) };
+            using (RifFile rif = new RifFile(rifFile))
+            {
+                IntPtr duct = rif.AddObject("F1", "Flex Duct", "Supply Air", "Level 1", points[0], x, y);
+                rif.AddConnector(duct, 0, "Round", 8, 8, points[0], -x, y);
+                rif.AddConnector(duct, 1, "Round", 8, 8, points[2], x, y);
+                rif.AddPoints(duct, points);
+                IntPtr pipe = rif.AddObject("F2", "Flex Pipe", "Domestic Cold Water", "Level 1", new XYZ(0, 48, 96), x, y);
+                rif.AddConnector(pipe, 0, "Round", 1, 1, new XYZ(0, 48, 96), -x, y);
+                rif.AddConnector(pipe, 1, "Round", 1, 1, new XYZ(36, 48, 96), x, y);
+            }
+            Document doc = NewDocument();
+            RIFReader reader = ReadMappings();
+            Map(reader, "Flex Duct", "Flex Duct Round: Flex - Round", "MEPCurveType");
+            Map(reader, "Flex Pipe", "Flex Pipe Types: Flexible Pipe", "MEPCurveType");
+
+            Import(reader);
+
+            AssertConnectorsAt(Elements<FlexDuct>(doc).Single().ConnectorManager, points[0] * Inch, points[2] * Inch);
+            AssertConnectorsAt(Elements<FlexPipe>(doc).Single().ConnectorManager, new XYZ(0, 48, 96) * Inch, new XYZ(36, 48, 96) * Inch);
+        }
+
+        /// <summary>
+        /// A Calculation mapping and the formula parser read decimals the same in a culture that
+        /// writes them with a comma.
+        /// </summary>
+        [Fact]
+        public void FormulasWithDecimalsGiveTheSameValueInACommaCulture()
+        {
+            RifFile.WriteSample(rifFile);
+            Document doc = NewDocument();
+            RIFReader reader = ReadMappings();
+            ImpItem item = reader.ImpFamilyItemMapping.First(i => i.Name == Sample.Duct);
+            item.ItemDimensions.Add(new ImpDimension("A", 12.5));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ImportCmd.importTransaction.Start();
+                Duct duct = doc.Create.NewDuct(XYZ.Zero, new XYZ(5, 0, 0), new FilteredElementCollector(doc).OfClass(typeof(DuctType)).Cast<DuctType>().First());
+                reader.SetParameter(duct, item, new MappingDimension("Width", "A*2") { DimTypeItem = DimType.Calculation, Formula = "A*2" }, true);
+                ImportCmd.importTransaction.Commit();
+                Assert.Equal(25 * Inch, duct.get_Parameter("Width").AsDouble(), 9);
+
+                MathParser parser = new MathParser("A*2.5", item.ItemDimensions);
+                parser.Evaluate();
+                Assert.Equal(31.25, parser.Result, 9);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void PointsEqualWithinTheToleranceHashAlike()
+        {
+            XYZ point = new XYZ(0.25, 1, 2);
+            XYZ almost = new XYZ(0.25 - 1e-12, 1, 2);
+            XyzComparer comparer = new XyzComparer();
+            Assert.True(comparer.Equals(point, almost));
+            Assert.Equal(comparer.GetHashCode(point), comparer.GetHashCode(almost));
+        }
+
+        [Fact]
         public void ItemWithoutMappingIsReportedAsNotImported()
         {
             using (RifFile rif = new RifFile(rifFile))
@@ -202,7 +337,7 @@ namespace RVTFabExchange.Tests
             foreach (string family in families)
             {
                 Family loaded;
-                Assert.True(doc.LoadFamily(Sample.RepositoryPath("example/families/" + family + ".rfa"), out loaded));
+                Assert.True(doc.LoadFamily(Path.IsPathRooted(family) ? family : Sample.RepositoryPath("example/families/" + family + ".rfa"), out loaded));
             }
             transaction.Commit();
             return doc;
@@ -227,7 +362,19 @@ namespace RVTFabExchange.Tests
         {
             ImportCmd.importTransaction.Start();
             reader.ReadItems();
+            ImportCmd.ImpServiceSystem.applySystemToElements();
             ImportCmd.importTransaction.Commit();
+        }
+
+        /// <summary>
+        /// Writes a family file (stubs/RevitAPI/FamilyFile.cs) into the test's family folder.
+        /// </summary>
+        private string WriteFamily(string name, params string[] lines)
+        {
+            Directory.CreateDirectory(familyFolder);
+            string path = Path.Combine(familyFolder, name + ".rfa");
+            File.WriteAllLines(path, lines);
+            return path;
         }
 
         private static List<T> Elements<T>(Document doc) where T : Element

@@ -84,6 +84,24 @@ namespace RVTFabExchange.Tests
         }
 
         /// <summary>
+        /// Names the system of a connector.
+        /// </summary>
+        public void AddSystem(IntPtr connector, string system)
+        {
+            SetText(connector, XMLTokenIndex.Byte_XILoaderDataLink, system);
+        }
+
+        /// <summary>
+        /// Adds the spline points of a flexible run.
+        /// </summary>
+        public void AddPoints(IntPtr obj, params XYZ[] points)
+        {
+            IntPtr list = writer.AddChildElement(obj, (int)XMLTokenIndex.Byte_XILoaderPoint);
+            foreach (XYZ point in points)
+                SetReals(list, (XMLTokenIndex)XmlTags.SLX_XYZ, point.X, point.Y, point.Z);
+        }
+
+        /// <summary>
         /// Adds the insulation ("Outside") or lining of an object.
         /// </summary>
         public void AddInsulation(IntPtr obj, string type, double thickness)

@@ -1475,8 +1475,9 @@ namespace RVTFabExchange.Import
         {
             if (!(isFlex))
             {
-                // Pipes are looked up using the Oval profile, and flexible pipes using Round.
-                return fPipeGetType(ref this.pipeType, ConnectorProfileType.Oval);
+                // Pipes and flexible pipes are looked up using the Round profile of their
+                // connectors.
+                return fPipeGetType(ref this.pipeType, ConnectorProfileType.Round);
             }
             return fFlexPipeGetType(ref this.flexPipeType, ConnectorProfileType.Round);
         }
