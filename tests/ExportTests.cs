@@ -158,6 +158,21 @@ namespace RVTFabExchange.Tests
             Assert.NotEqual(0, reader.ChildCount(reader.GetChildByTag(mesh, (int)enum_SLXType.vertices)));
         }
 
+        [Fact]
+        public void TextExportWritesALineForEachElementWithItsConnectors()
+        {
+            Application.DesignLineElements.Insert(duct1);
+            Application.DesignLineElements.Insert(elbow);
+
+            ExportCmd.ActiveDocument = doc;
+            new ElementConnectorDataExtractor(commandData, Application.DesignLineElements, Application.GraphicsElements, rifFile, false, ".txt").ExtractData();
+
+            string[] lines = File.ReadAllLines(rifFile);
+            Assert.Equal(new[] {
+                "Rectangular Duct,,Standard,2,Rectangular,12x6,(0,0,24),(-1,0,0),(0,1,0),Rectangular,12x6,(60,0,24),(1,0,0),(0,1,0)",
+                "Rect Duct Elbow,Standard,Standard,2,Rectangular,12x6,(60,0,24),(-1,0,0),(0,1,0),Rectangular,12x6,(72,12,24),(0,1,0),(1,0,0)" }, lines);
+        }
+
         private static Connector End(MEPCurve curve, int index)
         {
             return curve.ConnectorManager.Connectors.Cast<Connector>().ElementAt(index);

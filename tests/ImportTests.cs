@@ -275,6 +275,35 @@ namespace RVTFabExchange.Tests
         }
 
         [Fact]
+        public void SystemMappingsStayAsTheyWereWhenApplyIsAnsweredNo()
+        {
+            NewDocument();
+            MappingServiceSystem services = ImportCmd.ImpServiceSystem;
+            services.addFABentry("Supply Air");
+            services.setRevitSystemTypes();
+            int supplyAir = services.lstRevitSystemTypes.First(t => t.Value == "Supply Air").Key;
+            int returnAir = services.lstRevitSystemTypes.First(t => t.Value == "Return Air").Key;
+            services.applyMappingToList(new KeyValuePair<int, string>(supplyAir, "Supply Air"));
+            using (frmSystemMapping form = new frmSystemMapping())
+            {
+                form.Show();
+                form.Controls.OfType<DataGridView>().Single().Rows[0].Cells[1].Value = returnAir;
+                // The confirmation is answered No as soon as it shows.
+                System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 50 };
+                answer.Tick += (sender, e) =>
+                {
+                    foreach (Form open in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                        open.DialogResult = DialogResult.No;
+                };
+                answer.Start();
+                form.Controls.OfType<Button>().Single().PerformClick();
+                answer.Stop();
+
+                Assert.Equal(new[] { new KeyValuePair<int, string>(supplyAir, "Supply Air") }, services.lstSystemMappings);
+            }
+        }
+
+        [Fact]
         public void ItemWithoutMappingIsReportedAsNotImported()
         {
             using (RifFile rif = new RifFile(rifFile))
