@@ -2484,7 +2484,9 @@ namespace RVTFabExchange.Import
                                     {
                                         // is not a MEPCurve defines
                                         // p.e. a branch from a Tap
-                                        otherEndPilotCurve = ImportCmd.ActiveDocument.Create.NewDuct(neighboredConnector.Origin, neighboredConnector.Origin - neighboredConnector.CoordinateSystem.BasisZ, GetDuctCurveType(impItem.Shape, false) as DuctType);
+                                        otherEndPilotCurve = familyInstanceConnector.Domain != Domain.DomainHvac
+                                            ? (MEPCurve)ImportCmd.ActiveDocument.Create.NewPipe(neighboredConnector.Origin, neighboredConnector.Origin - neighboredConnector.CoordinateSystem.BasisZ, GetPipeCurveType(false) as PipeType)
+                                            : (MEPCurve)ImportCmd.ActiveDocument.Create.NewDuct(neighboredConnector.Origin, neighboredConnector.Origin - neighboredConnector.CoordinateSystem.BasisZ, GetDuctCurveType(impItem.Shape, false) as DuctType);
                                         setCurveConnectorParameter(otherEndPilotCurve, impItem, impConnectors[1], false);
                                         host = GetConnector(otherEndPilotCurve.ConnectorManager.Connectors, neighboredConnector.Origin);
                                     }
