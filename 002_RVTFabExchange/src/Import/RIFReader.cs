@@ -2290,7 +2290,7 @@ namespace RVTFabExchange.Import
                                 GetDuctCurveType(curveShape, false) as DuctType);
                             break;
                         case Domain.DomainCableTrayConduit:
-                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, new FilteredElementCollector(ImportCmd.ActiveDocument).OfClass(typeof(CableTrayType)).First().Id, newFirstConnectorOrigin, newSecoundConnectorOrigin, new ElementId(-1));
+                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, RevitUtils.lookForMEPCurveFamily(typeof(CableTrayType), (ConnectorProfileType)(-1)).Id, newFirstConnectorOrigin, newSecoundConnectorOrigin, new ElementId(-1));
                             break;
                     }
 
