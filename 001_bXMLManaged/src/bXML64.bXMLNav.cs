@@ -16,12 +16,12 @@ public struct bXMLNav
 	[SpecialName]
 	public unsafe static void CopyNative(bXMLNav* source, bXMLNav* destination)
 	{
-		Module1.nq(source, destination);
+		Module1.bXMLNav_Copy(source, destination);
 	}
 
 	[SpecialName]
 	public unsafe static void FreeNative(bXMLNav* source)
 	{
-		Module1.nm(source);
+		Module1.bXMLNav_Destruct(source);
 	}
 }

@@ -20,18 +20,18 @@ namespace bXMLManaged
 		{
 			string s = name;
 			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(s);
-			Tags[index] = Module1.lv(bXMLDocUnman, nameChars);
+			Tags[index] = Module1.bXMLDoc_AddTag(bXMLDocUnman, nameChars);
 			Marshal.FreeHGlobal(new IntPtr(nameChars));
 		}
 
 		public unsafe IntPtr AddRootElement(int tag)
 		{
-			return new IntPtr(Module1.lw(bXMLDocUnman, Tags[tag]));
+			return new IntPtr(Module1.bXMLDoc_AddRootElement(bXMLDocUnman, Tags[tag]));
 		}
 
 		public unsafe IntPtr AddChildElement(IntPtr ParentPtr, int tag)
 		{
-			return new IntPtr(Module1.ma((bXMLElement*)(void*)ParentPtr, Tags[tag]));
+			return new IntPtr(Module1.bXMLElement_AddChildElement((bXMLElement*)(void*)ParentPtr, Tags[tag]));
 		}
 
 		/// <summary>
@@ -39,12 +39,12 @@ namespace bXMLManaged
 		/// </summary>
 		public unsafe IntPtr RootElement()
 		{
-			return new IntPtr(Module1.lx(bXMLDocUnman));
+			return new IntPtr(Module1.bXMLDoc_RootElement(bXMLDocUnman));
 		}
 
 		public unsafe IntPtr GetChildByIndex(IntPtr ElementPtr, int index)
 		{
-			return new IntPtr(Module1.mb((bXMLElement*)(void*)ElementPtr, index));
+			return new IntPtr(Module1.bXMLElement_GetChildByIndex((bXMLElement*)(void*)ElementPtr, index));
 		}
 
 		/// <summary>
@@ -52,12 +52,12 @@ namespace bXMLManaged
 		/// </summary>
 		public unsafe IntPtr GetChildByTag(IntPtr ElementPtr, int tag)
 		{
-			return new IntPtr(Module1.mc((bXMLElement*)(void*)ElementPtr, Tags[tag]));
+			return new IntPtr(Module1.bXMLElement_GetChildByTag((bXMLElement*)(void*)ElementPtr, Tags[tag]));
 		}
 
 		public unsafe string GetTextData(IntPtr ElementPtr)
 		{
-			char* text = Module1.md((bXMLElement*)(void*)ElementPtr);
+			char* text = Module1.bXMLElement_GetTextData((bXMLElement*)(void*)ElementPtr);
 			return (text != null) ? new string(text) : null;
 		}
 
@@ -66,18 +66,18 @@ namespace bXMLManaged
 		/// </summary>
 		public unsafe string GetTextAttribute(IntPtr ElementPtr, int tag)
 		{
-			char* text = Module1.me((bXMLElement*)(void*)ElementPtr, Tags[tag]);
+			char* text = Module1.bXMLElement_GetTextAttribute((bXMLElement*)(void*)ElementPtr, Tags[tag]);
 			return (text != null) ? new string(text) : null;
 		}
 
 		public unsafe double GetRealData(IntPtr ElementPtr)
 		{
-			return Module1.mf((bXMLElement*)(void*)ElementPtr);
+			return Module1.bXMLElement_GetRealData((bXMLElement*)(void*)ElementPtr);
 		}
 
 		public unsafe double GetRealData(IntPtr ElementPtr, int index)
 		{
-			return Module1.mg((bXMLElement*)(void*)ElementPtr, index);
+			return Module1.bXMLElement_GetRealData((bXMLElement*)(void*)ElementPtr, index);
 		}
 
 		/// <summary>
@@ -85,20 +85,20 @@ namespace bXMLManaged
 		/// </summary>
 		public unsafe double GetRealAttribute(IntPtr ElementPtr, int tag)
 		{
-			return Module1.mh((bXMLElement*)(void*)ElementPtr, Tags[tag]);
+			return Module1.bXMLElement_GetRealAttribute((bXMLElement*)(void*)ElementPtr, Tags[tag]);
 		}
 
 		public unsafe void SetText(IntPtr ElementPtr, string Value)
 		{
 			char* valueChars = (char*)(void*)Marshal.StringToHGlobalUni(Value);
-			Module1.mi((bXMLElement*)(void*)ElementPtr, valueChars);
+			Module1.bXMLElement_SetText((bXMLElement*)(void*)ElementPtr, valueChars);
 			Marshal.FreeHGlobal(new IntPtr(valueChars));
 		}
 
 		public unsafe void SetTextAttribute(IntPtr ElementPtr, int tag, string Value)
 		{
 			char* valueChars = (char*)(void*)Marshal.StringToHGlobalUni(Value);
-			Module1.mj((bXMLElement*)(void*)ElementPtr, Tags[tag], valueChars);
+			Module1.bXMLElement_SetTextAttribute((bXMLElement*)(void*)ElementPtr, Tags[tag], valueChars);
 			Marshal.FreeHGlobal(new IntPtr(valueChars));
 		}
 
@@ -106,24 +106,24 @@ namespace bXMLManaged
 		{
 			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(Name);
 			char* valueChars = (char*)(void*)Marshal.StringToHGlobalUni(Value);
-			Module1.mk((bXMLElement*)(void*)ElementPtr, nameChars, valueChars);
+			Module1.bXMLElement_SetAttribute((bXMLElement*)(void*)ElementPtr, nameChars, valueChars);
 			Marshal.FreeHGlobal(new IntPtr(valueChars));
 			Marshal.FreeHGlobal(new IntPtr(nameChars));
 		}
 
 		public unsafe void SetBool(IntPtr ElementPtr, [MarshalAs(UnmanagedType.U1)] bool Value)
 		{
-			Module1.ml((bXMLElement*)(void*)ElementPtr, Value ? 1 : 0);
+			Module1.bXMLElement_SetBool((bXMLElement*)(void*)ElementPtr, Value ? 1 : 0);
 		}
 
 		public unsafe void SetInt(IntPtr ElementPtr, int Value)
 		{
-			Module1.mm((bXMLElement*)(void*)ElementPtr, Value);
+			Module1.bXMLElement_SetInt((bXMLElement*)(void*)ElementPtr, Value);
 		}
 
 		public unsafe void SetReal(IntPtr ElementPtr, double Value)
 		{
-			Module1.mn((bXMLElement*)(void*)ElementPtr, Value);
+			Module1.bXMLElement_SetReal((bXMLElement*)(void*)ElementPtr, Value);
 		}
 
 		/// <summary>
@@ -131,7 +131,7 @@ namespace bXMLManaged
 		/// </summary>
 		public unsafe void SetRealArray(IntPtr ElementPtr, double* Values, int count)
 		{
-			Module1.mp((bXMLElement*)(void*)ElementPtr, Values, count);
+			Module1.bXMLElement_SetRealArray((bXMLElement*)(void*)ElementPtr, Values, count);
 		}
 
 		/// <summary>
@@ -139,12 +139,12 @@ namespace bXMLManaged
 		/// </summary>
 		public unsafe void SetIntArray(IntPtr ElementPtr, int* Values, int count)
 		{
-			Module1.mq((bXMLElement*)(void*)ElementPtr, Values, count);
+			Module1.bXMLElement_SetIntArray((bXMLElement*)(void*)ElementPtr, Values, count);
 		}
 
 		public unsafe void SetRealAttribute(IntPtr ElementPtr, int tag, double Value)
 		{
-			Module1.mr((bXMLElement*)(void*)ElementPtr, Tags[tag], Value);
+			Module1.bXMLElement_SetRealAttribute((bXMLElement*)(void*)ElementPtr, Tags[tag], Value);
 		}
 	}
 }

@@ -37,7 +37,7 @@ namespace bXMLManaged
 			{
 				if (docMemory != null)
 				{
-					bXMLDoc* doc = Module1.lt(docMemory, 0L, 0L);
+					bXMLDoc* doc = Module1.bXMLDoc_Construct(docMemory, 0L, 0L);
 					constructed = true;
 					bXMLDocUnman = doc;
 				}
@@ -60,7 +60,7 @@ namespace bXMLManaged
 			{
 				if (fileMemory != null)
 				{
-					bXMLFile* file = Module1.nc(fileMemory);
+					bXMLFile* file = Module1.bXMLFile_Construct(fileMemory);
 					constructed = true;
 					bXMLFileUnman = file;
 				}
@@ -79,10 +79,10 @@ namespace bXMLManaged
 			}
 			// The document must exist before it is attached, and the file name is set only after
 			// the file holds the document.
-			Module1.nk(bXMLFileUnman, bXMLDocUnman, 1);
+			Module1.bXMLFile_SetDocument(bXMLFileUnman, bXMLDocUnman, 1);
 			string s2 = fileName;
 			char* fileNameChars = (char*)(void*)Marshal.StringToHGlobalUni(s2);
-			Module1.ng(bXMLFileUnman, fileNameChars);
+			Module1.bXMLFile_SetFilename(bXMLFileUnman, fileNameChars);
 			// The unmanaged copy of the name is freed right after the native call, so the native
 			// side must not keep this pointer.
 			Marshal.FreeHGlobal(new IntPtr(fileNameChars));
@@ -100,7 +100,7 @@ namespace bXMLManaged
 			{
 				if (docMemory != null)
 				{
-					bXMLDoc* created = Module1.lt(docMemory, 0L, 0L);
+					bXMLDoc* created = Module1.bXMLDoc_Construct(docMemory, 0L, 0L);
 					constructed = true;
 					doc = created;
 				}
@@ -139,12 +139,12 @@ namespace bXMLManaged
 				// When the file reports this wrapper's document as its own, deleting the file is
 				// taken to release the document too, so the document pointer is cleared and not
 				// deleted again below.
-				if (Module1.nl(file) == doc)
+				if (Module1.bXMLFile_GetDocument(file) == doc)
 				{
 					bXMLFile* ownedFile = bXMLFileUnman;
 					if (ownedFile != null)
 					{
-						Module1.nd(ownedFile);
+						Module1.bXMLFile_Destruct(ownedFile);
 						Module1.delete(ownedFile);
 					}
 					bXMLFileUnman = null;
@@ -155,7 +155,7 @@ namespace bXMLManaged
 					bXMLFile* otherFile = bXMLFileUnman;
 					if (otherFile != null)
 					{
-						Module1.nd(otherFile);
+						Module1.bXMLFile_Destruct(otherFile);
 						Module1.delete(otherFile);
 					}
 					bXMLFileUnman = null;
@@ -165,7 +165,7 @@ namespace bXMLManaged
 			if (remainingDoc != null)
 			{
 				bXMLDoc* docToDelete = remainingDoc;
-				Module1.lu(docToDelete);
+				Module1.bXMLDoc_Destruct(docToDelete);
 				Module1.delete(docToDelete);
 				bXMLDocUnman = null;
 			}
@@ -182,29 +182,29 @@ namespace bXMLManaged
 		/// </summary>
 		public unsafe int ChildCount(IntPtr ElementPtr)
 		{
-			return Module1.mo((bXMLElement*)(void*)ElementPtr);
+			return Module1.bXMLElement_ChildCount((bXMLElement*)(void*)ElementPtr);
 		}
 
 		public unsafe void Unlock(IntPtr ElementPtr, [MarshalAs(UnmanagedType.U1)] bool Keepchanges)
 		{
-			Module1.mw((bXMLElement*)(void*)ElementPtr, Keepchanges ? 1 : 0);
+			Module1.bXMLElement_Unlock((bXMLElement*)(void*)ElementPtr, Keepchanges ? 1 : 0);
 		}
 
 		public unsafe void Lock(IntPtr ElementPtr)
 		{
-			Module1.mv((bXMLElement*)(void*)ElementPtr);
+			Module1.bXMLElement_Lock((bXMLElement*)(void*)ElementPtr);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool bXMLElement_Compress(IntPtr ElementPtr, [MarshalAs(UnmanagedType.U1)] bool keepkids)
 		{
-			return Module1.mt((bXMLElement*)(void*)ElementPtr, keepkids ? 1 : 0) != 0;
+			return Module1.bXMLElement_Compress((bXMLElement*)(void*)ElementPtr, keepkids ? 1 : 0) != 0;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool bXMLElement_Compress(IntPtr ElementPtr)
 		{
-			return Module1.mt((bXMLElement*)(void*)ElementPtr, 0) != 0;
+			return Module1.bXMLElement_Compress((bXMLElement*)(void*)ElementPtr, 0) != 0;
 		}
 
 		/// <summary>
@@ -216,8 +216,8 @@ namespace bXMLManaged
 			bXMLFile* earlierFile = bXMLFileUnman;
 			if (earlierFile != null)
 			{
-				Module1.nk(earlierFile, null, 0);
-				Module1.nd(earlierFile);
+				Module1.bXMLFile_SetDocument(earlierFile, null, 0);
+				Module1.bXMLFile_Destruct(earlierFile);
 				Module1.delete(earlierFile);
 			}
 			bXMLFile* fileMemory = (bXMLFile*)Module1.@new(184uL);
@@ -227,7 +227,7 @@ namespace bXMLManaged
 			{
 				if (fileMemory != null)
 				{
-					bXMLFile* created = Module1.nc(fileMemory);
+					bXMLFile* created = Module1.bXMLFile_Construct(fileMemory);
 					constructed = true;
 					file = created;
 				}
@@ -245,14 +245,14 @@ namespace bXMLManaged
 				}
 			}
 			bXMLFileUnman = file;
-			Module1.nk(file, bXMLDocUnman, 1);
+			Module1.bXMLFile_SetDocument(file, bXMLDocUnman, 1);
 		}
 
 		public unsafe void bXMLFile_AddKeyElement(string Name)
 		{
 			string s = Name;
 			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(s);
-			Module1.nf(bXMLFileUnman, nameChars);
+			Module1.bXMLFile_AddKeyElement(bXMLFileUnman, nameChars);
 			Marshal.FreeHGlobal(new IntPtr(nameChars));
 		}
 
@@ -260,34 +260,34 @@ namespace bXMLManaged
 		{
 			string s = Name;
 			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(s);
-			Module1.ng(bXMLFileUnman, nameChars);
+			Module1.bXMLFile_SetFilename(bXMLFileUnman, nameChars);
 			Marshal.FreeHGlobal(new IntPtr(nameChars));
 		}
 
 		public unsafe void bXMLFile_WriteXML()
 		{
-			Module1.nh(bXMLFileUnman, 0, null, 0, null);
+			Module1.bXMLFile_WriteXML(bXMLFileUnman, 0, null, 0, null);
 		}
 
 		public unsafe void bXMLFile_WriteBinary()
 		{
-			Module1.ni(bXMLFileUnman);
+			Module1.bXMLFile_WriteBinary(bXMLFileUnman);
 		}
 
 		public unsafe void bXMLFile_ReadBinary()
 		{
-			Module1.nj(bXMLFileUnman);
+			Module1.bXMLFile_ReadBinary(bXMLFileUnman);
 		}
 
 		public unsafe void bXMLFile_SetDocument()
 		{
-			Module1.nk(bXMLFileUnman, bXMLDocUnman, 1);
+			Module1.bXMLFile_SetDocument(bXMLFileUnman, bXMLDocUnman, 1);
 		}
 
 		public unsafe int bXMLDoc_GetSize()
 		{
 			// The native size is narrowed to int and can truncate for large values.
-			return (int)Module1.lz(bXMLDocUnman);
+			return (int)Module1.bXMLDoc_GetSize(bXMLDocUnman);
 		}
 
 		[HandleProcessCorruptedStateExceptions]
