@@ -18,8 +18,7 @@ namespace bXMLManaged
 		/// </summary>
 		public unsafe void AddTag(int index, string name)
 		{
-			string s = name;
-			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(s);
+			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(name);
 			Tags[index] = Module1.bXMLDoc_AddTag(bXMLDocUnman, nameChars);
 			Marshal.FreeHGlobal(new IntPtr(nameChars));
 		}

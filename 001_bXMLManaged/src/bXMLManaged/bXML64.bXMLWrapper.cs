@@ -37,9 +37,8 @@ namespace bXMLManaged
 			{
 				if (docMemory != null)
 				{
-					bXMLDoc* doc = Module1.bXMLDoc_Construct(docMemory, 0L, 0L);
+					bXMLDocUnman = Module1.bXMLDoc_Construct(docMemory, 0L, 0L);
 					constructed = true;
-					bXMLDocUnman = doc;
 				}
 				else
 				{
@@ -60,9 +59,8 @@ namespace bXMLManaged
 			{
 				if (fileMemory != null)
 				{
-					bXMLFile* file = Module1.bXMLFile_Construct(fileMemory);
+					bXMLFileUnman = Module1.bXMLFile_Construct(fileMemory);
 					constructed = true;
-					bXMLFileUnman = file;
 				}
 				else
 				{
@@ -80,8 +78,7 @@ namespace bXMLManaged
 			// The document must exist before it is attached, and the file name is set only after
 			// the file holds the document.
 			Module1.bXMLFile_SetDocument(bXMLFileUnman, bXMLDocUnman, 1);
-			string s2 = fileName;
-			char* fileNameChars = (char*)(void*)Marshal.StringToHGlobalUni(s2);
+			char* fileNameChars = (char*)(void*)Marshal.StringToHGlobalUni(fileName);
 			Module1.bXMLFile_SetFilename(bXMLFileUnman, fileNameChars);
 			// The unmanaged copy of the name is freed right after the native call, so the native
 			// side must not keep this pointer.
@@ -100,9 +97,8 @@ namespace bXMLManaged
 			{
 				if (docMemory != null)
 				{
-					bXMLDoc* created = Module1.bXMLDoc_Construct(docMemory, 0L, 0L);
+					doc = Module1.bXMLDoc_Construct(docMemory, 0L, 0L);
 					constructed = true;
-					doc = created;
 				}
 				else
 				{
@@ -141,38 +137,33 @@ namespace bXMLManaged
 				// deleted again below.
 				if (Module1.bXMLFile_GetDocument(file) == doc)
 				{
-					bXMLFile* ownedFile = bXMLFileUnman;
-					if (ownedFile != null)
+					if (bXMLFileUnman != null)
 					{
-						Module1.bXMLFile_Destruct(ownedFile);
-						Module1.delete(ownedFile);
+						Module1.bXMLFile_Destruct(bXMLFileUnman);
+						Module1.delete(bXMLFileUnman);
 					}
 					bXMLFileUnman = null;
 					bXMLDocUnman = null;
 				}
 				else
 				{
-					bXMLFile* otherFile = bXMLFileUnman;
-					if (otherFile != null)
+					if (bXMLFileUnman != null)
 					{
-						Module1.bXMLFile_Destruct(otherFile);
-						Module1.delete(otherFile);
+						Module1.bXMLFile_Destruct(bXMLFileUnman);
+						Module1.delete(bXMLFileUnman);
 					}
 					bXMLFileUnman = null;
 				}
 			}
-			bXMLDoc* remainingDoc = bXMLDocUnman;
-			if (remainingDoc != null)
+			if (bXMLDocUnman != null)
 			{
-				bXMLDoc* docToDelete = remainingDoc;
-				Module1.bXMLDoc_Destruct(docToDelete);
-				Module1.delete(docToDelete);
+				Module1.bXMLDoc_Destruct(bXMLDocUnman);
+				Module1.delete(bXMLDocUnman);
 				bXMLDocUnman = null;
 			}
-			int* tags = Tags;
-			if (tags != null)
+			if (Tags != null)
 			{
-				Module1.delete(tags);
+				Module1.delete(Tags);
 				Tags = null;
 			}
 		}
@@ -227,9 +218,8 @@ namespace bXMLManaged
 			{
 				if (fileMemory != null)
 				{
-					bXMLFile* created = Module1.bXMLFile_Construct(fileMemory);
+					file = Module1.bXMLFile_Construct(fileMemory);
 					constructed = true;
-					file = created;
 				}
 				else
 				{
@@ -250,16 +240,14 @@ namespace bXMLManaged
 
 		public unsafe void bXMLFile_AddKeyElement(string Name)
 		{
-			string s = Name;
-			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(s);
+			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(Name);
 			Module1.bXMLFile_AddKeyElement(bXMLFileUnman, nameChars);
 			Marshal.FreeHGlobal(new IntPtr(nameChars));
 		}
 
 		public unsafe void bXMLFile_SetFilename(string Name)
 		{
-			string s = Name;
-			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(s);
+			char* nameChars = (char*)(void*)Marshal.StringToHGlobalUni(Name);
 			Module1.bXMLFile_SetFilename(bXMLFileUnman, nameChars);
 			Marshal.FreeHGlobal(new IntPtr(nameChars));
 		}
@@ -291,11 +279,11 @@ namespace bXMLManaged
 		}
 
 		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool f)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
 			// Managed disposal frees native memory; the other path calls Dispose, which reaches
 			// this method again with true.
-			if (f)
+			if (disposing)
 			{
 				ReleaseNative();
 				return;
