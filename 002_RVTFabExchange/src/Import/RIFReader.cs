@@ -27,7 +27,7 @@ namespace RVTFabExchange.Import
         /// </summary>
         public RIFReader(string fileName) 
         {
-            bXMLReader = new bXMLWrapper(fileName, 36);
+            bXMLReader = new bXMLWrapper(fileName, (int)XmlTags.NO_OF_TAGS);
             bXMLReader.bXMLFile_ReadBinary();
             bXmlUtils.InitTagArray(this.bXMLReader);
         }
@@ -411,7 +411,7 @@ namespace RVTFabExchange.Import
                                             {
                                                 // An ElementId of -1 passes no level to the cable
                                                 // tray.
-                                                curve = CableTray.Create(ImportCmd.ActiveDocument, curveType.Id, c0, c1, new ElementId(-1));
+                                                curve = CableTray.Create(ImportCmd.ActiveDocument, curveType.Id, c0, c1, ElementId.InvalidElementId);
 
                                                 // check if exported cableTray is having wrong orientation
                                                 // if yes, rotate using center into correct orientation
@@ -2113,7 +2113,7 @@ namespace RVTFabExchange.Import
                     if (convert)
                     {
                         double k = ImportCmd.DrawingFeetFactor;
-                        double power = (double)1;
+                        double power = 1.0;
                         switch (instanceParameter.Definition.ParameterType)
                         {
                             case ParameterType.Length:
@@ -2290,7 +2290,7 @@ namespace RVTFabExchange.Import
                                 GetDuctCurveType(curveShape, false) as DuctType);
                             break;
                         case Domain.DomainCableTrayConduit:
-                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, RevitUtils.lookForMEPCurveFamily(typeof(CableTrayType), (ConnectorProfileType)(-1)).Id, newFirstConnectorOrigin, newSecoundConnectorOrigin, new ElementId(-1));
+                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, RevitUtils.lookForMEPCurveFamily(typeof(CableTrayType), ConnectorProfileType.Invalid).Id, newFirstConnectorOrigin, newSecoundConnectorOrigin, ElementId.InvalidElementId);
                             break;
                     }
 
