@@ -77,7 +77,7 @@ namespace RVTFabExchange.Import
         /// Returns the connector manager for either a straight run or a family instance. Any other
         /// kind of element gives null.
         /// </summary>
-        private ConnectorManager GetConnectionManger(ElementId id)
+        private ConnectorManager GetConnectorManager(ElementId id)
         {
             Element elem = ImportCmd.ActiveDocument.get_Element(id);
             ConnectorManager connMgr = null;
@@ -134,7 +134,7 @@ namespace RVTFabExchange.Import
             {
                 return;
             }
-            ConnectorManager connMgr = GetConnectionManger(kvp.Value.Id);
+            ConnectorManager connMgr = GetConnectorManager(kvp.Value.Id);
             if (connMgr == null) return;
             Connector c = FindConnector(connMgr, impConnector);
             if (c == null) return;
@@ -145,7 +145,7 @@ namespace RVTFabExchange.Import
                 if (im.Connectors == null) return;
                 // The value returned by this call is discarded.
                 RevitUtils.GetElementName(im.Id);
-                ConnectorManager connMgr2 = GetConnectionManger(im.Id);
+                ConnectorManager connMgr2 = GetConnectorManager(im.Id);
                 if (connMgr2 == null) return;
                 assertName = "'" + RevitUtils.GetElementName(kvp.Value.Id) + "' on Connector '" + impConnector.Index + "'";
                 foreach (ImpConnector impConnector2 in im.Connectors)
@@ -334,8 +334,8 @@ namespace RVTFabExchange.Import
         /// </summary>
         public bool ReadMEPCurveItems(IntPtr objects_xml)
         {
-            int numChilden = bXMLReader.ChildCount(objects_xml);
-            for (int i = 0; i < numChilden; i++)
+            int numChildren = bXMLReader.ChildCount(objects_xml);
+            for (int i = 0; i < numChildren; i++)
             {
                 IntPtr child_xml = bXMLReader.GetChildByIndex(objects_xml, i);
                 bXMLReader.Lock(child_xml);
@@ -386,7 +386,7 @@ namespace RVTFabExchange.Import
                                     // Flexible runs are already placed from the file's own points,
                                     // so the later offset loop only records their connectors and
                                     // never moves them.
-                                    bool useFirsCreatedFamilyInstance = false;
+                                    bool useFirstCreatedFamilyInstance = false;
                                     MEPCurveType curveType;
                                     MEPCurve curve = null;
                                     try
@@ -398,14 +398,14 @@ namespace RVTFabExchange.Import
                                             else if (curveType is FlexDuctType)
                                             {
                                                 curve = CreateFlexCurve(child_xml, impItem, curveType, impConnectors);
-                                                useFirsCreatedFamilyInstance = true;
+                                                useFirstCreatedFamilyInstance = true;
                                             }
                                             else if (curveType is PipeType)
                                                 curve = ImportCmd.CreationDocument.NewPipe(c0, c1, curveType as PipeType);
                                             else if (curveType is FlexPipeType)
                                             {
                                                 curve = CreateFlexCurve(child_xml, impItem, curveType, impConnectors);
-                                                useFirsCreatedFamilyInstance = true;
+                                                useFirstCreatedFamilyInstance = true;
                                             }
                                             else if (curveType is CableTrayType)
                                             {
@@ -477,7 +477,7 @@ namespace RVTFabExchange.Import
                                         ConnectorSet connectors = curve.ConnectorManager.Connectors;
                                         foreach (Connector connector in connectors)
                                         {
-                                            if (useFirsCreatedFamilyInstance)
+                                            if (useFirstCreatedFamilyInstance)
                                             {
                                                 if (c0.DistanceTo(connector.Origin) < c1.DistanceTo(connector.Origin))
                                                     delta = c0 - connector.Origin;
@@ -506,7 +506,7 @@ namespace RVTFabExchange.Import
                                         }
                                         // Moving after registration keeps the dictionary keys
                                         // equal to the final positions.
-                                        if (!useFirsCreatedFamilyInstance && delta.GetLength() > 0)
+                                        if (!useFirstCreatedFamilyInstance && delta.GetLength() > 0)
                                         {
                                             ElementTransformUtils.MoveElement(ImportCmd.ActiveDocument, curve.Id, delta);
                                         }
@@ -553,8 +553,8 @@ namespace RVTFabExchange.Import
         /// </summary>
         public bool ReadFamilyItems(IntPtr objects_xml, bool includeFittings, bool includeTakeOffsAndCaps)
         {
-            int numChilden = bXMLReader.ChildCount(objects_xml);
-            for (int i = 0; i < numChilden; i++)
+            int numChildren = bXMLReader.ChildCount(objects_xml);
+            for (int i = 0; i < numChildren; i++)
             {
                 IntPtr child_xml = bXMLReader.GetChildByIndex(objects_xml, i);
                 bXMLReader.Lock(child_xml);
@@ -702,7 +702,7 @@ namespace RVTFabExchange.Import
 
                                     // Determine if the family instance belongs to any domain with the sizing requirment
                                     Connector falsifiedConn = RevitUtils.getFirstConnector(familyInstance.MEPModel.ConnectorManager);
-                                    bool useFirsCreatedFamilyInstance = false;
+                                    bool useFirstCreatedFamilyInstance = false;
                                     bool cabletrayCapPort = false;
                                     if (falsifiedConn == null || (falsifiedConn.Domain != Domain.DomainHvac && falsifiedConn.Domain != Domain.DomainPiping && falsifiedConn.Domain != Domain.DomainCableTrayConduit))
                                     {
@@ -727,7 +727,7 @@ namespace RVTFabExchange.Import
                                             case (PartType)36:
                                             case (PartType)43:
                                             case (PartType)44:
-                                                useFirsCreatedFamilyInstance = true;
+                                                useFirstCreatedFamilyInstance = true;
                                                 break;
                                         }
 
@@ -787,7 +787,7 @@ namespace RVTFabExchange.Import
                                             // cable-tray flag alone is enough to enter this
                                             // branch.
                                             if (isHvac && useNewFamilyInstanceForElbows && PartType.Elbow == mechanicalFitting.PartType
-                                                || cabletrayCapPort && useFirsCreatedFamilyInstance)
+                                                || cabletrayCapPort && useFirstCreatedFamilyInstance)
                                             {
                                                 TransformInstance transformInstance = new TransformInstance(familyInstance, impItem, impConnectors);
                                                 transformInstance.alignElbow();
@@ -1002,8 +1002,8 @@ namespace RVTFabExchange.Import
         /// </summary>
         public bool ReadTransitionItemsAgain(IntPtr objects_xml)
         {
-            int numChilden = bXMLReader.ChildCount(objects_xml);
-            for (int i = 0; i < numChilden; i++)
+            int numChildren = bXMLReader.ChildCount(objects_xml);
+            for (int i = 0; i < numChildren; i++)
             {
                 IntPtr child_xml = bXMLReader.GetChildByIndex(objects_xml, i);
                 bXMLReader.Lock(child_xml);
@@ -1292,8 +1292,8 @@ namespace RVTFabExchange.Import
                 if (dimensionsChild != System.IntPtr.Zero)
                 {
                     bXMLReader.Lock(dimensionsChild);
-                    int numChilden = bXMLReader.ChildCount(dimensionsChild);
-                    for (int i = 0; i < numChilden; i++)
+                    int numChildren = bXMLReader.ChildCount(dimensionsChild);
+                    for (int i = 0; i < numChildren; i++)
                     {
                         IntPtr child_xml = bXMLReader.GetChildByIndex(dimensionsChild, i);
                         bXMLReader.Lock(child_xml);
@@ -1307,10 +1307,10 @@ namespace RVTFabExchange.Import
                     // The item name must exist in the mapping dictionary. Otherwise the loop
                     // fails, and the failure is reported by the catch below.
                     MappingDimensions mappingDimensions = MappingFamilyDictionary.DimensionMappings(impItem.Name); // Should contain the found key!
-                    foreach (MappingDimension dimMappng in mappingDimensions)
+                    foreach (MappingDimension dimMapping in mappingDimensions)
                     {
-                        if (dimMappng.ImpDimName != null && !dimMappng.ImpDimName.Equals("n/a"))
-                            SetParameter(element, impItem, dimMappng, true);
+                        if (dimMapping.ImpDimName != null && !dimMapping.ImpDimName.Equals("n/a"))
+                            SetParameter(element, impItem, dimMapping, true);
                     }
                 }
             }
@@ -1329,9 +1329,9 @@ namespace RVTFabExchange.Import
         public bool ReadConnectors(IntPtr object_xml, out List<ImpConnector> impConnectors)
         {
             IntPtr connector_xml = bXMLReader.GetChildByTag(object_xml, (int)XMLTokenIndex.Byte_XILoaderConnector);
-            int numChilden = bXMLReader.ChildCount(connector_xml);
-            impConnectors = new List<ImpConnector>(numChilden);
-            for (int i = 0; i < numChilden; i++)
+            int numChildren = bXMLReader.ChildCount(connector_xml);
+            impConnectors = new List<ImpConnector>(numChildren);
+            for (int i = 0; i < numChildren; i++)
             {
                 IntPtr connectorChild = bXMLReader.GetChildByIndex(connector_xml, i);
                 ImpConnector impConnector = new ImpConnector();
@@ -1663,7 +1663,7 @@ namespace RVTFabExchange.Import
         /// Cross.
         /// </summary>
         public bool InsertFitting(ref FamilyInstance familyInstance,
-                                                  ref bool useFirsCreatedFamilyInstance,
+                                                  ref bool useFirstCreatedFamilyInstance,
                                                   ref Autodesk.Revit.DB.XYZ correctConnectorLocation0,
                                                   ref Autodesk.Revit.DB.XYZ correctConnectorOutDir0,
                                                   ref Autodesk.Revit.DB.XYZ correctConnectorWidthDir0,
@@ -1676,7 +1676,7 @@ namespace RVTFabExchange.Import
                                                   List<ImpConnector> impConnectors,
                                                   ConnectorSet connectors)
         {
-            useFirsCreatedFamilyInstance = false;
+            useFirstCreatedFamilyInstance = false;
             bool fitting = false;
             correctConnectorLocation0 = null;
             correctConnectorOutDir0 = null;
@@ -1822,7 +1822,7 @@ namespace RVTFabExchange.Import
                           createdConnectors[0].RequireConnector(),
                           createdConnectors[1].RequireConnector());
                         fitting = true;
-                        useFirsCreatedFamilyInstance = false;
+                        useFirstCreatedFamilyInstance = false;
                     }
                     else if (partType == PartType.Tee || partType == (PartType)25 || partType == (PartType)46 || partType == (PartType)38)
                     {
@@ -1862,11 +1862,11 @@ namespace RVTFabExchange.Import
                       createdConnectors[0].RequireConnector(),
                       familyInstance.Symbol,
                       partType);
-                    useFirsCreatedFamilyInstance = false; // cause not possible?
+                    useFirstCreatedFamilyInstance = false; // cause not possible?
                 }
                 else // Fallback strategy
                 {
-                    useFirsCreatedFamilyInstance = true;
+                    useFirstCreatedFamilyInstance = true;
                 }
             }
             if (fitting)
@@ -2059,8 +2059,8 @@ namespace RVTFabExchange.Import
             if (point_xml != System.IntPtr.Zero)
             {
                 points = new List<XYZ>();
-                int numChilden = bXMLReader.ChildCount(point_xml);
-                for (int i = 0; i < numChilden; i++)
+                int numChildren = bXMLReader.ChildCount(point_xml);
+                for (int i = 0; i < numChildren; i++)
                 {
                     IntPtr pointChild = bXMLReader.GetChildByIndex(point_xml, i);
                     points.Add(GetXmlPointData(pointChild).Multiply(ImportCmd.DrawingFeetFactor));
@@ -2264,10 +2264,10 @@ namespace RVTFabExchange.Import
         /// connector decides whether it is a pipe, a duct or a tray. Failures are silent, and can
         /// leave newCurve null.
         /// </summary>
-        public MEPCurve CreateMEPCurve(ImpItem impItem, ImpConnector impConnector, ConnectorSet connectors, bool moveAway, bool checkHeightWidth, out Connector newFirstCconnector)
+        public MEPCurve CreateMEPCurve(ImpItem impItem, ImpConnector impConnector, ConnectorSet connectors, bool moveAway, bool checkHeightWidth, out Connector newFirstConnector)
         {
             MEPCurve newCurve = null;
-            newFirstCconnector = null;
+            newFirstConnector = null;
             try
             {
                 using (SubTransaction subTransaction = new SubTransaction(ImportCmd.ActiveDocument))
@@ -2276,33 +2276,33 @@ namespace RVTFabExchange.Import
 
                     Connector firstConnector = RevitUtils.getFirstConnector(connectors);
                     XYZ newFirstConnectorOrigin = moveAway ? (impConnector.Origin + Constants.MoveAwayVector) : impConnector.Origin;
-                    XYZ newSecoundConnectorOrigin = newFirstConnectorOrigin + 2.0 * impConnector.OutVec;
+                    XYZ newSecondConnectorOrigin = newFirstConnectorOrigin + 2.0 * impConnector.OutVec;
                     switch (firstConnector.Domain)
                     {
                         case Domain.DomainPiping:
-                            newCurve = ImportCmd.CreationDocument.NewPipe(newFirstConnectorOrigin, newSecoundConnectorOrigin,
+                            newCurve = ImportCmd.CreationDocument.NewPipe(newFirstConnectorOrigin, newSecondConnectorOrigin,
                                 GetPipeCurveType(false) as PipeType);
                             break;
                         case Domain.DomainHvac:
                             // setup connector shape type requirements
                             ConnectorProfileType curveShape = impConnector.Shape;
-                            newCurve = ImportCmd.CreationDocument.NewDuct(newFirstConnectorOrigin, newSecoundConnectorOrigin,
+                            newCurve = ImportCmd.CreationDocument.NewDuct(newFirstConnectorOrigin, newSecondConnectorOrigin,
                                 GetDuctCurveType(curveShape, false) as DuctType);
                             break;
                         case Domain.DomainCableTrayConduit:
-                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, RevitUtils.lookForMEPCurveFamily(typeof(CableTrayType), ConnectorProfileType.Invalid).Id, newFirstConnectorOrigin, newSecoundConnectorOrigin, ElementId.InvalidElementId);
+                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, RevitUtils.lookForMEPCurveFamily(typeof(CableTrayType), ConnectorProfileType.Invalid).Id, newFirstConnectorOrigin, newSecondConnectorOrigin, ElementId.InvalidElementId);
                             break;
                     }
 
                     setCurveConnectorParameter(newCurve, impItem, impConnector, false);
-                    newFirstCconnector = GetConnector(newCurve.ConnectorManager.Connectors, newFirstConnectorOrigin);
+                    newFirstConnector = GetConnector(newCurve.ConnectorManager.Connectors, newFirstConnectorOrigin);
                     if ((firstConnector.Domain == Domain.DomainHvac && checkHeightWidth)
                         || firstConnector.Domain == Domain.DomainCableTrayConduit)
                     {
                         // Correct shape direction by turn about the flow direction.
-                        if (!impConnector.WidthVec.IsParallel(newFirstCconnector.CoordinateSystem.BasisX))
+                        if (!impConnector.WidthVec.IsParallel(newFirstConnector.CoordinateSystem.BasisX))
                         {
-                            Line axis = Line.get_Unbound(newFirstCconnector.Origin, newFirstCconnector.CoordinateSystem.BasisZ);
+                            Line axis = Line.get_Unbound(newFirstConnector.Origin, newFirstConnector.CoordinateSystem.BasisZ);
                             ElementTransformUtils.RotateElement(ImportCmd.ActiveDocument,
                                                                 newCurve.Id,
                                                                 axis,
@@ -2545,11 +2545,11 @@ namespace RVTFabExchange.Import
         /// imported ends and joins their connectors with a flexible run, then deletes the stubs.
         /// Only one result is ever committed.
         /// </summary>
-        public MEPCurve CreateFlexCurve(IntPtr object_xml, ImpItem impItem, MEPCurveType cuveType, List<ImpConnector> impConnectors)
+        public MEPCurve CreateFlexCurve(IntPtr object_xml, ImpItem impItem, MEPCurveType curveType, List<ImpConnector> impConnectors)
         {
             MEPCurve newCurve = null;
-            FlexDuctType flexDuctType = cuveType as FlexDuctType;
-            FlexPipeType flexPipeType = cuveType as FlexPipeType;
+            FlexDuctType flexDuctType = curveType as FlexDuctType;
+            FlexPipeType flexPipeType = curveType as FlexPipeType;
 
             SubTransaction subTransaction = new SubTransaction(ImportCmd.ActiveDocument);
             subTransaction.Start();
@@ -2898,8 +2898,8 @@ namespace RVTFabExchange.Import
                             if (dimensionsChild != System.IntPtr.Zero)
                             {
                                 bXMLReader.Lock(dimensionsChild);
-                                int numChilden = bXMLReader.ChildCount(dimensionsChild);
-                                for (int j = 0; j < numChilden; j++)
+                                int numChildren = bXMLReader.ChildCount(dimensionsChild);
+                                for (int j = 0; j < numChildren; j++)
                                 {
                                     IntPtr dimChild_xml = bXMLReader.GetChildByIndex(dimensionsChild, j);
                                     bXMLReader.Lock(dimChild_xml);
