@@ -99,14 +99,14 @@ namespace RVTFabExchange.Import
             Connector c0 = GetConnectedConnector(c);
             if (c0 == null)
             {
-                XYZ c2Origin = c.Origin;
-                XYZ diff = c2Origin - c2.Origin;
+                XYZ cOrigin = c.Origin;
+                XYZ diff = cOrigin - c2.Origin;
                 if (diff.GetLength() < 1.0)
                 {
                     LineSegment l = new LineSegment(c2.Origin, c2.Origin + c2.CoordinateSystem.BasisZ);
                     XYZ p;
-                    l.ClosestLinePointTo(c2Origin, out p);
-                    XYZ d1 = p - c2Origin;
+                    l.ClosestLinePointTo(cOrigin, out p);
+                    XYZ d1 = p - cOrigin;
                     XYZ d2 = p - c2.Origin;
                     if (Geom.IsZero(d1.GetLength()) && d2.GetLength() < 1.0)
                     {
@@ -701,10 +701,10 @@ namespace RVTFabExchange.Import
                                     }
 
                                     // Determine if the family instance belongs to any domain with the sizing requirment
-                                    Connector falsifiedConn = RevitUtils.getFirstConnector(familyInstance.MEPModel.ConnectorManager);
+                                    Connector firstConn = RevitUtils.getFirstConnector(familyInstance.MEPModel.ConnectorManager);
                                     bool useFirstCreatedFamilyInstance = false;
-                                    bool cabletrayCapPort = false;
-                                    if (falsifiedConn == null || (falsifiedConn.Domain != Domain.DomainHvac && falsifiedConn.Domain != Domain.DomainPiping && falsifiedConn.Domain != Domain.DomainCableTrayConduit))
+                                    bool isCableTray = false;
+                                    if (firstConn == null || (firstConn.Domain != Domain.DomainHvac && firstConn.Domain != Domain.DomainPiping && firstConn.Domain != Domain.DomainCableTrayConduit))
                                     {
                                         progressForm.progressBar.PerformStep();
                                         System.Windows.Forms.Application.DoEvents();
@@ -713,9 +713,9 @@ namespace RVTFabExchange.Import
                                         ImportCmd.Reports.AddWarning(false, impItem, "Only HVAC, Piping & Electrical are supported, this family is ignored.");
                                         break;
                                     }
-                                    if (falsifiedConn.Domain == Domain.DomainCableTrayConduit)
+                                    if (firstConn.Domain == Domain.DomainCableTrayConduit)
                                     {
-                                        cabletrayCapPort = true;
+                                        isCableTray = true;
 
                                         PartType type = RevitUtils.getCableTrayPartType(familyInstance);
                                         switch (type)
@@ -777,17 +777,17 @@ namespace RVTFabExchange.Import
 
                                     ConnectorSet familyConnectors = familyInstance.MEPModel.ConnectorManager.Connectors;
                                     bool isMechanicalFitting = mechanicalFitting != null;
-                                    if (isMechanicalFitting || cabletrayCapPort)
+                                    if (isMechanicalFitting || isCableTray)
                                     {
                                         try // to avoid transaction.AssimilateFailures() throws
                                         {
-                                            bool isHvac = falsifiedConn != null && falsifiedConn.Domain == Domain.DomainHvac;
+                                            bool isHvac = firstConn != null && firstConn.Domain == Domain.DomainHvac;
                                             // HVAC elbows, and cable-tray parts flagged above, are
                                             // aligned in place. && binds tighter than ||, so the
                                             // cable-tray flag alone is enough to enter this
                                             // branch.
                                             if (isHvac && useNewFamilyInstanceForElbows && PartType.Elbow == mechanicalFitting.PartType
-                                                || cabletrayCapPort && useFirstCreatedFamilyInstance)
+                                                || isCableTray && useFirstCreatedFamilyInstance)
                                             {
                                                 TransformInstance transformInstance = new TransformInstance(familyInstance, impItem, impConnectors);
                                                 transformInstance.alignElbow();
@@ -1249,7 +1249,7 @@ namespace RVTFabExchange.Import
         {
             try
             {
-                IntPtr insulationChild;
+                IntPtr nameChild;
                 IntPtr parameterChild;
 
                 Parameter p = element.get_Parameter("Insulation Thickness");
@@ -1265,10 +1265,10 @@ namespace RVTFabExchange.Import
                 {
                     string name = string.Empty;
                     double thickness = 0.0;
-                    insulationChild = bXMLReader.GetChildByTag(liningChild, (int)XMLTokenIndex.Byte_XILoaderNameEx);
-                    if (insulationChild != System.IntPtr.Zero)
+                    nameChild = bXMLReader.GetChildByTag(liningChild, (int)XMLTokenIndex.Byte_XILoaderNameEx);
+                    if (nameChild != System.IntPtr.Zero)
                     {
-                        name = bXMLReader.GetTextData(insulationChild);
+                        name = bXMLReader.GetTextData(nameChild);
                     }
                     parameterChild = bXMLReader.GetChildByTag(liningChild, (int)XMLTokenIndex.Byte_XILoaderParameter);
                     if (parameterChild != System.IntPtr.Zero)
@@ -1390,15 +1390,15 @@ namespace RVTFabExchange.Import
                     impConnector.MEPSytemName = bXMLReader.GetTextData(systemLink);
                 }
 
-                IntPtr connector = bXMLReader.GetChildByTag(connectorChild, (int)XMLTokenIndex.Byte_XILoaderConnection);
-                if (connector != System.IntPtr.Zero)
+                IntPtr connection = bXMLReader.GetChildByTag(connectorChild, (int)XMLTokenIndex.Byte_XILoaderConnection);
+                if (connection != System.IntPtr.Zero)
                 {
-                    string connGuid = bXMLReader.GetTextAttribute(connector, (int)XMLAttributeIndex.Byte_XILoaderGuid);
+                    string connGuid = bXMLReader.GetTextAttribute(connection, (int)XMLAttributeIndex.Byte_XILoaderGuid);
                     if (!string.IsNullOrEmpty(connGuid))
                     {
                         int connIndex = -1;
 
-                        string connIndexStr = bXMLReader.GetTextAttribute(connector, (int)XMLAttributeIndex.Byte_XILoaderConnectorIndex);
+                        string connIndexStr = bXMLReader.GetTextAttribute(connection, (int)XMLAttributeIndex.Byte_XILoaderConnectorIndex);
                         if (!string.IsNullOrEmpty(connIndexStr) && int.TryParse(connIndexStr, out connIndex))
                         {
                             impConnector.Connection = new ImpConnectorConnection();
@@ -1697,7 +1697,7 @@ namespace RVTFabExchange.Import
             }
 
             ElementId basicFitting_id = familyInstance.Id;
-            bool rctConnectors = partType == PartType.Elbow || partType == PartType.Transition;
+            bool isElbowOrTransition = partType == PartType.Elbow || partType == PartType.Transition;
             // We have to transform us -> imp connector shape if different between this two shapes
             if (RevitUtils.IsTakeOff(partType))
             {
@@ -1751,7 +1751,7 @@ namespace RVTFabExchange.Import
                     // fitting takes over the stub ends. Other fittings use stubs placed exactly at
                     // the imported origins.
                     MEPCurve curve = CreateMEPCurve(impItem, im, connManager.Connectors,
-                        rctConnectors, // cause the curve for trasition is to be overtaken by the transition
+                        isElbowOrTransition, // cause the curve for trasition is to be overtaken by the transition
                         true, 
                         out newConn);
                     if (curve != null)
