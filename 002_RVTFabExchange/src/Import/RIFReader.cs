@@ -756,7 +756,7 @@ namespace RVTFabExchange.Import
                                     // Caps are treated as plain family instances from this point
                                     // on, so they are aligned like equipment and not rebuilt as
                                     // fittings.
-                                    if (mechanicalFitting != null && mechanicalFitting != null && mechanicalFitting.PartType == PartType.Cap)
+                                    if (mechanicalFitting != null && mechanicalFitting.PartType == PartType.Cap)
                                         mechanicalFitting = null;
 
                                     // Now we can report it
@@ -1565,10 +1565,9 @@ namespace RVTFabExchange.Import
                         {
                             if (RevitUtils.IsTakeOff(mechanicalFitting.PartType))
                             {
-                                // The same test appears twice, so the condition reduces to "not
-                                // codirectional". A reversed width direction is corrected by a
-                                // half-turn about the outward axis.
-                                if (!faceWidthDir0.IsCodirectionalTo(correctConnectorWidthDir0) && !faceWidthDir0.IsCodirectionalTo(correctConnectorWidthDir0))
+                                // A width direction that is not codirectional with the imported
+                                // one is corrected by a half-turn about the outward axis.
+                                if (!faceWidthDir0.IsCodirectionalTo(correctConnectorWidthDir0))
                                 {
                                     Line axis = Line.get_Unbound(correctConnectorLocation0, correctConnectorOutDir0);
                                     ElementTransformUtils.RotateElement(ImportCmd.ActiveDocument,
