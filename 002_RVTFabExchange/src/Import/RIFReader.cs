@@ -205,8 +205,7 @@ namespace RVTFabExchange.Import
                     while (c.MoveNext())
                     {
                         Connector rootConn = (Connector)c.Current;
-                        Connector connectedConn = GetConnectedConnector(rootConn);
-                        if (connectedConn == null)
+                        if (GetConnectedConnector(rootConn) == null)
                         {
                             rootP = rootConn.Origin;
                             foreach (CreatedCurveSegment target in createdCurveSegments)
@@ -215,8 +214,7 @@ namespace RVTFabExchange.Import
                                 {
                                     foreach (Connector ctcConn in target.MEPCurveInstance.ConnectorManager.Connectors)
                                     {
-                                        Connector connectedConn2 = GetConnectedConnector(ctcConn);
-                                        if (connectedConn2 == null)
+                                        if (GetConnectedConnector(ctcConn) == null)
                                         {
                                             XYZ diff = rootP - ctcConn.Origin;
                                             // With this tolerance, ends 0.05 apart along the same
@@ -253,16 +251,14 @@ namespace RVTFabExchange.Import
                         while (c.MoveNext())
                         {
                             Connector rootConn = (Connector)c.Current;
-                            Connector connectedConn = GetConnectedConnector(rootConn);
-                            if (connectedConn == null)
+                            if (GetConnectedConnector(rootConn) == null)
                             {
                                 rootP = rootConn.Origin;
                                 foreach (CreatedCurveSegment mepCurveSegment in createdCurveSegments)
                                 {
                                     foreach (Connector ctcConn in mepCurveSegment.MEPCurveInstance.ConnectorManager.Connectors)
                                     {
-                                        Connector connectedConn2 = GetConnectedConnector(ctcConn);
-                                        if (connectedConn2 == null)
+                                        if (GetConnectedConnector(ctcConn) == null)
                                         {
                                             LineSegment l = new LineSegment(ctcConn.Origin, ctcConn.Origin + ctcConn.CoordinateSystem.BasisZ);
                                             XYZ projected;
@@ -292,16 +288,14 @@ namespace RVTFabExchange.Import
                         while (c.MoveNext())
                         {
                             Connector rootConn = (Connector)c.Current;
-                            Connector connectedConn = GetConnectedConnector(rootConn);
-                            if (connectedConn == null)
+                            if (GetConnectedConnector(rootConn) == null)
                             {
                                 rootP = rootConn.Origin;
                                 foreach (CreatedCurveSegment mepCurveSegment in createdCurveSegments)
                                 {
                                     foreach (Connector ctcConn in mepCurveSegment.MEPCurveInstance.ConnectorManager.Connectors)
                                     {
-                                        Connector connectedConn2 = GetConnectedConnector(ctcConn);
-                                        if (connectedConn2 == null)
+                                        if (GetConnectedConnector(ctcConn) == null)
                                         {
                                             LineSegment l = new LineSegment(ctcConn.Origin, ctcConn.Origin + ctcConn.CoordinateSystem.BasisZ);
                                             XYZ projected;
@@ -497,11 +491,7 @@ namespace RVTFabExchange.Import
                                             // this loop. On a duplicate position, the connector
                                             // that was registered first is kept.
                                             XYZ origin = connector.Origin + delta;
-                                            if (connectorDictionary.ContainsKey(origin))
-                                            {
-                                                CreatedConnector conn1 = connectorDictionary[origin];
-                                            }
-                                            else
+                                            if (!connectorDictionary.ContainsKey(origin))
                                                 connectorDictionary.Add(origin, new CreatedConnector(connector, CreatedConnector.ModelType.MEPCurve));
                                         }
                                         // Moving after registration keeps the dictionary keys
@@ -717,8 +707,7 @@ namespace RVTFabExchange.Import
                                     {
                                         isCableTray = true;
 
-                                        PartType type = RevitUtils.getCableTrayPartType(familyInstance);
-                                        switch (type)
+                                        switch (RevitUtils.getCableTrayPartType(familyInstance))
                                         {
                                             // These numeric part types are handled in the same way
                                             // as elbows, using TransformInstance instead of the
@@ -1060,8 +1049,7 @@ namespace RVTFabExchange.Import
                                 MechanicalFitting mepTransitionFitting = familyInstance.MEPModel as MechanicalFitting;
                                 if (mepTransitionFitting != null)
                                 {
-                                    PartType type = mepTransitionFitting.PartType;
-                                    if (type != PartType.Transition)
+                                    if (mepTransitionFitting.PartType != PartType.Transition)
                                     {
                                         subTransaction.RollBack();
                                         continue;
@@ -1446,7 +1434,7 @@ namespace RVTFabExchange.Import
         /// </summary>
         public MEPCurveType GetDuctCurveType(ConnectorProfileType shape, bool isFlex)
         {
-            if (!(isFlex))
+            if (!isFlex)
             {
                 switch (shape)
                 {
@@ -1473,7 +1461,7 @@ namespace RVTFabExchange.Import
 
         public MEPCurveType GetPipeCurveType(bool isFlex)
         {
-            if (!(isFlex))
+            if (!isFlex)
             {
                 // Pipes and flexible pipes are looked up using the Round profile of their
                 // connectors.
@@ -2284,9 +2272,8 @@ namespace RVTFabExchange.Import
                             break;
                         case Domain.DomainHvac:
                             // setup connector shape type requirements
-                            ConnectorProfileType curveShape = impConnector.Shape;
                             newCurve = ImportCmd.CreationDocument.NewDuct(newFirstConnectorOrigin, newSecondConnectorOrigin,
-                                GetDuctCurveType(curveShape, false) as DuctType);
+                                GetDuctCurveType(impConnector.Shape, false) as DuctType);
                             break;
                         case Domain.DomainCableTrayConduit:
                             newCurve = CableTray.Create(ImportCmd.ActiveDocument, RevitUtils.lookForMEPCurveFamily(typeof(CableTrayType), ConnectorProfileType.Invalid).Id, newFirstConnectorOrigin, newSecondConnectorOrigin, ElementId.InvalidElementId);
@@ -2457,10 +2444,9 @@ namespace RVTFabExchange.Import
                     {
                         XYZ pilotOrigin = pilotConnector.Origin;
                         XYZ pilotEnd = pilotConnector.Origin + pilotConnector.OutVec;
-                        MEPCurve pilotCurve2 = familyInstanceConnector.Domain != Domain.DomainHvac
+                        cuts = familyInstanceConnector.Domain != Domain.DomainHvac
                                         ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(pilotOrigin, pilotEnd, GetPipeCurveType(false) as PipeType)
                                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(pilotOrigin, pilotEnd, GetDuctCurveType(impItem.Shape, false) as DuctType);
-                        cuts = pilotCurve2;
                         setCurveConnectorParameter(cuts, impItem, pilotConnector, false);
                         neighboredConnector = GetConnector(cuts.ConnectorManager.Connectors, pilotOrigin);
                     }
@@ -2475,7 +2461,6 @@ namespace RVTFabExchange.Import
                                 if (so.IsLocateOn(pOrigin))
                                 {
                                     Connector host = neighboredConnector;
-                                    XYZ otherHostEndOrigin = new XYZ(10, 10, 10);
                                     // A branch connector that belongs to a family cannot take a
                                     // take-off. A reversed stub is placed against it, and the
                                     // take-off is created on the stub.
@@ -2557,10 +2542,9 @@ namespace RVTFabExchange.Import
                 List<XYZ> points;
                 if (GetFlexPoints(object_xml, out points, impConnectors))
                 {
-                    MEPCurve flexCurve = flexDuctType == null
+                    newCurve = flexDuctType == null
                         ? (MEPCurve)ImportCmd.CreationDocument.NewFlexPipe(points, flexPipeType)
                         : (MEPCurve)ImportCmd.CreationDocument.NewFlexDuct(points, flexDuctType);
-                    newCurve = flexCurve;
                 }
             }
             catch
@@ -2578,28 +2562,25 @@ namespace RVTFabExchange.Import
                 {
                     XYZ c0 = impConnectors[0].Origin;
                     XYZ c1 = impConnectors[0].Origin + impConnectors[0].OutVec;
-                    MEPCurve tempDuct_0 = flexDuctType == null
+                    MEPCurve tempCurve_0 = flexDuctType == null
                         ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(c0, c1, GetPipeCurveType(false) as PipeType)
                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(c0, c1, GetDuctCurveType(impItem.Shape, false) as DuctType);
-                    MEPCurve tempCurve_0 = tempDuct_0;
                     ReadParameters(object_xml, tempCurve_0, impItem);
                     Connector curveConn0 = GetConnector(tempCurve_0.ConnectorManager.Connectors, c0);
 
                     XYZ c2 = impConnectors[1].Origin;
                     XYZ c3 = impConnectors[1].Origin + impConnectors[1].OutVec;
-                    MEPCurve tempDuct_1 = flexDuctType == null
+                    MEPCurve tempCurve_1 = flexDuctType == null
                         ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(c2, c3, GetPipeCurveType(false) as PipeType)
                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(c2, c3, GetDuctCurveType(impItem.Shape, false) as DuctType);
-                    MEPCurve tempCurve_1 = tempDuct_1;
                     ReadParameters(object_xml, tempCurve_1, impItem);
                     Connector curveConn1 = GetConnector(tempCurve_1.ConnectorManager.Connectors, c2);
 
                     if (curveConn0 != null && curveConn1 != null)
                     {
-                        MEPCurve flexCurve = flexDuctType == null
+                        newCurve = flexDuctType == null
                             ? (MEPCurve)ImportCmd.CreationDocument.NewFlexPipe(curveConn0, curveConn1, flexPipeType)
                             : (MEPCurve)ImportCmd.CreationDocument.NewFlexDuct(curveConn0, curveConn1, flexDuctType);
-                        newCurve = flexCurve;
 
                         ImportCmd.ActiveDocument.Delete(tempCurve_0);
                         ImportCmd.ActiveDocument.Delete(tempCurve_1);
@@ -2777,7 +2758,6 @@ namespace RVTFabExchange.Import
         /// </summary>
         public void checkAndRotateConnectedCableTray()
         {
-            Connector connector = null;    // connector
             Connector connectedConn = null;
 
             // checking connection connector
@@ -2789,11 +2769,10 @@ namespace RVTFabExchange.Import
                 CableTray cableTray = ImportCmd.ActiveDocument.get_Element(id) as CableTray;
                 foreach (Connector conn in cableTray.ConnectorManager.Connectors)
                 {
-                    connector = conn;
                     connectedConn = GetConnectedCableTrayConnector(conn);
                     if (null != connectedConn)
                     {   
-                        connBasisY = connector.CoordinateSystem.BasisY.Normalize();
+                        connBasisY = conn.CoordinateSystem.BasisY.Normalize();
                         connectedConnBasisX = connectedConn.CoordinateSystem.BasisX.Normalize();
                         double dotProd = connectedConnBasisX.DotProduct(connBasisY);
                         double angle = connectedConnBasisX.AngleTo(connBasisY);
@@ -2825,8 +2804,7 @@ namespace RVTFabExchange.Import
         public Autodesk.Revit.DB.Connector GetConnectedCableTrayConnector(Connector connector)
         {
             Connector nextConnector = null;
-            ConnectorSet allconnectors = connector.AllRefs;
-            foreach (Connector con in allconnectors)
+            foreach (Connector con in connector.AllRefs)
             {
                 if (con.Domain != Domain.DomainCableTrayConduit && con.Owner.Id.IntegerValue.Equals(connector.Owner.Id.IntegerValue))
                     continue;
@@ -2930,11 +2908,10 @@ namespace RVTFabExchange.Import
         #region geom_helpers
         private XYZ GetXmlPointData(IntPtr root_xml, int index)
         {
-            double x = bXMLReader.GetRealData(root_xml, (index + 0));
-            double y = bXMLReader.GetRealData(root_xml, (index + 1));
-            double z = bXMLReader.GetRealData(root_xml, (index + 2));
-            XYZ v = new XYZ(x, y, z);
-            return v;
+            double x = bXMLReader.GetRealData(root_xml, index);
+            double y = bXMLReader.GetRealData(root_xml, index + 1);
+            double z = bXMLReader.GetRealData(root_xml, index + 2);
+            return new XYZ(x, y, z);
         }
         private XYZ GetXmlPointData(IntPtr root_xml)
         {
@@ -2979,8 +2956,7 @@ namespace RVTFabExchange.Import
         public Connector GetConnectedConnector(Connector connector)
         {
             Connector nextConnector = null;
-            ConnectorSet allconnectors = connector.AllRefs;
-            foreach (Connector con in allconnectors)
+            foreach (Connector con in connector.AllRefs)
             {
                 if (RevitUtils.IsEndConnector(con.ConnectorType))
                 {
