@@ -1404,27 +1404,27 @@ namespace RVTFabExchange.Import
         /// Looks up a curve type once and keeps it in the given field, so each type is searched for
         /// at most once per reader.
         /// </summary>
-        Autodesk.Revit.DB.MEPCurveType fDuctGetType(ref DuctType x, ConnectorProfileType shape)
+        Autodesk.Revit.DB.MEPCurveType fDuctGetType(ref DuctType cachedType, ConnectorProfileType shape)
         {
-            if (x == null) x = RevitUtils.lookForMEPCurveFamily(typeof(DuctType), shape) as DuctType;
-            return x;
+            if (cachedType == null) cachedType = RevitUtils.lookForMEPCurveFamily(typeof(DuctType), shape) as DuctType;
+            return cachedType;
         }
-        Autodesk.Revit.DB.MEPCurveType fFlexDuctGetType(ref FlexDuctType x, ConnectorProfileType shape)
+        Autodesk.Revit.DB.MEPCurveType fFlexDuctGetType(ref FlexDuctType cachedType, ConnectorProfileType shape)
         {
-            if (x == null) x = RevitUtils.lookForMEPCurveFamily(typeof(FlexDuctType), shape) as FlexDuctType;
-            return x;
-        }
-
-        Autodesk.Revit.DB.MEPCurveType fPipeGetType(ref PipeType x, ConnectorProfileType shape)
-        {
-            if (x == null) x = RevitUtils.lookForMEPCurveFamily(typeof(PipeType), shape) as PipeType;
-            return x;
+            if (cachedType == null) cachedType = RevitUtils.lookForMEPCurveFamily(typeof(FlexDuctType), shape) as FlexDuctType;
+            return cachedType;
         }
 
-        Autodesk.Revit.DB.MEPCurveType fFlexPipeGetType(ref FlexPipeType x, ConnectorProfileType shape)
+        Autodesk.Revit.DB.MEPCurveType fPipeGetType(ref PipeType cachedType, ConnectorProfileType shape)
         {
-            if (x == null) x = RevitUtils.lookForMEPCurveFamily(typeof(FlexPipeType), shape) as FlexPipeType;
-            return x;
+            if (cachedType == null) cachedType = RevitUtils.lookForMEPCurveFamily(typeof(PipeType), shape) as PipeType;
+            return cachedType;
+        }
+
+        Autodesk.Revit.DB.MEPCurveType fFlexPipeGetType(ref FlexPipeType cachedType, ConnectorProfileType shape)
+        {
+            if (cachedType == null) cachedType = RevitUtils.lookForMEPCurveFamily(typeof(FlexPipeType), shape) as FlexPipeType;
+            return cachedType;
         }
 
         /// <summary>
