@@ -96,8 +96,7 @@ namespace RVTFabExchange.Import
         /// </summary>
         private bool CheckGeometryAndConnect(Connector c, Connector c2, string assertName)
         {
-            Connector c0 = GetConnectedConnector(c);
-            if (c0 == null)
+            if (GetConnectedConnector(c) == null)
             {
                 XYZ cOrigin = c.Origin;
                 XYZ diff = cOrigin - c2.Origin;
@@ -1529,13 +1528,13 @@ namespace RVTFabExchange.Import
                     ConnectorSet connectors = familyInstance.MEPModel.ConnectorManager.Connectors;
                     foreach (Connector connector in connectors)
                     {
-                        Transform pilotCordinSys = connector.CoordinateSystem;
-                        if (correctConnectorOutDir0.IsCodirectionalTo(pilotCordinSys.BasisZ))
+                        Transform pilotCoordinateSystem = connector.CoordinateSystem;
+                        if (correctConnectorOutDir0.IsCodirectionalTo(pilotCoordinateSystem.BasisZ))
                         {
                             faceLocation0 = connector.Origin;
-                            faceWidthDir0 = pilotCordinSys.BasisX;
+                            faceWidthDir0 = pilotCoordinateSystem.BasisX;
                         }
-                        else if (correctConnectorOutDir1 != null && correctConnectorOutDir1.IsCodirectionalTo(pilotCordinSys.BasisZ))
+                        else if (correctConnectorOutDir1 != null && correctConnectorOutDir1.IsCodirectionalTo(pilotCoordinateSystem.BasisZ))
                             faceLocation1 = connector.Origin;
                     }
 
