@@ -27,7 +27,7 @@ namespace RVTFabExchange.Import
         /// </summary>
         public RIFReader(string fileName) 
         {
-            bXMLReader = new bXMLWrapper(fileName, 36);
+            bXMLReader = new bXMLWrapper(fileName, (int)XmlTags.NO_OF_TAGS);
             bXMLReader.bXMLFile_ReadBinary();
             bXmlUtils.InitTagArray(this.bXMLReader);
         }
@@ -77,7 +77,7 @@ namespace RVTFabExchange.Import
         /// Returns the connector manager for either a straight run or a family instance. Any other
         /// kind of element gives null.
         /// </summary>
-        private ConnectorManager GetConnectionManger(ElementId id)
+        private ConnectorManager GetConnectorManager(ElementId id)
         {
             Element elem = ImportCmd.ActiveDocument.get_Element(id);
             ConnectorManager connMgr = null;
@@ -96,17 +96,16 @@ namespace RVTFabExchange.Import
         /// </summary>
         private bool CheckGeometryAndConnect(Connector c, Connector c2, string assertName)
         {
-            Connector c0 = GetConnectedConnector(c);
-            if (c0 == null)
+            if (GetConnectedConnector(c) == null)
             {
-                XYZ c2Origin = c.Origin;
-                XYZ diff = c2Origin - c2.Origin;
+                XYZ cOrigin = c.Origin;
+                XYZ diff = cOrigin - c2.Origin;
                 if (diff.GetLength() < 1.0)
                 {
                     LineSegment l = new LineSegment(c2.Origin, c2.Origin + c2.CoordinateSystem.BasisZ);
                     XYZ p;
-                    l.ClosestLinePointTo(c2Origin, out p);
-                    XYZ d1 = p - c2Origin;
+                    l.ClosestLinePointTo(cOrigin, out p);
+                    XYZ d1 = p - cOrigin;
                     XYZ d2 = p - c2.Origin;
                     if (Geom.IsZero(d1.GetLength()) && d2.GetLength() < 1.0)
                     {
@@ -134,7 +133,7 @@ namespace RVTFabExchange.Import
             {
                 return;
             }
-            ConnectorManager connMgr = GetConnectionManger(kvp.Value.Id);
+            ConnectorManager connMgr = GetConnectorManager(kvp.Value.Id);
             if (connMgr == null) return;
             Connector c = FindConnector(connMgr, impConnector);
             if (c == null) return;
@@ -145,7 +144,7 @@ namespace RVTFabExchange.Import
                 if (im.Connectors == null) return;
                 // The value returned by this call is discarded.
                 RevitUtils.GetElementName(im.Id);
-                ConnectorManager connMgr2 = GetConnectionManger(im.Id);
+                ConnectorManager connMgr2 = GetConnectorManager(im.Id);
                 if (connMgr2 == null) return;
                 assertName = "'" + RevitUtils.GetElementName(kvp.Value.Id) + "' on Connector '" + impConnector.Index + "'";
                 foreach (ImpConnector impConnector2 in im.Connectors)
@@ -205,8 +204,7 @@ namespace RVTFabExchange.Import
                     while (c.MoveNext())
                     {
                         Connector rootConn = (Connector)c.Current;
-                        Connector connectedConn = GetConnectedConnector(rootConn);
-                        if (connectedConn == null)
+                        if (GetConnectedConnector(rootConn) == null)
                         {
                             rootP = rootConn.Origin;
                             foreach (CreatedCurveSegment target in createdCurveSegments)
@@ -215,8 +213,7 @@ namespace RVTFabExchange.Import
                                 {
                                     foreach (Connector ctcConn in target.MEPCurveInstance.ConnectorManager.Connectors)
                                     {
-                                        Connector connectedConn2 = GetConnectedConnector(ctcConn);
-                                        if (connectedConn2 == null)
+                                        if (GetConnectedConnector(ctcConn) == null)
                                         {
                                             XYZ diff = rootP - ctcConn.Origin;
                                             // With this tolerance, ends 0.05 apart along the same
@@ -253,16 +250,14 @@ namespace RVTFabExchange.Import
                         while (c.MoveNext())
                         {
                             Connector rootConn = (Connector)c.Current;
-                            Connector connectedConn = GetConnectedConnector(rootConn);
-                            if (connectedConn == null)
+                            if (GetConnectedConnector(rootConn) == null)
                             {
                                 rootP = rootConn.Origin;
                                 foreach (CreatedCurveSegment mepCurveSegment in createdCurveSegments)
                                 {
                                     foreach (Connector ctcConn in mepCurveSegment.MEPCurveInstance.ConnectorManager.Connectors)
                                     {
-                                        Connector connectedConn2 = GetConnectedConnector(ctcConn);
-                                        if (connectedConn2 == null)
+                                        if (GetConnectedConnector(ctcConn) == null)
                                         {
                                             LineSegment l = new LineSegment(ctcConn.Origin, ctcConn.Origin + ctcConn.CoordinateSystem.BasisZ);
                                             XYZ projected;
@@ -292,16 +287,14 @@ namespace RVTFabExchange.Import
                         while (c.MoveNext())
                         {
                             Connector rootConn = (Connector)c.Current;
-                            Connector connectedConn = GetConnectedConnector(rootConn);
-                            if (connectedConn == null)
+                            if (GetConnectedConnector(rootConn) == null)
                             {
                                 rootP = rootConn.Origin;
                                 foreach (CreatedCurveSegment mepCurveSegment in createdCurveSegments)
                                 {
                                     foreach (Connector ctcConn in mepCurveSegment.MEPCurveInstance.ConnectorManager.Connectors)
                                     {
-                                        Connector connectedConn2 = GetConnectedConnector(ctcConn);
-                                        if (connectedConn2 == null)
+                                        if (GetConnectedConnector(ctcConn) == null)
                                         {
                                             LineSegment l = new LineSegment(ctcConn.Origin, ctcConn.Origin + ctcConn.CoordinateSystem.BasisZ);
                                             XYZ projected;
@@ -334,8 +327,8 @@ namespace RVTFabExchange.Import
         /// </summary>
         public bool ReadMEPCurveItems(IntPtr objects_xml)
         {
-            int numChilden = bXMLReader.ChildCount(objects_xml);
-            for (int i = 0; i < numChilden; i++)
+            int numChildren = bXMLReader.ChildCount(objects_xml);
+            for (int i = 0; i < numChildren; i++)
             {
                 IntPtr child_xml = bXMLReader.GetChildByIndex(objects_xml, i);
                 bXMLReader.Lock(child_xml);
@@ -386,7 +379,7 @@ namespace RVTFabExchange.Import
                                     // Flexible runs are already placed from the file's own points,
                                     // so the later offset loop only records their connectors and
                                     // never moves them.
-                                    bool useFirsCreatedFamilyInstance = false;
+                                    bool useFirstCreatedFamilyInstance = false;
                                     MEPCurveType curveType;
                                     MEPCurve curve = null;
                                     try
@@ -398,20 +391,20 @@ namespace RVTFabExchange.Import
                                             else if (curveType is FlexDuctType)
                                             {
                                                 curve = CreateFlexCurve(child_xml, impItem, curveType, impConnectors);
-                                                useFirsCreatedFamilyInstance = true;
+                                                useFirstCreatedFamilyInstance = true;
                                             }
                                             else if (curveType is PipeType)
                                                 curve = ImportCmd.CreationDocument.NewPipe(c0, c1, curveType as PipeType);
                                             else if (curveType is FlexPipeType)
                                             {
                                                 curve = CreateFlexCurve(child_xml, impItem, curveType, impConnectors);
-                                                useFirsCreatedFamilyInstance = true;
+                                                useFirstCreatedFamilyInstance = true;
                                             }
                                             else if (curveType is CableTrayType)
                                             {
                                                 // An ElementId of -1 passes no level to the cable
                                                 // tray.
-                                                curve = CableTray.Create(ImportCmd.ActiveDocument, curveType.Id, c0, c1, new ElementId(-1));
+                                                curve = CableTray.Create(ImportCmd.ActiveDocument, curveType.Id, c0, c1, ElementId.InvalidElementId);
 
                                                 // check if exported cableTray is having wrong orientation
                                                 // if yes, rotate using center into correct orientation
@@ -477,7 +470,7 @@ namespace RVTFabExchange.Import
                                         ConnectorSet connectors = curve.ConnectorManager.Connectors;
                                         foreach (Connector connector in connectors)
                                         {
-                                            if (useFirsCreatedFamilyInstance)
+                                            if (useFirstCreatedFamilyInstance)
                                             {
                                                 if (c0.DistanceTo(connector.Origin) < c1.DistanceTo(connector.Origin))
                                                     delta = c0 - connector.Origin;
@@ -497,16 +490,12 @@ namespace RVTFabExchange.Import
                                             // this loop. On a duplicate position, the connector
                                             // that was registered first is kept.
                                             XYZ origin = connector.Origin + delta;
-                                            if (connectorDictionary.ContainsKey(origin))
-                                            {
-                                                CreatedConnector conn1 = connectorDictionary[origin];
-                                            }
-                                            else
+                                            if (!connectorDictionary.ContainsKey(origin))
                                                 connectorDictionary.Add(origin, new CreatedConnector(connector, CreatedConnector.ModelType.MEPCurve));
                                         }
                                         // Moving after registration keeps the dictionary keys
                                         // equal to the final positions.
-                                        if (!useFirsCreatedFamilyInstance && delta.GetLength() > 0)
+                                        if (!useFirstCreatedFamilyInstance && delta.GetLength() > 0)
                                         {
                                             ElementTransformUtils.MoveElement(ImportCmd.ActiveDocument, curve.Id, delta);
                                         }
@@ -553,8 +542,8 @@ namespace RVTFabExchange.Import
         /// </summary>
         public bool ReadFamilyItems(IntPtr objects_xml, bool includeFittings, bool includeTakeOffsAndCaps)
         {
-            int numChilden = bXMLReader.ChildCount(objects_xml);
-            for (int i = 0; i < numChilden; i++)
+            int numChildren = bXMLReader.ChildCount(objects_xml);
+            for (int i = 0; i < numChildren; i++)
             {
                 IntPtr child_xml = bXMLReader.GetChildByIndex(objects_xml, i);
                 bXMLReader.Lock(child_xml);
@@ -701,10 +690,10 @@ namespace RVTFabExchange.Import
                                     }
 
                                     // Determine if the family instance belongs to any domain with the sizing requirment
-                                    Connector falsifiedConn = RevitUtils.getFirstConnector(familyInstance.MEPModel.ConnectorManager);
-                                    bool useFirsCreatedFamilyInstance = false;
-                                    bool cabletrayCapPort = false;
-                                    if (falsifiedConn == null || (falsifiedConn.Domain != Domain.DomainHvac && falsifiedConn.Domain != Domain.DomainPiping && falsifiedConn.Domain != Domain.DomainCableTrayConduit))
+                                    Connector firstConn = RevitUtils.getFirstConnector(familyInstance.MEPModel.ConnectorManager);
+                                    bool useFirstCreatedFamilyInstance = false;
+                                    bool isCableTray = false;
+                                    if (firstConn == null || (firstConn.Domain != Domain.DomainHvac && firstConn.Domain != Domain.DomainPiping && firstConn.Domain != Domain.DomainCableTrayConduit))
                                     {
                                         progressForm.progressBar.PerformStep();
                                         System.Windows.Forms.Application.DoEvents();
@@ -713,12 +702,11 @@ namespace RVTFabExchange.Import
                                         ImportCmd.Reports.AddWarning(false, impItem, "Only HVAC, Piping & Electrical are supported, this family is ignored.");
                                         break;
                                     }
-                                    if (falsifiedConn.Domain == Domain.DomainCableTrayConduit)
+                                    if (firstConn.Domain == Domain.DomainCableTrayConduit)
                                     {
-                                        cabletrayCapPort = true;
+                                        isCableTray = true;
 
-                                        PartType type = RevitUtils.getCableTrayPartType(familyInstance);
-                                        switch (type)
+                                        switch (RevitUtils.getCableTrayPartType(familyInstance))
                                         {
                                             // These numeric part types are handled in the same way
                                             // as elbows, using TransformInstance instead of the
@@ -727,7 +715,7 @@ namespace RVTFabExchange.Import
                                             case (PartType)36:
                                             case (PartType)43:
                                             case (PartType)44:
-                                                useFirsCreatedFamilyInstance = true;
+                                                useFirstCreatedFamilyInstance = true;
                                                 break;
                                         }
 
@@ -756,7 +744,7 @@ namespace RVTFabExchange.Import
                                     // Caps are treated as plain family instances from this point
                                     // on, so they are aligned like equipment and not rebuilt as
                                     // fittings.
-                                    if (mechanicalFitting != null && mechanicalFitting != null && mechanicalFitting.PartType == PartType.Cap)
+                                    if (mechanicalFitting != null && mechanicalFitting.PartType == PartType.Cap)
                                         mechanicalFitting = null;
 
                                     // Now we can report it
@@ -777,17 +765,17 @@ namespace RVTFabExchange.Import
 
                                     ConnectorSet familyConnectors = familyInstance.MEPModel.ConnectorManager.Connectors;
                                     bool isMechanicalFitting = mechanicalFitting != null;
-                                    if (isMechanicalFitting || cabletrayCapPort)
+                                    if (isMechanicalFitting || isCableTray)
                                     {
                                         try // to avoid transaction.AssimilateFailures() throws
                                         {
-                                            bool isHvac = falsifiedConn != null && falsifiedConn.Domain == Domain.DomainHvac;
+                                            bool isHvac = firstConn != null && firstConn.Domain == Domain.DomainHvac;
                                             // HVAC elbows, and cable-tray parts flagged above, are
                                             // aligned in place. && binds tighter than ||, so the
                                             // cable-tray flag alone is enough to enter this
                                             // branch.
                                             if (isHvac && useNewFamilyInstanceForElbows && PartType.Elbow == mechanicalFitting.PartType
-                                                || cabletrayCapPort && useFirsCreatedFamilyInstance)
+                                                || isCableTray && useFirstCreatedFamilyInstance)
                                             {
                                                 TransformInstance transformInstance = new TransformInstance(familyInstance, impItem, impConnectors);
                                                 transformInstance.alignElbow();
@@ -1002,8 +990,8 @@ namespace RVTFabExchange.Import
         /// </summary>
         public bool ReadTransitionItemsAgain(IntPtr objects_xml)
         {
-            int numChilden = bXMLReader.ChildCount(objects_xml);
-            for (int i = 0; i < numChilden; i++)
+            int numChildren = bXMLReader.ChildCount(objects_xml);
+            for (int i = 0; i < numChildren; i++)
             {
                 IntPtr child_xml = bXMLReader.GetChildByIndex(objects_xml, i);
                 bXMLReader.Lock(child_xml);
@@ -1060,8 +1048,7 @@ namespace RVTFabExchange.Import
                                 MechanicalFitting mepTransitionFitting = familyInstance.MEPModel as MechanicalFitting;
                                 if (mepTransitionFitting != null)
                                 {
-                                    PartType type = mepTransitionFitting.PartType;
-                                    if (type != PartType.Transition)
+                                    if (mepTransitionFitting.PartType != PartType.Transition)
                                     {
                                         subTransaction.RollBack();
                                         continue;
@@ -1249,7 +1236,7 @@ namespace RVTFabExchange.Import
         {
             try
             {
-                IntPtr insulationChild;
+                IntPtr nameChild;
                 IntPtr parameterChild;
 
                 Parameter p = element.get_Parameter("Insulation Thickness");
@@ -1265,10 +1252,10 @@ namespace RVTFabExchange.Import
                 {
                     string name = string.Empty;
                     double thickness = 0.0;
-                    insulationChild = bXMLReader.GetChildByTag(liningChild, (int)XMLTokenIndex.Byte_XILoaderNameEx);
-                    if (insulationChild != System.IntPtr.Zero)
+                    nameChild = bXMLReader.GetChildByTag(liningChild, (int)XMLTokenIndex.Byte_XILoaderNameEx);
+                    if (nameChild != System.IntPtr.Zero)
                     {
-                        name = bXMLReader.GetTextData(insulationChild);
+                        name = bXMLReader.GetTextData(nameChild);
                     }
                     parameterChild = bXMLReader.GetChildByTag(liningChild, (int)XMLTokenIndex.Byte_XILoaderParameter);
                     if (parameterChild != System.IntPtr.Zero)
@@ -1292,8 +1279,8 @@ namespace RVTFabExchange.Import
                 if (dimensionsChild != System.IntPtr.Zero)
                 {
                     bXMLReader.Lock(dimensionsChild);
-                    int numChilden = bXMLReader.ChildCount(dimensionsChild);
-                    for (int i = 0; i < numChilden; i++)
+                    int numChildren = bXMLReader.ChildCount(dimensionsChild);
+                    for (int i = 0; i < numChildren; i++)
                     {
                         IntPtr child_xml = bXMLReader.GetChildByIndex(dimensionsChild, i);
                         bXMLReader.Lock(child_xml);
@@ -1307,10 +1294,10 @@ namespace RVTFabExchange.Import
                     // The item name must exist in the mapping dictionary. Otherwise the loop
                     // fails, and the failure is reported by the catch below.
                     MappingDimensions mappingDimensions = MappingFamilyDictionary.DimensionMappings(impItem.Name); // Should contain the found key!
-                    foreach (MappingDimension dimMappng in mappingDimensions)
+                    foreach (MappingDimension dimMapping in mappingDimensions)
                     {
-                        if (dimMappng.ImpDimName != null && !dimMappng.ImpDimName.Equals("n/a"))
-                            SetParameter(element, impItem, dimMappng, true);
+                        if (dimMapping.ImpDimName != null && !dimMapping.ImpDimName.Equals("n/a"))
+                            SetParameter(element, impItem, dimMapping, true);
                     }
                 }
             }
@@ -1329,9 +1316,9 @@ namespace RVTFabExchange.Import
         public bool ReadConnectors(IntPtr object_xml, out List<ImpConnector> impConnectors)
         {
             IntPtr connector_xml = bXMLReader.GetChildByTag(object_xml, (int)XMLTokenIndex.Byte_XILoaderConnector);
-            int numChilden = bXMLReader.ChildCount(connector_xml);
-            impConnectors = new List<ImpConnector>(numChilden);
-            for (int i = 0; i < numChilden; i++)
+            int numChildren = bXMLReader.ChildCount(connector_xml);
+            impConnectors = new List<ImpConnector>(numChildren);
+            for (int i = 0; i < numChildren; i++)
             {
                 IntPtr connectorChild = bXMLReader.GetChildByIndex(connector_xml, i);
                 ImpConnector impConnector = new ImpConnector();
@@ -1390,15 +1377,15 @@ namespace RVTFabExchange.Import
                     impConnector.MEPSytemName = bXMLReader.GetTextData(systemLink);
                 }
 
-                IntPtr connector = bXMLReader.GetChildByTag(connectorChild, (int)XMLTokenIndex.Byte_XILoaderConnection);
-                if (connector != System.IntPtr.Zero)
+                IntPtr connection = bXMLReader.GetChildByTag(connectorChild, (int)XMLTokenIndex.Byte_XILoaderConnection);
+                if (connection != System.IntPtr.Zero)
                 {
-                    string connGuid = bXMLReader.GetTextAttribute(connector, (int)XMLAttributeIndex.Byte_XILoaderGuid);
+                    string connGuid = bXMLReader.GetTextAttribute(connection, (int)XMLAttributeIndex.Byte_XILoaderGuid);
                     if (!string.IsNullOrEmpty(connGuid))
                     {
                         int connIndex = -1;
 
-                        string connIndexStr = bXMLReader.GetTextAttribute(connector, (int)XMLAttributeIndex.Byte_XILoaderConnectorIndex);
+                        string connIndexStr = bXMLReader.GetTextAttribute(connection, (int)XMLAttributeIndex.Byte_XILoaderConnectorIndex);
                         if (!string.IsNullOrEmpty(connIndexStr) && int.TryParse(connIndexStr, out connIndex))
                         {
                             impConnector.Connection = new ImpConnectorConnection();
@@ -1416,27 +1403,27 @@ namespace RVTFabExchange.Import
         /// Looks up a curve type once and keeps it in the given field, so each type is searched for
         /// at most once per reader.
         /// </summary>
-        Autodesk.Revit.DB.MEPCurveType fDuctGetType(ref DuctType x, ConnectorProfileType shape)
+        Autodesk.Revit.DB.MEPCurveType fDuctGetType(ref DuctType cachedType, ConnectorProfileType shape)
         {
-            if (x == null) x = RevitUtils.lookForMEPCurveFamily(typeof(DuctType), shape) as DuctType;
-            return x;
+            if (cachedType == null) cachedType = RevitUtils.lookForMEPCurveFamily(typeof(DuctType), shape) as DuctType;
+            return cachedType;
         }
-        Autodesk.Revit.DB.MEPCurveType fFlexDuctGetType(ref FlexDuctType x, ConnectorProfileType shape)
+        Autodesk.Revit.DB.MEPCurveType fFlexDuctGetType(ref FlexDuctType cachedType, ConnectorProfileType shape)
         {
-            if (x == null) x = RevitUtils.lookForMEPCurveFamily(typeof(FlexDuctType), shape) as FlexDuctType;
-            return x;
-        }
-
-        Autodesk.Revit.DB.MEPCurveType fPipeGetType(ref PipeType x, ConnectorProfileType shape)
-        {
-            if (x == null) x = RevitUtils.lookForMEPCurveFamily(typeof(PipeType), shape) as PipeType;
-            return x;
+            if (cachedType == null) cachedType = RevitUtils.lookForMEPCurveFamily(typeof(FlexDuctType), shape) as FlexDuctType;
+            return cachedType;
         }
 
-        Autodesk.Revit.DB.MEPCurveType fFlexPipeGetType(ref FlexPipeType x, ConnectorProfileType shape)
+        Autodesk.Revit.DB.MEPCurveType fPipeGetType(ref PipeType cachedType, ConnectorProfileType shape)
         {
-            if (x == null) x = RevitUtils.lookForMEPCurveFamily(typeof(FlexPipeType), shape) as FlexPipeType;
-            return x;
+            if (cachedType == null) cachedType = RevitUtils.lookForMEPCurveFamily(typeof(PipeType), shape) as PipeType;
+            return cachedType;
+        }
+
+        Autodesk.Revit.DB.MEPCurveType fFlexPipeGetType(ref FlexPipeType cachedType, ConnectorProfileType shape)
+        {
+            if (cachedType == null) cachedType = RevitUtils.lookForMEPCurveFamily(typeof(FlexPipeType), shape) as FlexPipeType;
+            return cachedType;
         }
 
         /// <summary>
@@ -1446,7 +1433,7 @@ namespace RVTFabExchange.Import
         /// </summary>
         public MEPCurveType GetDuctCurveType(ConnectorProfileType shape, bool isFlex)
         {
-            if (!(isFlex))
+            if (!isFlex)
             {
                 switch (shape)
                 {
@@ -1473,7 +1460,7 @@ namespace RVTFabExchange.Import
 
         public MEPCurveType GetPipeCurveType(bool isFlex)
         {
-            if (!(isFlex))
+            if (!isFlex)
             {
                 // Pipes and flexible pipes are looked up using the Round profile of their
                 // connectors.
@@ -1541,13 +1528,13 @@ namespace RVTFabExchange.Import
                     ConnectorSet connectors = familyInstance.MEPModel.ConnectorManager.Connectors;
                     foreach (Connector connector in connectors)
                     {
-                        Transform pilotCordinSys = connector.CoordinateSystem;
-                        if (correctConnectorOutDir0.IsCodirectionalTo(pilotCordinSys.BasisZ))
+                        Transform pilotCoordinateSystem = connector.CoordinateSystem;
+                        if (correctConnectorOutDir0.IsCodirectionalTo(pilotCoordinateSystem.BasisZ))
                         {
                             faceLocation0 = connector.Origin;
-                            faceWidthDir0 = pilotCordinSys.BasisX;
+                            faceWidthDir0 = pilotCoordinateSystem.BasisX;
                         }
-                        else if (correctConnectorOutDir1 != null && correctConnectorOutDir1.IsCodirectionalTo(pilotCordinSys.BasisZ))
+                        else if (correctConnectorOutDir1 != null && correctConnectorOutDir1.IsCodirectionalTo(pilotCoordinateSystem.BasisZ))
                             faceLocation1 = connector.Origin;
                     }
 
@@ -1565,10 +1552,9 @@ namespace RVTFabExchange.Import
                         {
                             if (RevitUtils.IsTakeOff(mechanicalFitting.PartType))
                             {
-                                // The same test appears twice, so the condition reduces to "not
-                                // codirectional". A reversed width direction is corrected by a
-                                // half-turn about the outward axis.
-                                if (!faceWidthDir0.IsCodirectionalTo(correctConnectorWidthDir0) && !faceWidthDir0.IsCodirectionalTo(correctConnectorWidthDir0))
+                                // A width direction that is not codirectional with the imported
+                                // one is corrected by a half-turn about the outward axis.
+                                if (!faceWidthDir0.IsCodirectionalTo(correctConnectorWidthDir0))
                                 {
                                     Line axis = Line.get_Unbound(correctConnectorLocation0, correctConnectorOutDir0);
                                     ElementTransformUtils.RotateElement(ImportCmd.ActiveDocument,
@@ -1663,7 +1649,7 @@ namespace RVTFabExchange.Import
         /// Cross.
         /// </summary>
         public bool InsertFitting(ref FamilyInstance familyInstance,
-                                                  ref bool useFirsCreatedFamilyInstance,
+                                                  ref bool useFirstCreatedFamilyInstance,
                                                   ref Autodesk.Revit.DB.XYZ correctConnectorLocation0,
                                                   ref Autodesk.Revit.DB.XYZ correctConnectorOutDir0,
                                                   ref Autodesk.Revit.DB.XYZ correctConnectorWidthDir0,
@@ -1676,7 +1662,7 @@ namespace RVTFabExchange.Import
                                                   List<ImpConnector> impConnectors,
                                                   ConnectorSet connectors)
         {
-            useFirsCreatedFamilyInstance = false;
+            useFirstCreatedFamilyInstance = false;
             bool fitting = false;
             correctConnectorLocation0 = null;
             correctConnectorOutDir0 = null;
@@ -1697,7 +1683,7 @@ namespace RVTFabExchange.Import
             }
 
             ElementId basicFitting_id = familyInstance.Id;
-            bool rctConnectors = partType == PartType.Elbow || partType == PartType.Transition;
+            bool isElbowOrTransition = partType == PartType.Elbow || partType == PartType.Transition;
             // We have to transform us -> imp connector shape if different between this two shapes
             if (RevitUtils.IsTakeOff(partType))
             {
@@ -1751,7 +1737,7 @@ namespace RVTFabExchange.Import
                     // fitting takes over the stub ends. Other fittings use stubs placed exactly at
                     // the imported origins.
                     MEPCurve curve = CreateMEPCurve(impItem, im, connManager.Connectors,
-                        rctConnectors, // cause the curve for trasition is to be overtaken by the transition
+                        isElbowOrTransition, // cause the curve for trasition is to be overtaken by the transition
                         true, 
                         out newConn);
                     if (curve != null)
@@ -1822,7 +1808,7 @@ namespace RVTFabExchange.Import
                           createdConnectors[0].RequireConnector(),
                           createdConnectors[1].RequireConnector());
                         fitting = true;
-                        useFirsCreatedFamilyInstance = false;
+                        useFirstCreatedFamilyInstance = false;
                     }
                     else if (partType == PartType.Tee || partType == (PartType)25 || partType == (PartType)46 || partType == (PartType)38)
                     {
@@ -1862,11 +1848,11 @@ namespace RVTFabExchange.Import
                       createdConnectors[0].RequireConnector(),
                       familyInstance.Symbol,
                       partType);
-                    useFirsCreatedFamilyInstance = false; // cause not possible?
+                    useFirstCreatedFamilyInstance = false; // cause not possible?
                 }
                 else // Fallback strategy
                 {
-                    useFirsCreatedFamilyInstance = true;
+                    useFirstCreatedFamilyInstance = true;
                 }
             }
             if (fitting)
@@ -2059,8 +2045,8 @@ namespace RVTFabExchange.Import
             if (point_xml != System.IntPtr.Zero)
             {
                 points = new List<XYZ>();
-                int numChilden = bXMLReader.ChildCount(point_xml);
-                for (int i = 0; i < numChilden; i++)
+                int numChildren = bXMLReader.ChildCount(point_xml);
+                for (int i = 0; i < numChildren; i++)
                 {
                     IntPtr pointChild = bXMLReader.GetChildByIndex(point_xml, i);
                     points.Add(GetXmlPointData(pointChild).Multiply(ImportCmd.DrawingFeetFactor));
@@ -2113,7 +2099,7 @@ namespace RVTFabExchange.Import
                     if (convert)
                     {
                         double k = ImportCmd.DrawingFeetFactor;
-                        double power = (double)1;
+                        double power = 1.0;
                         switch (instanceParameter.Definition.ParameterType)
                         {
                             case ParameterType.Length:
@@ -2264,10 +2250,10 @@ namespace RVTFabExchange.Import
         /// connector decides whether it is a pipe, a duct or a tray. Failures are silent, and can
         /// leave newCurve null.
         /// </summary>
-        public MEPCurve CreateMEPCurve(ImpItem impItem, ImpConnector impConnector, ConnectorSet connectors, bool moveAway, bool checkHeightWidth, out Connector newFirstCconnector)
+        public MEPCurve CreateMEPCurve(ImpItem impItem, ImpConnector impConnector, ConnectorSet connectors, bool moveAway, bool checkHeightWidth, out Connector newFirstConnector)
         {
             MEPCurve newCurve = null;
-            newFirstCconnector = null;
+            newFirstConnector = null;
             try
             {
                 using (SubTransaction subTransaction = new SubTransaction(ImportCmd.ActiveDocument))
@@ -2276,33 +2262,32 @@ namespace RVTFabExchange.Import
 
                     Connector firstConnector = RevitUtils.getFirstConnector(connectors);
                     XYZ newFirstConnectorOrigin = moveAway ? (impConnector.Origin + Constants.MoveAwayVector) : impConnector.Origin;
-                    XYZ newSecoundConnectorOrigin = newFirstConnectorOrigin + 2.0 * impConnector.OutVec;
+                    XYZ newSecondConnectorOrigin = newFirstConnectorOrigin + 2.0 * impConnector.OutVec;
                     switch (firstConnector.Domain)
                     {
                         case Domain.DomainPiping:
-                            newCurve = ImportCmd.CreationDocument.NewPipe(newFirstConnectorOrigin, newSecoundConnectorOrigin,
+                            newCurve = ImportCmd.CreationDocument.NewPipe(newFirstConnectorOrigin, newSecondConnectorOrigin,
                                 GetPipeCurveType(false) as PipeType);
                             break;
                         case Domain.DomainHvac:
                             // setup connector shape type requirements
-                            ConnectorProfileType curveShape = impConnector.Shape;
-                            newCurve = ImportCmd.CreationDocument.NewDuct(newFirstConnectorOrigin, newSecoundConnectorOrigin,
-                                GetDuctCurveType(curveShape, false) as DuctType);
+                            newCurve = ImportCmd.CreationDocument.NewDuct(newFirstConnectorOrigin, newSecondConnectorOrigin,
+                                GetDuctCurveType(impConnector.Shape, false) as DuctType);
                             break;
                         case Domain.DomainCableTrayConduit:
-                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, RevitUtils.lookForMEPCurveFamily(typeof(CableTrayType), (ConnectorProfileType)(-1)).Id, newFirstConnectorOrigin, newSecoundConnectorOrigin, new ElementId(-1));
+                            newCurve = CableTray.Create(ImportCmd.ActiveDocument, RevitUtils.lookForMEPCurveFamily(typeof(CableTrayType), ConnectorProfileType.Invalid).Id, newFirstConnectorOrigin, newSecondConnectorOrigin, ElementId.InvalidElementId);
                             break;
                     }
 
                     setCurveConnectorParameter(newCurve, impItem, impConnector, false);
-                    newFirstCconnector = GetConnector(newCurve.ConnectorManager.Connectors, newFirstConnectorOrigin);
+                    newFirstConnector = GetConnector(newCurve.ConnectorManager.Connectors, newFirstConnectorOrigin);
                     if ((firstConnector.Domain == Domain.DomainHvac && checkHeightWidth)
                         || firstConnector.Domain == Domain.DomainCableTrayConduit)
                     {
                         // Correct shape direction by turn about the flow direction.
-                        if (!impConnector.WidthVec.IsParallel(newFirstCconnector.CoordinateSystem.BasisX))
+                        if (!impConnector.WidthVec.IsParallel(newFirstConnector.CoordinateSystem.BasisX))
                         {
-                            Line axis = Line.get_Unbound(newFirstCconnector.Origin, newFirstCconnector.CoordinateSystem.BasisZ);
+                            Line axis = Line.get_Unbound(newFirstConnector.Origin, newFirstConnector.CoordinateSystem.BasisZ);
                             ElementTransformUtils.RotateElement(ImportCmd.ActiveDocument,
                                                                 newCurve.Id,
                                                                 axis,
@@ -2458,10 +2443,9 @@ namespace RVTFabExchange.Import
                     {
                         XYZ pilotOrigin = pilotConnector.Origin;
                         XYZ pilotEnd = pilotConnector.Origin + pilotConnector.OutVec;
-                        MEPCurve pilotCurve2 = familyInstanceConnector.Domain != Domain.DomainHvac
+                        cuts = familyInstanceConnector.Domain != Domain.DomainHvac
                                         ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(pilotOrigin, pilotEnd, GetPipeCurveType(false) as PipeType)
                                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(pilotOrigin, pilotEnd, GetDuctCurveType(impItem.Shape, false) as DuctType);
-                        cuts = pilotCurve2;
                         setCurveConnectorParameter(cuts, impItem, pilotConnector, false);
                         neighboredConnector = GetConnector(cuts.ConnectorManager.Connectors, pilotOrigin);
                     }
@@ -2476,7 +2460,6 @@ namespace RVTFabExchange.Import
                                 if (so.IsLocateOn(pOrigin))
                                 {
                                     Connector host = neighboredConnector;
-                                    XYZ otherHostEndOrigin = new XYZ(10, 10, 10);
                                     // A branch connector that belongs to a family cannot take a
                                     // take-off. A reversed stub is placed against it, and the
                                     // take-off is created on the stub.
@@ -2545,11 +2528,11 @@ namespace RVTFabExchange.Import
         /// imported ends and joins their connectors with a flexible run, then deletes the stubs.
         /// Only one result is ever committed.
         /// </summary>
-        public MEPCurve CreateFlexCurve(IntPtr object_xml, ImpItem impItem, MEPCurveType cuveType, List<ImpConnector> impConnectors)
+        public MEPCurve CreateFlexCurve(IntPtr object_xml, ImpItem impItem, MEPCurveType curveType, List<ImpConnector> impConnectors)
         {
             MEPCurve newCurve = null;
-            FlexDuctType flexDuctType = cuveType as FlexDuctType;
-            FlexPipeType flexPipeType = cuveType as FlexPipeType;
+            FlexDuctType flexDuctType = curveType as FlexDuctType;
+            FlexPipeType flexPipeType = curveType as FlexPipeType;
 
             SubTransaction subTransaction = new SubTransaction(ImportCmd.ActiveDocument);
             subTransaction.Start();
@@ -2558,10 +2541,9 @@ namespace RVTFabExchange.Import
                 List<XYZ> points;
                 if (GetFlexPoints(object_xml, out points, impConnectors))
                 {
-                    MEPCurve flexCurve = flexDuctType == null
+                    newCurve = flexDuctType == null
                         ? (MEPCurve)ImportCmd.CreationDocument.NewFlexPipe(points, flexPipeType)
                         : (MEPCurve)ImportCmd.CreationDocument.NewFlexDuct(points, flexDuctType);
-                    newCurve = flexCurve;
                 }
             }
             catch
@@ -2579,28 +2561,25 @@ namespace RVTFabExchange.Import
                 {
                     XYZ c0 = impConnectors[0].Origin;
                     XYZ c1 = impConnectors[0].Origin + impConnectors[0].OutVec;
-                    MEPCurve tempDuct_0 = flexDuctType == null
+                    MEPCurve tempCurve_0 = flexDuctType == null
                         ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(c0, c1, GetPipeCurveType(false) as PipeType)
                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(c0, c1, GetDuctCurveType(impItem.Shape, false) as DuctType);
-                    MEPCurve tempCurve_0 = tempDuct_0;
                     ReadParameters(object_xml, tempCurve_0, impItem);
                     Connector curveConn0 = GetConnector(tempCurve_0.ConnectorManager.Connectors, c0);
 
                     XYZ c2 = impConnectors[1].Origin;
                     XYZ c3 = impConnectors[1].Origin + impConnectors[1].OutVec;
-                    MEPCurve tempDuct_1 = flexDuctType == null
+                    MEPCurve tempCurve_1 = flexDuctType == null
                         ? (MEPCurve)ImportCmd.CreationDocument.NewPipe(c2, c3, GetPipeCurveType(false) as PipeType)
                         : (MEPCurve)ImportCmd.CreationDocument.NewDuct(c2, c3, GetDuctCurveType(impItem.Shape, false) as DuctType);
-                    MEPCurve tempCurve_1 = tempDuct_1;
                     ReadParameters(object_xml, tempCurve_1, impItem);
                     Connector curveConn1 = GetConnector(tempCurve_1.ConnectorManager.Connectors, c2);
 
                     if (curveConn0 != null && curveConn1 != null)
                     {
-                        MEPCurve flexCurve = flexDuctType == null
+                        newCurve = flexDuctType == null
                             ? (MEPCurve)ImportCmd.CreationDocument.NewFlexPipe(curveConn0, curveConn1, flexPipeType)
                             : (MEPCurve)ImportCmd.CreationDocument.NewFlexDuct(curveConn0, curveConn1, flexDuctType);
-                        newCurve = flexCurve;
 
                         ImportCmd.ActiveDocument.Delete(tempCurve_0);
                         ImportCmd.ActiveDocument.Delete(tempCurve_1);
@@ -2778,7 +2757,6 @@ namespace RVTFabExchange.Import
         /// </summary>
         public void checkAndRotateConnectedCableTray()
         {
-            Connector connector = null;    // connector
             Connector connectedConn = null;
 
             // checking connection connector
@@ -2790,11 +2768,10 @@ namespace RVTFabExchange.Import
                 CableTray cableTray = ImportCmd.ActiveDocument.get_Element(id) as CableTray;
                 foreach (Connector conn in cableTray.ConnectorManager.Connectors)
                 {
-                    connector = conn;
                     connectedConn = GetConnectedCableTrayConnector(conn);
                     if (null != connectedConn)
                     {   
-                        connBasisY = connector.CoordinateSystem.BasisY.Normalize();
+                        connBasisY = conn.CoordinateSystem.BasisY.Normalize();
                         connectedConnBasisX = connectedConn.CoordinateSystem.BasisX.Normalize();
                         double dotProd = connectedConnBasisX.DotProduct(connBasisY);
                         double angle = connectedConnBasisX.AngleTo(connBasisY);
@@ -2826,8 +2803,7 @@ namespace RVTFabExchange.Import
         public Autodesk.Revit.DB.Connector GetConnectedCableTrayConnector(Connector connector)
         {
             Connector nextConnector = null;
-            ConnectorSet allconnectors = connector.AllRefs;
-            foreach (Connector con in allconnectors)
+            foreach (Connector con in connector.AllRefs)
             {
                 if (con.Domain != Domain.DomainCableTrayConduit && con.Owner.Id.IntegerValue.Equals(connector.Owner.Id.IntegerValue))
                     continue;
@@ -2898,8 +2874,8 @@ namespace RVTFabExchange.Import
                             if (dimensionsChild != System.IntPtr.Zero)
                             {
                                 bXMLReader.Lock(dimensionsChild);
-                                int numChilden = bXMLReader.ChildCount(dimensionsChild);
-                                for (int j = 0; j < numChilden; j++)
+                                int numChildren = bXMLReader.ChildCount(dimensionsChild);
+                                for (int j = 0; j < numChildren; j++)
                                 {
                                     IntPtr dimChild_xml = bXMLReader.GetChildByIndex(dimensionsChild, j);
                                     bXMLReader.Lock(dimChild_xml);
@@ -2931,11 +2907,10 @@ namespace RVTFabExchange.Import
         #region geom_helpers
         private XYZ GetXmlPointData(IntPtr root_xml, int index)
         {
-            double x = bXMLReader.GetRealData(root_xml, (index + 0));
-            double y = bXMLReader.GetRealData(root_xml, (index + 1));
-            double z = bXMLReader.GetRealData(root_xml, (index + 2));
-            XYZ v = new XYZ(x, y, z);
-            return v;
+            double x = bXMLReader.GetRealData(root_xml, index);
+            double y = bXMLReader.GetRealData(root_xml, index + 1);
+            double z = bXMLReader.GetRealData(root_xml, index + 2);
+            return new XYZ(x, y, z);
         }
         private XYZ GetXmlPointData(IntPtr root_xml)
         {
@@ -2980,8 +2955,7 @@ namespace RVTFabExchange.Import
         public Connector GetConnectedConnector(Connector connector)
         {
             Connector nextConnector = null;
-            ConnectorSet allconnectors = connector.AllRefs;
-            foreach (Connector con in allconnectors)
+            foreach (Connector con in connector.AllRefs)
             {
                 if (RevitUtils.IsEndConnector(con.ConnectorType))
                 {
