@@ -18,7 +18,7 @@ namespace RVTFabExchange
 
 		public static bool IsZero(double val)
 		{
-			return IsZero(val, 0.000000001);
+			return IsZero(val, Constants.Eps);
 		}
 
 		public static bool IsEqual(double a, double b, double tol)
@@ -30,18 +30,18 @@ namespace RVTFabExchange
 
 		public static bool IsEqual(double a, double b)
 		{
-			return IsEqual(a, b, 0.000000001);
+			return IsEqual(a, b, Constants.Eps);
 		}
 		public static bool IsSmallerOrEqual(double a, double b)
 		{
 			double diff = b - a;
-			return IsZero(diff, 0.000000001) || diff > 0;
+			return IsZero(diff, Constants.Eps) || diff > 0;
 		}
 
 		public static bool IsGreaterOrEqual(double a, double b)
 		{
 			double diff = a - b;
-			return IsZero(diff, 0.000000001) || diff > 0;
+			return IsZero(diff, Constants.Eps) || diff > 0;
 		}
 
 		public static double AngleFromTo(XYZ a, XYZ b, out XYZ axis)
@@ -75,7 +75,7 @@ namespace RVTFabExchange
 				// round. Example: 90° becomes 270°. The range is [0, 2π).
 				if (0d > axis.DotProduct(cross))
 				{
-					radAngle = 2.0 * Math.PI - radAngle;
+					radAngle = Constants.TwoPi - radAngle;
 				}
 			}
 			return radAngle;
@@ -101,7 +101,7 @@ namespace RVTFabExchange
 		public static bool ClosestPoints(out XYZ p1, XYZ pt1, XYZ v1, out XYZ p2, XYZ pt2, XYZ v2)
 		{
 			XYZ W;
-			bool bclosestptthere = false;
+			bool hasClosestPoints = false;
 			double A11 = 0d;
 			double A12 = 0d;
 			double A21 = 0d;
@@ -131,7 +131,7 @@ namespace RVTFabExchange
 			// depends on the lengths of v1 and v2.
 			if (Math.Abs(A22) > 0d && Math.Abs(tden) > 0.0001d)
 			{
-				bclosestptthere = true;
+				hasClosestPoints = true;
 				t2 = tnum2 / tden;
 				t1 = (A11 + A12 * t2) / A22;
 				temp1 = new XYZ(t1 * v1.X, t1 * v1.Y, t1 * v1.Z);
@@ -139,7 +139,7 @@ namespace RVTFabExchange
 				p1 = pt1 + temp1;
 				p2 = pt2 + temp2;
 			}
-			return bclosestptthere;
+			return hasClosestPoints;
 		}
 	}
 
@@ -244,13 +244,13 @@ namespace RVTFabExchange
 			// Formula: E = A + ( (P-A) . AB / |AB|^2) * AB
 			result = Start + ((p - Start).DotProduct(Direction) * Direction);
 
-			bool flag = Geom.IsSmallerOrEqual(v.DotProduct(Direction) * v2.DotProduct(Direction), 0);
-			if (!flag)
+			bool onSegment = Geom.IsSmallerOrEqual(v.DotProduct(Direction) * v2.DotProduct(Direction), 0);
+			if (!onSegment)
 			{
 				// Outside the segment, the result snaps to the nearer endpoint. A tie picks Start.
 				result = (Geom.IsSmallerOrEqual(v.GetLength(), v2.GetLength()) ? Start : End);
 			}
-			return flag;
+			return onSegment;
 		}
 
 		public bool IsOnSegment(XYZ p)
@@ -303,7 +303,7 @@ namespace RVTFabExchange
 		}
 		public static bool IsParallel(this XYZ a, XYZ b)
 		{
-			return IsParallel(a, b, 0.000000001);
+			return IsParallel(a, b, Constants.Eps);
 		}
 
 		public static bool IsCodirectionalTo(this XYZ a, XYZ b, double tol)
@@ -313,13 +313,11 @@ namespace RVTFabExchange
 				// Unlike IsParallel, opposite directions are not codirectional.
 				return a.IsAlmostEqualTo(b, tol);
 			}
-			XYZ xyz = a.Normalize();
-			XYZ xyz2 = b.Normalize();
-			return xyz.IsAlmostEqualTo(xyz2, tol);
+			return a.Normalize().IsAlmostEqualTo(b.Normalize(), tol);
 		}
 		public static bool IsCodirectionalTo(this XYZ a, XYZ b)
 		{
-			return IsCodirectionalTo(a, b, 0.000000001);
+			return IsCodirectionalTo(a, b, Constants.Eps);
 		}
 
 		public static List<Connector> GetList(this ConnectorManager connectorManager)
@@ -348,11 +346,11 @@ namespace RVTFabExchange
 		public static int MaxCoordIndex(this XYZ p)
 		{
 			// Ties go to the lower index. Example: (1, 1, 0) gives 0.
-			double num = Math.Abs(p.X);
-			double num2 = Math.Abs(p.Y);
-			if (num < num2)
+			double x = Math.Abs(p.X);
+			double y = Math.Abs(p.Y);
+			if (x < y)
 			{
-				if (num2 < Math.Abs(p.Z))
+				if (y < Math.Abs(p.Z))
 				{
 					return 2;
 				}
@@ -360,7 +358,7 @@ namespace RVTFabExchange
 			}
 			else
 			{
-				if (num < Math.Abs(p.Z))
+				if (x < Math.Abs(p.Z))
 				{
 					return 2;
 				}
