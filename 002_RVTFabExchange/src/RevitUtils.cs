@@ -69,7 +69,7 @@ namespace RVTFabExchange
           {
             // Each duct type is probed by creating and rolling back a curve, so this loop costs
             // one transaction per candidate.
-            if (!GetMEPCurveTypeShape((element as MEPCurveType), out ConnectorProfileType shape) || shape != impItem.Shape)
+            if (!GetMEPCurveTypeShape(mepCurveType, out ConnectorProfileType shape) || shape != impItem.Shape)
             {
               continue;
             }
@@ -372,7 +372,7 @@ namespace RVTFabExchange
 
       if (curveType is Autodesk.Revit.DB.Electrical.CableTrayType)
       {
-        ElementId curveTypeId = (curveType as Element).Id;
+        ElementId curveTypeId = curveType.Id;
 
         if (Autodesk.Revit.DB.Electrical.CableTray.IsValidCableTrayType(ImportCmd.ActiveDocument, curveTypeId))
           return Autodesk.Revit.DB.Electrical.CableTray.Create(ImportCmd.ActiveDocument, curveTypeId, XYZ.Zero, new XYZ(1, 0, 0), ElementId.InvalidElementId);
@@ -391,7 +391,7 @@ namespace RVTFabExchange
       // The value -1 is not a defined shape, so it serves as the "no shape" marker that GetShape
       // and GetMepShapeFromConnector also return.
       shape = (ConnectorProfileType)(-1);
-      bool bValue;
+      bool useSubTransaction;
       SubTransaction mepCurveTransaction = null;
 
       Transaction transaction = null;
@@ -401,18 +401,18 @@ namespace RVTFabExchange
       // otherwise a standalone transaction is opened.
       if (ImportCmd.importTransaction.HasStarted())
       {
-        bValue = true;
+        useSubTransaction = true;
         mepCurveTransaction = new SubTransaction(ImportCmd.ActiveDocument);
       }
       else
       {
-        bValue = false;
+        useSubTransaction = false;
         transaction = new Transaction(ImportCmd.ActiveDocument, "Create Curves");
       }
 
       try
       {
-        if (bValue)
+        if (useSubTransaction)
           mepCurveTransaction.Start();
         else
           transaction.Start();
@@ -431,7 +431,7 @@ namespace RVTFabExchange
       {
         // The rollback runs even on success, because the temporary curve is only a probe and must
         // not remain in the model.
-        if (bValue)
+        if (useSubTransaction)
           mepCurveTransaction.RollBack();
         else
           transaction.RollBack();
@@ -569,11 +569,11 @@ namespace RVTFabExchange
       {
         MEPCurve curve = createMEPCurve(curveType);
 
-        bool bValue = false;
+        bool created = false;
 
         if (null != curve)
         {
-          bValue = true;
+          created = true;
 
           foreach (Parameter param in curve.Parameters)
           {
@@ -587,7 +587,7 @@ namespace RVTFabExchange
 
         transaction.Commit();
 
-        return bValue;
+        return created;
       }
       catch
       {
@@ -624,10 +624,10 @@ namespace RVTFabExchange
     public static string[] GetParameter(BuiltInParameter parameter, Element element)
     {
       string[] theValue = null;
-      Parameter parameter1 = element.get_Parameter(parameter);
-      if (null != parameter1 && StorageType.String == parameter1.StorageType)
+      Parameter param = element.get_Parameter(parameter);
+      if (null != param && StorageType.String == param.StorageType)
       {
-        string str = parameter1.AsString();
+        string str = param.AsString();
 
         if (null != str)
         {
@@ -856,30 +856,30 @@ namespace RVTFabExchange
 
       // When the owner is a curve, this flag is true and the domain switch below runs; otherwise
       // the method recurses through the fitting.
-      bool hasError = (null != mepCurve);
+      bool reachedCurve = (null != mepCurve);
       
-			if (!hasError)
+			if (!reachedCurve)
 			{
 				if (null != familyInstance)
 				{
 					ConnectorSet connectors = familyInstance.MEPModel.ConnectorManager.Connectors;
-					foreach (Connector connector1 in connectors)
+					foreach (Connector fittingConnector in connectors)
 					{
 						// The connector we arrived through is skipped, so the walk never goes back
 						// toward where it came from.
-						if (connector1 != connector)
+						if (fittingConnector != connector)
 						{
-							Connector otherConnector = GetConnectedConnector(connector1);
+							Connector otherConnector = GetConnectedConnector(fittingConnector);
 
 							if (null != otherConnector)
 							{
-								hasError = setFamilySymbolInMEPCurve(otherConnector, symbol, partType);
+								reachedCurve = setFamilySymbolInMEPCurve(otherConnector, symbol, partType);
 							}
 						}
 					}
 				}
 
-				return hasError;
+				return reachedCurve;
 			}
 
 			Domain domain = connector.Domain;
@@ -1008,7 +1008,7 @@ namespace RVTFabExchange
 				}
 			}
 
-			return hasError;
+			return reachedCurve;
 		}
 
 		// Static helpers
