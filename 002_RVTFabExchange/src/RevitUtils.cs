@@ -543,7 +543,7 @@ namespace RVTFabExchange
 
         // Items whose symbol name is the marker "MEPCurveType" name a curve type rather than a
         // loadable family, so they are not looked up here.
-        if (null != impItem.FamilySymbolName && impItem.FamilySymbolName.Equals("MEPCurveType", StringComparison.OrdinalIgnoreCase))
+        if (null != impItem.FamilySymbolName && impItem.FamilySymbolName.Equals(Constants.MEPCurveType, StringComparison.OrdinalIgnoreCase))
           continue;
 
         if (RevitUtils.lookForFamilySymbol(impItem))
@@ -671,7 +671,7 @@ namespace RVTFabExchange
     [Conditional("DEBUG")]
     private static void compareInsulationParameter(Element element)
     {
-      compareParameter(element, "Insulation Thickness", BuiltInParameter.RBS_CURVE_INSULATION_THICKNESS_PARAM);
+      compareParameter(element, Constants.ParameterInsulationThickness, BuiltInParameter.RBS_CURVE_INSULATION_THICKNESS_PARAM);
     }
 
     [Conditional("DEBUG")]
@@ -684,12 +684,12 @@ namespace RVTFabExchange
 
       Domain domain = connector.Domain;
 
-      compareParameter(element, "Lining Thickness", BuiltInParameter.RBS_CURVE_LINING_THICKNESS_PARAM);
+      compareParameter(element, Constants.ParameterLiningThickness, BuiltInParameter.RBS_CURVE_LINING_THICKNESS_PARAM);
     }
 
     public static double GetInsulationThickness(Element element)
     {
-      return GetParameterValue(GetParameter("Insulation Thickness", element));
+      return GetParameterValue(GetParameter(Constants.ParameterInsulationThickness, element));
     }
 
     /// <summary>
@@ -698,17 +698,17 @@ namespace RVTFabExchange
     /// </summary>
     public static void SetInsulationThickness(Element element, double value)
     {
-      GetParameter("Insulation Thickness", element).Set(value);
+      GetParameter(Constants.ParameterInsulationThickness, element).Set(value);
     }
 
     public static double GetLiningThickness(Element element)
     {
-      return GetParameterValue(GetParameter("Lining Thickness", element));
+      return GetParameterValue(GetParameter(Constants.ParameterLiningThickness, element));
     }
 
     public static void SetLiningThickness(Element element, double value)
     {
-      GetParameter("Lining Thickness", element).Set(value);
+      GetParameter(Constants.ParameterLiningThickness, element).Set(value);
     }
 
     /// <summary>
@@ -784,25 +784,25 @@ namespace RVTFabExchange
 			switch (shape)
 			{
 				case ConnectorProfileType.Rectangular:
-					return "Rectangular";
+					return Constants.ShapeRectangular;
 				case ConnectorProfileType.Round:
-					return "Round";
+					return Constants.ShapeRound;
 				case ConnectorProfileType.Oval:
-					return "Oval";
+					return Constants.ShapeOval;
 			}
 
-			return "Unknown";
+			return Constants.ShapeUnknown;
 		}
 
 		public static ConnectorProfileType GetShape(string shapeString)
 		{
-			if (shapeString.Equals("Rectangular", StringComparison.OrdinalIgnoreCase))
+			if (shapeString.Equals(Constants.ShapeRectangular, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Rectangular;
 
-			if (shapeString.Equals("Round", StringComparison.OrdinalIgnoreCase) || shapeString.Equals("Circular", StringComparison.OrdinalIgnoreCase))
+			if (shapeString.Equals(Constants.ShapeRound, StringComparison.OrdinalIgnoreCase) || shapeString.Equals(Constants.ShapeRound2, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Round;
 
-			if (shapeString.Equals("Oval", StringComparison.OrdinalIgnoreCase))
+			if (shapeString.Equals(Constants.ShapeOval, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Oval;
 
 			return (ConnectorProfileType)(-1);
