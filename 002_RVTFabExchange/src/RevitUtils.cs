@@ -825,8 +825,7 @@ namespace RVTFabExchange
 		private static Connector GetConnectedConnector(Connector connector)
 		{
 			Connector compareWith = null;
-			ConnectorSet allConnectedTo = connector.AllRefs;
-			foreach (Connector other in allConnectedTo)
+			foreach (Connector other in connector.AllRefs)
 			{
 				if (IsEndConnector(other.ConnectorType))
 				{
@@ -1036,12 +1035,8 @@ namespace RVTFabExchange
 		/// </summary>
 		public static PartType getCableTrayPartType(FamilyInstance familyInstance)
 		{
-			PartType partType;
-			BuiltInParameter builtInParameter = BuiltInParameter.FAMILY_CONTENT_PART_TYPE;
-			Parameter parameter = familyInstance.Symbol.Family.get_Parameter(builtInParameter);
-			partType = (PartType)parameter.AsInteger();
-
-			return partType;
+			Parameter parameter = familyInstance.Symbol.Family.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE);
+			return (PartType)parameter.AsInteger();
 		}
 
 		public static string CableTraySystemName()
@@ -1138,8 +1133,6 @@ namespace RVTFabExchange
       WaitCursor crs = new WaitCursor();
 
       Array bips = Enum.GetValues( typeof(BuiltInParameter));
-
-      int n = bips.Length;
 
       foreach (BuiltInParameter bip in bips)
       {
@@ -1249,8 +1242,7 @@ namespace RVTFabExchange
           s = RevitUtils.RealString(param.AsDouble());
           break;
         case StorageType.Integer:
-          int i = param.AsInteger();
-          s = i.ToString();
+          s = param.AsInteger().ToString();
           break;
         case StorageType.String:
           s = param.AsString();
