@@ -1,5 +1,4 @@
 using System.CodeDom.Compiler;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.CSharp;
 
@@ -40,8 +39,8 @@ namespace RVTFabExchange.Import
                        + "    }"
                        + "}";
 
-            var c = new CSharpCodeProvider();
-            var results = c.CompileAssemblyFromSource(cp, text);
+            var provider = new CSharpCodeProvider();
+            var results = provider.CompileAssemblyFromSource(cp, text);
             // The first compiler error is thrown as is, so only that one message reaches the
             // caller.
             foreach (CompilerError e in results.Errors)
@@ -51,12 +50,11 @@ namespace RVTFabExchange.Import
 
             if (results.Errors.Count == 0 && results.CompiledAssembly != null)
             {
-                double dRet = 0;
+                double value = 0;
 
                 try
                 {
-                    Assembly a = results.CompiledAssembly;
-                    a.GetTypes();
+                    results.CompiledAssembly.GetTypes();
                     var calc = results.CompiledAssembly.GetType("CalcClass");
 
                     if (calc != null)
@@ -65,7 +63,7 @@ namespace RVTFabExchange.Import
                         var obj = System.Activator.CreateInstance(calc);
                         // The result comes back boxed and is cast to double, so eval must return a
                         // double.
-                        dRet = (double)meth.Invoke(obj, null);
+                        value = (double)meth.Invoke(obj, null);
                     }
                 }
                 catch (System.Exception ex)
@@ -73,7 +71,7 @@ namespace RVTFabExchange.Import
                     // Rethrowing with "throw ex" resets the stack trace to this line.
                     throw ex;
                 }
-                return dRet;
+                return value;
             }
             throw new System.Exception("Can't compile formula.");
         }

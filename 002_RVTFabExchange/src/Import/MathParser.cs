@@ -52,7 +52,7 @@ namespace RVTFabExchange.Import
             }
         }
 
-        private delegate double MyDelegate(double a, double b);
+        private delegate double Operation(double a, double b);
 
         /// <summary>
         /// Checks that every operand can be evaluated but does not check the operators. It fills
@@ -88,7 +88,7 @@ namespace RVTFabExchange.Import
             return true;
         }
 
-        private MyDelegate GetDelegate(string op)
+        private Operation GetDelegate(string op)
         {
             switch (op) {
                 case "+": return Add;
