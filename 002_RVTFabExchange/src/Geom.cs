@@ -90,8 +90,8 @@ namespace RVTFabExchange
 			}
 			int index = (v1.CrossProduct(v2).MaxCoordIndex() + 1)%3;
 			int index2 = (index + 1)%3;
-			double sdR1 = (v1[index2] * (p1[index] - p2[index]) - v1[index] * (p1[index2] - p2[index2])) / (v2[index]*v1[index2] - v2[index2]*v1[index]);
-			intersection = p2 + sdR1 * v2;
+			double t = (v1[index2] * (p1[index] - p2[index]) - v1[index] * (p1[index2] - p2[index2])) / (v2[index]*v1[index2] - v2[index2]*v1[index]);
+			intersection = p2 + t * v2;
 			return true;
 		}
 

@@ -437,7 +437,7 @@ namespace RVTFabExchange
           transaction.RollBack();
       }
 
-      return (shape == (ConnectorProfileType)(-1)) ? false : true;
+      return shape != (ConnectorProfileType)(-1);
     }
 
     public static MEPCurveType lookForMEPCurveFamily(Type type, ConnectorProfileType shape)
