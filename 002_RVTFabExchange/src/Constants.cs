@@ -33,7 +33,7 @@ namespace RVTFabExchange
     /// Another spelling of a round profile, so shape checks may need to accept both this and
     /// ShapeRound.
     /// </summary>
-    public const string ShapeRound2 = "Circular";
+    public const string ShapeCircular = "Circular";
     public const string ShapeOval = "Oval";
     public const string ShapeInvalid = "Invalid";
     public const string ShapeUnknown = "Unknown";

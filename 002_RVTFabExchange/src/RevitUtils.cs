@@ -518,7 +518,7 @@ namespace RVTFabExchange
       return false;
     }
 
-    public static Type lookForMEPCurveType(string typeName)
+    public static Type lookForMEPCurveTypeClass(string typeName)
     {
       if (null != typeName)
       {
@@ -799,7 +799,7 @@ namespace RVTFabExchange
 			if (shapeString.Equals(Constants.ShapeRectangular, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Rectangular;
 
-			if (shapeString.Equals(Constants.ShapeRound, StringComparison.OrdinalIgnoreCase) || shapeString.Equals(Constants.ShapeRound2, StringComparison.OrdinalIgnoreCase))
+			if (shapeString.Equals(Constants.ShapeRound, StringComparison.OrdinalIgnoreCase) || shapeString.Equals(Constants.ShapeCircular, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Round;
 
 			if (shapeString.Equals(Constants.ShapeOval, StringComparison.OrdinalIgnoreCase))
