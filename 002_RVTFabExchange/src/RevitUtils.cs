@@ -69,7 +69,7 @@ namespace RVTFabExchange
           {
             // Each duct type is probed by creating and rolling back a curve, so this loop costs
             // one transaction per candidate.
-            if (!GetMEPCurveTypeShape((element as MEPCurveType), out ConnectorProfileType shape) || shape != impItem.Shape)
+            if (!GetMEPCurveTypeShape(mepCurveType, out ConnectorProfileType shape) || shape != impItem.Shape)
             {
               continue;
             }
@@ -372,7 +372,7 @@ namespace RVTFabExchange
 
       if (curveType is Autodesk.Revit.DB.Electrical.CableTrayType)
       {
-        ElementId curveTypeId = (curveType as Element).Id;
+        ElementId curveTypeId = curveType.Id;
 
         if (Autodesk.Revit.DB.Electrical.CableTray.IsValidCableTrayType(ImportCmd.ActiveDocument, curveTypeId))
           return Autodesk.Revit.DB.Electrical.CableTray.Create(ImportCmd.ActiveDocument, curveTypeId, XYZ.Zero, new XYZ(1, 0, 0), ElementId.InvalidElementId);
@@ -391,7 +391,7 @@ namespace RVTFabExchange
       // The value -1 is not a defined shape, so it serves as the "no shape" marker that GetShape
       // and GetMepShapeFromConnector also return.
       shape = (ConnectorProfileType)(-1);
-      bool bValue;
+      bool useSubTransaction;
       SubTransaction mepCurveTransaction = null;
 
       Transaction transaction = null;
@@ -401,18 +401,18 @@ namespace RVTFabExchange
       // otherwise a standalone transaction is opened.
       if (ImportCmd.importTransaction.HasStarted())
       {
-        bValue = true;
+        useSubTransaction = true;
         mepCurveTransaction = new SubTransaction(ImportCmd.ActiveDocument);
       }
       else
       {
-        bValue = false;
+        useSubTransaction = false;
         transaction = new Transaction(ImportCmd.ActiveDocument, "Create Curves");
       }
 
       try
       {
-        if (bValue)
+        if (useSubTransaction)
           mepCurveTransaction.Start();
         else
           transaction.Start();
@@ -431,13 +431,13 @@ namespace RVTFabExchange
       {
         // The rollback runs even on success, because the temporary curve is only a probe and must
         // not remain in the model.
-        if (bValue)
+        if (useSubTransaction)
           mepCurveTransaction.RollBack();
         else
           transaction.RollBack();
       }
 
-      return (shape == (ConnectorProfileType)(-1)) ? false : true;
+      return shape != (ConnectorProfileType)(-1);
     }
 
     public static MEPCurveType lookForMEPCurveFamily(Type type, ConnectorProfileType shape)
@@ -518,7 +518,7 @@ namespace RVTFabExchange
       return false;
     }
 
-    public static Type lookForMEPCurveType(string typeName)
+    public static Type lookForMEPCurveTypeClass(string typeName)
     {
       if (null != typeName)
       {
@@ -543,7 +543,7 @@ namespace RVTFabExchange
 
         // Items whose symbol name is the marker "MEPCurveType" name a curve type rather than a
         // loadable family, so they are not looked up here.
-        if (null != impItem.FamilySymbolName && impItem.FamilySymbolName.Equals("MEPCurveType", StringComparison.OrdinalIgnoreCase))
+        if (null != impItem.FamilySymbolName && impItem.FamilySymbolName.Equals(Constants.MEPCurveType, StringComparison.OrdinalIgnoreCase))
           continue;
 
         if (RevitUtils.lookForFamilySymbol(impItem))
@@ -569,11 +569,11 @@ namespace RVTFabExchange
       {
         MEPCurve curve = createMEPCurve(curveType);
 
-        bool bValue = false;
+        bool created = false;
 
         if (null != curve)
         {
-          bValue = true;
+          created = true;
 
           foreach (Parameter param in curve.Parameters)
           {
@@ -587,7 +587,7 @@ namespace RVTFabExchange
 
         transaction.Commit();
 
-        return bValue;
+        return created;
       }
       catch
       {
@@ -624,10 +624,10 @@ namespace RVTFabExchange
     public static string[] GetParameter(BuiltInParameter parameter, Element element)
     {
       string[] theValue = null;
-      Parameter parameter1 = element.get_Parameter(parameter);
-      if (null != parameter1 && StorageType.String == parameter1.StorageType)
+      Parameter param = element.get_Parameter(parameter);
+      if (null != param && StorageType.String == param.StorageType)
       {
-        string str = parameter1.AsString();
+        string str = param.AsString();
 
         if (null != str)
         {
@@ -671,7 +671,7 @@ namespace RVTFabExchange
     [Conditional("DEBUG")]
     private static void compareInsulationParameter(Element element)
     {
-      compareParameter(element, "Insulation Thickness", BuiltInParameter.RBS_CURVE_INSULATION_THICKNESS_PARAM);
+      compareParameter(element, Constants.ParameterInsulationThickness, BuiltInParameter.RBS_CURVE_INSULATION_THICKNESS_PARAM);
     }
 
     [Conditional("DEBUG")]
@@ -684,12 +684,12 @@ namespace RVTFabExchange
 
       Domain domain = connector.Domain;
 
-      compareParameter(element, "Lining Thickness", BuiltInParameter.RBS_CURVE_LINING_THICKNESS_PARAM);
+      compareParameter(element, Constants.ParameterLiningThickness, BuiltInParameter.RBS_CURVE_LINING_THICKNESS_PARAM);
     }
 
     public static double GetInsulationThickness(Element element)
     {
-      return GetParameterValue(GetParameter("Insulation Thickness", element));
+      return GetParameterValue(GetParameter(Constants.ParameterInsulationThickness, element));
     }
 
     /// <summary>
@@ -698,17 +698,17 @@ namespace RVTFabExchange
     /// </summary>
     public static void SetInsulationThickness(Element element, double value)
     {
-      GetParameter("Insulation Thickness", element).Set(value);
+      GetParameter(Constants.ParameterInsulationThickness, element).Set(value);
     }
 
     public static double GetLiningThickness(Element element)
     {
-      return GetParameterValue(GetParameter("Lining Thickness", element));
+      return GetParameterValue(GetParameter(Constants.ParameterLiningThickness, element));
     }
 
     public static void SetLiningThickness(Element element, double value)
     {
-      GetParameter("Lining Thickness", element).Set(value);
+      GetParameter(Constants.ParameterLiningThickness, element).Set(value);
     }
 
     /// <summary>
@@ -784,25 +784,25 @@ namespace RVTFabExchange
 			switch (shape)
 			{
 				case ConnectorProfileType.Rectangular:
-					return "Rectangular";
+					return Constants.ShapeRectangular;
 				case ConnectorProfileType.Round:
-					return "Round";
+					return Constants.ShapeRound;
 				case ConnectorProfileType.Oval:
-					return "Oval";
+					return Constants.ShapeOval;
 			}
 
-			return "Unknown";
+			return Constants.ShapeUnknown;
 		}
 
 		public static ConnectorProfileType GetShape(string shapeString)
 		{
-			if (shapeString.Equals("Rectangular", StringComparison.OrdinalIgnoreCase))
+			if (shapeString.Equals(Constants.ShapeRectangular, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Rectangular;
 
-			if (shapeString.Equals("Round", StringComparison.OrdinalIgnoreCase) || shapeString.Equals("Circular", StringComparison.OrdinalIgnoreCase))
+			if (shapeString.Equals(Constants.ShapeRound, StringComparison.OrdinalIgnoreCase) || shapeString.Equals(Constants.ShapeCircular, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Round;
 
-			if (shapeString.Equals("Oval", StringComparison.OrdinalIgnoreCase))
+			if (shapeString.Equals(Constants.ShapeOval, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Oval;
 
 			return (ConnectorProfileType)(-1);
@@ -825,8 +825,7 @@ namespace RVTFabExchange
 		private static Connector GetConnectedConnector(Connector connector)
 		{
 			Connector compareWith = null;
-			ConnectorSet allConnectedTo = connector.AllRefs;
-			foreach (Connector other in allConnectedTo)
+			foreach (Connector other in connector.AllRefs)
 			{
 				if (IsEndConnector(other.ConnectorType))
 				{
@@ -856,30 +855,30 @@ namespace RVTFabExchange
 
       // When the owner is a curve, this flag is true and the domain switch below runs; otherwise
       // the method recurses through the fitting.
-      bool hasError = (null != mepCurve);
+      bool reachedCurve = (null != mepCurve);
       
-			if (!hasError)
+			if (!reachedCurve)
 			{
 				if (null != familyInstance)
 				{
 					ConnectorSet connectors = familyInstance.MEPModel.ConnectorManager.Connectors;
-					foreach (Connector connector1 in connectors)
+					foreach (Connector fittingConnector in connectors)
 					{
 						// The connector we arrived through is skipped, so the walk never goes back
 						// toward where it came from.
-						if (connector1 != connector)
+						if (fittingConnector != connector)
 						{
-							Connector otherConnector = GetConnectedConnector(connector1);
+							Connector otherConnector = GetConnectedConnector(fittingConnector);
 
 							if (null != otherConnector)
 							{
-								hasError = setFamilySymbolInMEPCurve(otherConnector, symbol, partType);
+								reachedCurve = setFamilySymbolInMEPCurve(otherConnector, symbol, partType);
 							}
 						}
 					}
 				}
 
-				return hasError;
+				return reachedCurve;
 			}
 
 			Domain domain = connector.Domain;
@@ -1008,7 +1007,7 @@ namespace RVTFabExchange
 				}
 			}
 
-			return hasError;
+			return reachedCurve;
 		}
 
 		// Static helpers
@@ -1036,12 +1035,8 @@ namespace RVTFabExchange
 		/// </summary>
 		public static PartType getCableTrayPartType(FamilyInstance familyInstance)
 		{
-			PartType partType;
-			BuiltInParameter builtInParameter = BuiltInParameter.FAMILY_CONTENT_PART_TYPE;
-			Parameter parameter = familyInstance.Symbol.Family.get_Parameter(builtInParameter);
-			partType = (PartType)parameter.AsInteger();
-
-			return partType;
+			Parameter parameter = familyInstance.Symbol.Family.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE);
+			return (PartType)parameter.AsInteger();
 		}
 
 		public static string CableTraySystemName()
@@ -1138,8 +1133,6 @@ namespace RVTFabExchange
       WaitCursor crs = new WaitCursor();
 
       Array bips = Enum.GetValues( typeof(BuiltInParameter));
-
-      int n = bips.Length;
 
       foreach (BuiltInParameter bip in bips)
       {
@@ -1249,8 +1242,7 @@ namespace RVTFabExchange
           s = RevitUtils.RealString(param.AsDouble());
           break;
         case StorageType.Integer:
-          int i = param.AsInteger();
-          s = i.ToString();
+          s = param.AsInteger().ToString();
           break;
         case StorageType.String:
           s = param.AsString();
