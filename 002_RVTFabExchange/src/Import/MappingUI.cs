@@ -135,7 +135,7 @@ using Application = RVTFabExchange.Application;
             this.handorientedCheckBox.Checked = ImpItem.Handoriented;
             // "MEPCurveType" in FamilySymbolName marks a mapping to a duct type rather than to a
             // family symbol, so no family symbol lookup is attempted for it.
-            if (ImpItem.Family != null && ImpItem.FamilySymbolName != null && ImpItem.FamilySymbolName != "MEPCurveType" && ImpItem.FamilySymbol == null)
+            if (ImpItem.Family != null && ImpItem.FamilySymbolName != null && ImpItem.FamilySymbolName != Constants.MEPCurveType && ImpItem.FamilySymbol == null)
             {
                 RevitUtils.lookForFamilySymbol(ImpItem);
             }
@@ -259,7 +259,7 @@ using Application = RVTFabExchange.Application;
             // Converts the imported length unit to Revit's internal feet. 1/12 is for inches and
             // 1/304.8 for millimetres. For example, 24 in × 0.0833 = 2 ft, and 610 mm × 0.0032808
             // ≈ 2.0013 ft. The checkbox decides which unit the imported values are read as.
-            ImportCmd.DrawingFeetFactor = this.importInchValueCheckBox.Checked ? 0.08333333333333333 : 0.0032808398950131233;
+            ImportCmd.DrawingFeetFactor = this.importInchValueCheckBox.Checked ? Constants.InchesToFeet : Constants.MillimetersToFeet;
             this.DialogResult = DialogResult.OK;
             this.Close();
         }
@@ -1023,7 +1023,6 @@ using Application = RVTFabExchange.Application;
             // MEPCurveType, and anything else has no category here and is skipped.
             foreach (Autodesk.Revit.DB.Element el in existingElements)
             {
-                string name = el.Name;
                 string category = null;
                 Autodesk.Revit.DB.Family family = el as Autodesk.Revit.DB.Family;
                 MEPCurveType curve = el as MEPCurveType;
@@ -1091,7 +1090,7 @@ using Application = RVTFabExchange.Application;
                 // Family mappings are found under their family node. Duct types are found under
                 // the node for their connector profile shape. An Invalid shape means there is no
                 // node to select.
-                if (!impItem.FamilySymbolName.Equals("MEPCurveType"))
+                if (!impItem.FamilySymbolName.Equals(Constants.MEPCurveType))
                 {
                     groupName = impItem.Family;
                 }
@@ -1112,7 +1111,7 @@ using Application = RVTFabExchange.Application;
                             this.treeViewFamilies.Focus();
                             // The second search starts from the group node found, so an equal name
                             // in another category is not picked.
-                            groupName = impItem.FamilySymbolName.Equals("MEPCurveType") ? impItem.Family : impItem.FamilySymbolName;
+                            groupName = impItem.FamilySymbolName.Equals(Constants.MEPCurveType) ? impItem.Family : impItem.FamilySymbolName;
                             if (this.searchNode(node, groupName, ref node))
                             {
                                 node.Expand();
@@ -1126,8 +1125,7 @@ using Application = RVTFabExchange.Application;
         }
         private void setItemNode()
         {
-            ImpItem impItem = this.importedFamilyItemList.SelectedItem as ImpItem;
-            this.setItemNode(impItem);
+            this.setItemNode(this.importedFamilyItemList.SelectedItem as ImpItem);
         }
 
         private void populateTree()
@@ -1291,7 +1289,7 @@ using Application = RVTFabExchange.Application;
             impItem.Family = curve.Name;
             impItem.FamilySymbol = null;
             impItem.HostFaceType = HostFaceType.None;
-            MappingDimensions mappingDimensions = this.RIFFile.MappingFamilyDictionary.DimensionMappings(impItem.Name, curve.Name, "MEPCurveType");
+            MappingDimensions mappingDimensions = this.RIFFile.MappingFamilyDictionary.DimensionMappings(impItem.Name, curve.Name, Constants.MEPCurveType);
             mappingDimensions.Clear();
             this.UpdateDimensions(curve, ref mappingDimensions, impItem.ItemDimensions);
             this.setItemLabel();
