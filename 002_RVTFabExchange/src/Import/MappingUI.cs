@@ -427,11 +427,11 @@ using Application = RVTFabExchange.Application;
             this.toolStripStatusBIXFile = new System.Windows.Forms.ToolStripStatusLabel();
             System.Windows.Forms.Button cancelButton;
             System.Windows.Forms.Button okButton;
-            System.Windows.Forms.Button button1;
+            System.Windows.Forms.Button btnSystemMapping;
 
             cancelButton = new System.Windows.Forms.Button();
             okButton = new System.Windows.Forms.Button();
-            button1 = new System.Windows.Forms.Button();
+            btnSystemMapping = new System.Windows.Forms.Button();
             ((System.ComponentModel.ISupportInitialize)(this.splitContainer1)).BeginInit();
             this.splitContainer1.Panel1.SuspendLayout();
             this.splitContainer1.Panel2.SuspendLayout();
@@ -468,17 +468,17 @@ using Application = RVTFabExchange.Application;
             okButton.UseVisualStyleBackColor = true;
             okButton.Click += new System.EventHandler(this.okButton_Click);
             // 
-            // button1
+            // btnSystemMapping
             // 
-            button1.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
-            button1.Location = new System.Drawing.Point(525, 522);
-            button1.Name = "btnSystemMapping";
-            button1.Size = new System.Drawing.Size(118, 23);
-            button1.TabIndex = 7;
-            button1.Text = "&System Mapping";
-            button1.UseVisualStyleBackColor = true;
-            button1.Visible = false;
-            button1.Click += new System.EventHandler(this.btnSystemMapping_Click);
+            btnSystemMapping.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
+            btnSystemMapping.Location = new System.Drawing.Point(525, 522);
+            btnSystemMapping.Name = "btnSystemMapping";
+            btnSystemMapping.Size = new System.Drawing.Size(118, 23);
+            btnSystemMapping.TabIndex = 7;
+            btnSystemMapping.Text = "&System Mapping";
+            btnSystemMapping.UseVisualStyleBackColor = true;
+            btnSystemMapping.Visible = false;
+            btnSystemMapping.Click += new System.EventHandler(this.btnSystemMapping_Click);
             // 
             // saveMappingutton
             // 
@@ -844,7 +844,7 @@ using Application = RVTFabExchange.Application;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(1038, 582);
-            this.Controls.Add(button1);
+            this.Controls.Add(btnSystemMapping);
             this.Controls.Add(this.statusStrip1);
             this.Controls.Add(this.clearMappingButton);
             this.Controls.Add(this.saveMappingutton);
