@@ -78,7 +78,7 @@ namespace RVTFabExchange.Import
         {
             String fabServiceName = String.Empty;
             int unassignedServiceTypes = 0;
-            int numFabSystrems = gvMappings.Rows.Count;
+            int numFabSystems = gvMappings.Rows.Count;
 
             //clear list / replace entries; answering No below puts the previous entries back
             List<KeyValuePair<int, String>> previousMappings = new List<KeyValuePair<int, String>>(ImportCmd.ImpServiceSystem.lstSystemMappings);
@@ -97,7 +97,7 @@ namespace RVTFabExchange.Import
                     ImportCmd.ImpServiceSystem.applyMappingToList(new KeyValuePair<int, String>(revitSystemId, fabServiceName));
                 }
             }
-            if (unassignedServiceTypes == numFabSystrems)
+            if (unassignedServiceTypes == numFabSystems)
             {
                 if (MessageBox.Show("No Mappings assigned, Cancel?", "Information", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
                 {
@@ -109,7 +109,7 @@ namespace RVTFabExchange.Import
                 }
                 return;
             }
-            else if (unassignedServiceTypes < numFabSystrems &&
+            else if (unassignedServiceTypes < numFabSystems &&
                      unassignedServiceTypes > 0)
             {
                 if (MessageBox.Show("Partial Mappings Assigned, Continue?", "Information", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
