@@ -101,8 +101,7 @@ namespace RVTFabExchange.Import
         {
             // Only called for a service that has a mapping.
             KeyValuePair<int, String> selectedMapping = lstSystemMappings.Find(item => item.Value == fabServiceName);
-            ElementId retval = new ElementId(selectedMapping.Key);
-            return retval;
+            return new ElementId(selectedMapping.Key);
         }
 
         private bool checkForNullElement(Element systemTypeElement)
@@ -140,8 +139,8 @@ namespace RVTFabExchange.Import
                 Element elementToEdit = ImportCmd.ActiveDocument.GetElement(elementToEditId);
                 if (elementToEdit is MEPCurve)
                 {
-                    MEPCurve mepCurveType = (MEPCurve)elementToEdit;
-                    ElementId mepCurveTypeId = mepCurveType.GetTypeId();
+                    MEPCurve mepCurve = (MEPCurve)elementToEdit;
+                    ElementId mepCurveTypeId = mepCurve.GetTypeId();
                     // Curve types other than duct, pipe or cable tray leave the parameter null,
                     // and the element is skipped.
                     MEPCurveType mepcurveTypeEntry = (MEPCurveType) ImportCmd.ActiveDocument.GetElement(mepCurveTypeId);
@@ -188,12 +187,12 @@ namespace RVTFabExchange.Import
 
         private String GetParameterInformation(Parameter para, Document document)
         {
-            String str1 = para.Definition.Name + "\t";
+            String info = para.Definition.Name + "\t";
 
             switch (para.StorageType)
             {
                 case StorageType.Double:
-                    str1 += " : " + para.AsValueString() + " Storage: Double";
+                    info += " : " + para.AsValueString() + " Storage: Double";
                     break;
                 case StorageType.ElementId:
                     ElementId id = para.AsElementId();
@@ -202,11 +201,11 @@ namespace RVTFabExchange.Import
                     // raw number is shown.
                     if (id.IntegerValue >= 0)
                     {
-                        str1 += " : " + document.get_Element(id).Name + "Storage: Elementid";
+                        info += " : " + document.get_Element(id).Name + "Storage: Elementid";
                     }
                     else
                     {
-                        str1 += " : " + id.IntegerValue.ToString() + "Storage: Elementid";
+                        info += " : " + id.IntegerValue.ToString() + "Storage: Elementid";
                     }
                     break;
                 case StorageType.Integer:
@@ -214,28 +213,28 @@ namespace RVTFabExchange.Import
                     {
                         if (para.AsInteger() == 0)
                         {
-                            str1 += " : False Storage: Int";
+                            info += " : False Storage: Int";
                         }
                         else
                         {
-                            str1 += " : True" + "Storage: Int";
+                            info += " : True" + "Storage: Int";
                         }
                     }
                     else
                     {
-                        str1 += " : " + para.AsInteger() + " Storage: Int";
+                        info += " : " + para.AsInteger() + " Storage: Int";
                     }
                     break;
                 case StorageType.String:
-                    str1 += " : " + para.AsString() + " Storage: String";
+                    info += " : " + para.AsString() + " Storage: String";
                     break;
                 default:
                     // This replaces the whole line, including the parameter name.
-                    str1 = "Unexposed parameter.";
+                    info = "Unexposed parameter.";
                     break;
             }
 
-            return str1;
+            return info;
         }
     }
 }
