@@ -129,19 +129,19 @@ using Application = RVTFabExchange.Application;
             this.initFamilyTree(existingElements);
         }
 
-        private void checkFamilyControlEnablings(ImpItem ImpItem)
+        private void checkFamilyControlEnablings(ImpItem impItem)
         {
-            this.flipCheckBox.Checked = ImpItem.Flip;
-            this.handorientedCheckBox.Checked = ImpItem.Handoriented;
+            this.flipCheckBox.Checked = impItem.Flip;
+            this.handorientedCheckBox.Checked = impItem.Handoriented;
             // "MEPCurveType" in FamilySymbolName marks a mapping to a duct type rather than to a
             // family symbol, so no family symbol lookup is attempted for it.
-            if (ImpItem.Family != null && ImpItem.FamilySymbolName != null && ImpItem.FamilySymbolName != Constants.MEPCurveType && ImpItem.FamilySymbol == null)
+            if (impItem.Family != null && impItem.FamilySymbolName != null && impItem.FamilySymbolName != Constants.MEPCurveType && impItem.FamilySymbol == null)
             {
-                RevitUtils.lookForFamilySymbol(ImpItem);
+                RevitUtils.lookForFamilySymbol(impItem);
             }
             // The host checkboxes are enabled only for a symbol that needs a host. For other items
             // their checked state is left as it was.
-            bool isFaceBased = ImpItem.FamilySymbol != null && RevitUtils.elementNeedsHostObject(ImpItem.FamilySymbol as FamilySymbol);
+            bool isFaceBased = impItem.FamilySymbol != null && RevitUtils.elementNeedsHostObject(impItem.FamilySymbol as FamilySymbol);
             this.ceilingBasedCheckBox.Enabled = isFaceBased;
             this.wallBasedCheckBox.Enabled = isFaceBased;
             this.mepCurveBasedCheckBox.Enabled = isFaceBased;
@@ -150,9 +150,9 @@ using Application = RVTFabExchange.Application;
             // and its mapping entry.
             if (isFaceBased)
             {
-                this.ceilingBasedCheckBox.Checked = ImpItem.HostFaceType == HostFaceType.Ceiling || ImpItem.HostFaceType == HostFaceType.WallOrCeiling;
-                this.wallBasedCheckBox.Checked = ImpItem.HostFaceType == HostFaceType.Wall || ImpItem.HostFaceType == HostFaceType.WallOrCeiling;
-                this.mepCurveBasedCheckBox.Checked = ImpItem.HostFaceType == HostFaceType.MEPCurve;
+                this.ceilingBasedCheckBox.Checked = impItem.HostFaceType == HostFaceType.Ceiling || impItem.HostFaceType == HostFaceType.WallOrCeiling;
+                this.wallBasedCheckBox.Checked = impItem.HostFaceType == HostFaceType.Wall || impItem.HostFaceType == HostFaceType.WallOrCeiling;
+                this.mepCurveBasedCheckBox.Checked = impItem.HostFaceType == HostFaceType.MEPCurve;
             }
         }
 
