@@ -189,23 +189,23 @@ namespace RVTFabExchange.Import
             // Create items list
             IntPtr slx_items = bXMLWriter.AddChildElement(rootEntry, (int)XmlTags.SLX_ITEMS);
 
-            foreach (var dvp in this)
+            foreach (var kvp in this)
             {
                 // Entries without a family name are not written, so they are absent after a
                 // reload.
-                if (!String.IsNullOrEmpty(dvp.Value.FamilyName))
+                if (!String.IsNullOrEmpty(kvp.Value.FamilyName))
                 {
                     IntPtr slx_item = bXMLWriter.AddChildElement(slx_items, (int)XmlTags.SLX_ITEM);
-                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITFAMILYNAME, dvp.Value.FamilyName);
-                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITFAMILYTYPE, dvp.Value.FamilyType);
-                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITHOSTFACETYPE, dvp.Value.HostFaceType.ToString());
+                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITFAMILYNAME, kvp.Value.FamilyName);
+                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITFAMILYTYPE, kvp.Value.FamilyType);
+                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITHOSTFACETYPE, kvp.Value.HostFaceType.ToString());
                     // Booleans are stored as TrueFalseType names so that ReadXml's IsDefined check
                     // accepts them.
-                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITFLIP, dvp.Value.Flip ? TrueFalseType.True.ToString() : TrueFalseType.False.ToString());
-                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITHANDORIENTED, dvp.Value.HandOriented ? TrueFalseType.True.ToString() : TrueFalseType.False.ToString());
-                    bXMLWriter.SetText(slx_item, dvp.Key);
+                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITFLIP, kvp.Value.Flip ? TrueFalseType.True.ToString() : TrueFalseType.False.ToString());
+                    bXMLWriter.SetTextAttribute(slx_item, (int)XmlTags.SLX_REVITHANDORIENTED, kvp.Value.HandOriented ? TrueFalseType.True.ToString() : TrueFalseType.False.ToString());
+                    bXMLWriter.SetText(slx_item, kvp.Key);
 
-                    dvp.Value.itemDimensionMappings.WriteXml(bXMLWriter, slx_item);
+                    kvp.Value.itemDimensionMappings.WriteXml(bXMLWriter, slx_item);
 
                     bXMLWriter.bXMLElement_Compress(slx_item);
                 }
