@@ -129,19 +129,19 @@ using Application = RVTFabExchange.Application;
             this.initFamilyTree(existingElements);
         }
 
-        private void checkFamilyControlEnablings(ImpItem ImpItem)
+        private void checkFamilyControlEnablings(ImpItem impItem)
         {
-            this.flipCheckBox.Checked = ImpItem.Flip;
-            this.handorientedCheckBox.Checked = ImpItem.Handoriented;
+            this.flipCheckBox.Checked = impItem.Flip;
+            this.handorientedCheckBox.Checked = impItem.Handoriented;
             // "MEPCurveType" in FamilySymbolName marks a mapping to a duct type rather than to a
             // family symbol, so no family symbol lookup is attempted for it.
-            if (ImpItem.Family != null && ImpItem.FamilySymbolName != null && ImpItem.FamilySymbolName != "MEPCurveType" && ImpItem.FamilySymbol == null)
+            if (impItem.Family != null && impItem.FamilySymbolName != null && impItem.FamilySymbolName != Constants.MEPCurveType && impItem.FamilySymbol == null)
             {
-                RevitUtils.lookForFamilySymbol(ImpItem);
+                RevitUtils.lookForFamilySymbol(impItem);
             }
             // The host checkboxes are enabled only for a symbol that needs a host. For other items
             // their checked state is left as it was.
-            bool isFaceBased = ImpItem.FamilySymbol != null && RevitUtils.elementNeedsHostObject(ImpItem.FamilySymbol as FamilySymbol);
+            bool isFaceBased = impItem.FamilySymbol != null && RevitUtils.elementNeedsHostObject(impItem.FamilySymbol as FamilySymbol);
             this.ceilingBasedCheckBox.Enabled = isFaceBased;
             this.wallBasedCheckBox.Enabled = isFaceBased;
             this.mepCurveBasedCheckBox.Enabled = isFaceBased;
@@ -150,9 +150,9 @@ using Application = RVTFabExchange.Application;
             // and its mapping entry.
             if (isFaceBased)
             {
-                this.ceilingBasedCheckBox.Checked = ImpItem.HostFaceType == HostFaceType.Ceiling || ImpItem.HostFaceType == HostFaceType.WallOrCeiling;
-                this.wallBasedCheckBox.Checked = ImpItem.HostFaceType == HostFaceType.Wall || ImpItem.HostFaceType == HostFaceType.WallOrCeiling;
-                this.mepCurveBasedCheckBox.Checked = ImpItem.HostFaceType == HostFaceType.MEPCurve;
+                this.ceilingBasedCheckBox.Checked = impItem.HostFaceType == HostFaceType.Ceiling || impItem.HostFaceType == HostFaceType.WallOrCeiling;
+                this.wallBasedCheckBox.Checked = impItem.HostFaceType == HostFaceType.Wall || impItem.HostFaceType == HostFaceType.WallOrCeiling;
+                this.mepCurveBasedCheckBox.Checked = impItem.HostFaceType == HostFaceType.MEPCurve;
             }
         }
 
@@ -259,7 +259,7 @@ using Application = RVTFabExchange.Application;
             // Converts the imported length unit to Revit's internal feet. 1/12 is for inches and
             // 1/304.8 for millimetres. For example, 24 in × 0.0833 = 2 ft, and 610 mm × 0.0032808
             // ≈ 2.0013 ft. The checkbox decides which unit the imported values are read as.
-            ImportCmd.DrawingFeetFactor = this.importInchValueCheckBox.Checked ? 0.08333333333333333 : 0.0032808398950131233;
+            ImportCmd.DrawingFeetFactor = this.importInchValueCheckBox.Checked ? Constants.InchesToFeet : Constants.MillimetersToFeet;
             this.DialogResult = DialogResult.OK;
             this.Close();
         }
@@ -427,11 +427,11 @@ using Application = RVTFabExchange.Application;
             this.toolStripStatusBIXFile = new System.Windows.Forms.ToolStripStatusLabel();
             System.Windows.Forms.Button cancelButton;
             System.Windows.Forms.Button okButton;
-            System.Windows.Forms.Button button1;
+            System.Windows.Forms.Button btnSystemMapping;
 
             cancelButton = new System.Windows.Forms.Button();
             okButton = new System.Windows.Forms.Button();
-            button1 = new System.Windows.Forms.Button();
+            btnSystemMapping = new System.Windows.Forms.Button();
             ((System.ComponentModel.ISupportInitialize)(this.splitContainer1)).BeginInit();
             this.splitContainer1.Panel1.SuspendLayout();
             this.splitContainer1.Panel2.SuspendLayout();
@@ -468,17 +468,17 @@ using Application = RVTFabExchange.Application;
             okButton.UseVisualStyleBackColor = true;
             okButton.Click += new System.EventHandler(this.okButton_Click);
             // 
-            // button1
+            // btnSystemMapping
             // 
-            button1.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
-            button1.Location = new System.Drawing.Point(525, 522);
-            button1.Name = "btnSystemMapping";
-            button1.Size = new System.Drawing.Size(118, 23);
-            button1.TabIndex = 7;
-            button1.Text = "&System Mapping";
-            button1.UseVisualStyleBackColor = true;
-            button1.Visible = false;
-            button1.Click += new System.EventHandler(this.btnSystemMapping_Click);
+            btnSystemMapping.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
+            btnSystemMapping.Location = new System.Drawing.Point(525, 522);
+            btnSystemMapping.Name = "btnSystemMapping";
+            btnSystemMapping.Size = new System.Drawing.Size(118, 23);
+            btnSystemMapping.TabIndex = 7;
+            btnSystemMapping.Text = "&System Mapping";
+            btnSystemMapping.UseVisualStyleBackColor = true;
+            btnSystemMapping.Visible = false;
+            btnSystemMapping.Click += new System.EventHandler(this.btnSystemMapping_Click);
             // 
             // saveMappingutton
             // 
@@ -844,7 +844,7 @@ using Application = RVTFabExchange.Application;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(1038, 582);
-            this.Controls.Add(button1);
+            this.Controls.Add(btnSystemMapping);
             this.Controls.Add(this.statusStrip1);
             this.Controls.Add(this.clearMappingButton);
             this.Controls.Add(this.saveMappingutton);
@@ -1023,7 +1023,6 @@ using Application = RVTFabExchange.Application;
             // MEPCurveType, and anything else has no category here and is skipped.
             foreach (Autodesk.Revit.DB.Element el in existingElements)
             {
-                string name = el.Name;
                 string category = null;
                 Autodesk.Revit.DB.Family family = el as Autodesk.Revit.DB.Family;
                 MEPCurveType curve = el as MEPCurveType;
@@ -1091,7 +1090,7 @@ using Application = RVTFabExchange.Application;
                 // Family mappings are found under their family node. Duct types are found under
                 // the node for their connector profile shape. An Invalid shape means there is no
                 // node to select.
-                if (!impItem.FamilySymbolName.Equals("MEPCurveType"))
+                if (!impItem.FamilySymbolName.Equals(Constants.MEPCurveType))
                 {
                     groupName = impItem.Family;
                 }
@@ -1112,7 +1111,7 @@ using Application = RVTFabExchange.Application;
                             this.treeViewFamilies.Focus();
                             // The second search starts from the group node found, so an equal name
                             // in another category is not picked.
-                            groupName = impItem.FamilySymbolName.Equals("MEPCurveType") ? impItem.Family : impItem.FamilySymbolName;
+                            groupName = impItem.FamilySymbolName.Equals(Constants.MEPCurveType) ? impItem.Family : impItem.FamilySymbolName;
                             if (this.searchNode(node, groupName, ref node))
                             {
                                 node.Expand();
@@ -1126,8 +1125,7 @@ using Application = RVTFabExchange.Application;
         }
         private void setItemNode()
         {
-            ImpItem impItem = this.importedFamilyItemList.SelectedItem as ImpItem;
-            this.setItemNode(impItem);
+            this.setItemNode(this.importedFamilyItemList.SelectedItem as ImpItem);
         }
 
         private void populateTree()
@@ -1291,7 +1289,7 @@ using Application = RVTFabExchange.Application;
             impItem.Family = curve.Name;
             impItem.FamilySymbol = null;
             impItem.HostFaceType = HostFaceType.None;
-            MappingDimensions mappingDimensions = this.RIFFile.MappingFamilyDictionary.DimensionMappings(impItem.Name, curve.Name, "MEPCurveType");
+            MappingDimensions mappingDimensions = this.RIFFile.MappingFamilyDictionary.DimensionMappings(impItem.Name, curve.Name, Constants.MEPCurveType);
             mappingDimensions.Clear();
             this.UpdateDimensions(curve, ref mappingDimensions, impItem.ItemDimensions);
             this.setItemLabel();
