@@ -388,9 +388,9 @@ namespace RVTFabExchange
     /// </summary>
     public static bool GetMEPCurveTypeShape(MEPCurveType curveType, out ConnectorProfileType shape)
     {
-      // The value -1 is not a defined shape, so it serves as the "no shape" marker that GetShape
-      // and GetMepShapeFromConnector also return.
-      shape = (ConnectorProfileType)(-1);
+      // Invalid serves as the "no shape" marker that GetShape and GetMepShapeFromConnector also
+      // return.
+      shape = ConnectorProfileType.Invalid;
       bool useSubTransaction;
       SubTransaction mepCurveTransaction = null;
 
@@ -437,7 +437,7 @@ namespace RVTFabExchange
           transaction.RollBack();
       }
 
-      return shape != (ConnectorProfileType)(-1);
+      return shape != ConnectorProfileType.Invalid;
     }
 
     public static MEPCurveType lookForMEPCurveFamily(Type type, ConnectorProfileType shape)
@@ -456,9 +456,9 @@ namespace RVTFabExchange
           {
             MEPCurveType curveType = iterator.Current as MEPCurveType;
 
-            // A shape of -1 means any shape, so the first element of the class is returned without
-            // probing.
-            if (shape == (ConnectorProfileType)(-1))
+            // An Invalid shape means any shape, so the first element of the class is returned
+            // without probing.
+            if (shape == ConnectorProfileType.Invalid)
             {
               return curveType;
             }
@@ -768,7 +768,7 @@ namespace RVTFabExchange
 
 			if (null == connector)
 			{
-				return (ConnectorProfileType)(-1);
+				return ConnectorProfileType.Invalid;
 			}
 
 			return connector.Shape;
@@ -805,7 +805,7 @@ namespace RVTFabExchange
 			if (shapeString.Equals(Constants.ShapeOval, StringComparison.OrdinalIgnoreCase))
 				return ConnectorProfileType.Oval;
 
-			return (ConnectorProfileType)(-1);
+			return ConnectorProfileType.Invalid;
 		}
 
 		public static bool IsEndConnector(ConnectorType connType)
