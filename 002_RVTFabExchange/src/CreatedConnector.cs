@@ -79,7 +79,7 @@ namespace RVTFabExchange
         /// Tests with a fixed tolerance of 0.0001 whether a point lies on the stored segment. The
         /// three projection outputs are discarded.
         /// </summary>
-        internal bool IsLocateOn(XYZ p)
+        internal bool IsLocatedOn(XYZ p)
         {
             XYZ p0 = null;
             XYZ p1 = null;

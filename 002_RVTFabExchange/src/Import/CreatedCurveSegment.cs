@@ -38,7 +38,7 @@ namespace RVTFabExchange.Import
         }
         #endregion
 
-        public bool IsLocateOn(XYZ pt)
+        public bool IsLocatedOn(XYZ pt)
         {
             // A null point counts as not on the segment rather than throwing.
             if (pt == null) { return false; }

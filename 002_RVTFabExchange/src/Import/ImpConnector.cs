@@ -32,7 +32,7 @@ namespace RVTFabExchange.Import
 
         public ConnectorProfileType Shape { get; set; }
 
-        public string MEPSytemName { get; set; }
+        public string MEPSystemName { get; set; }
 
         public ImpConnectorConnection Connection { get; set; }
     }

@@ -925,7 +925,7 @@ namespace RVTFabExchange.Import
                                         }
 
                                         // collect systems candidates
-                                        if (!isMechanicalFitting && imConn != null && imConn.MEPSytemName != null)
+                                        if (!isMechanicalFitting && imConn != null && imConn.MEPSystemName != null)
                                         {
                                             if (connector.Domain == Domain.DomainHvac || connector.Domain == Domain.DomainPiping)
                                             {
@@ -934,7 +934,7 @@ namespace RVTFabExchange.Import
                                                     ImpSystemCandidate candidate = null;
                                                     foreach (ImpSystemCandidate item in impSystemCandidates)
                                                     {
-                                                        if (item.Domain == connector.Domain && item.Name.Equals(imConn.MEPSytemName, StringComparison.OrdinalIgnoreCase))
+                                                        if (item.Domain == connector.Domain && item.Name.Equals(imConn.MEPSystemName, StringComparison.OrdinalIgnoreCase))
                                                         {
                                                             if (item.Domain == Domain.DomainHvac
                                                                 ? (item.DuctSystemType == connector.DuctSystemType)
@@ -949,7 +949,7 @@ namespace RVTFabExchange.Import
                                                     }
                                                     if (candidate == null)
                                                     {
-                                                        candidate = new ImpSystemCandidate(imConn.MEPSytemName, connector);
+                                                        candidate = new ImpSystemCandidate(imConn.MEPSystemName, connector);
                                                         impSystemCandidates.Add(candidate);
                                                     }
                                                     candidate.AddConnector(connector);
@@ -1374,7 +1374,7 @@ namespace RVTFabExchange.Import
                 IntPtr systemLink = bXMLReader.GetChildByTag(connectorChild, (int)XMLTokenIndex.Byte_XILoaderDataLink);
                 if (systemLink != System.IntPtr.Zero)
                 {
-                    impConnector.MEPSytemName = bXMLReader.GetTextData(systemLink);
+                    impConnector.MEPSystemName = bXMLReader.GetTextData(systemLink);
                 }
 
                 IntPtr connection = bXMLReader.GetChildByTag(connectorChild, (int)XMLTokenIndex.Byte_XILoaderConnection);
@@ -2457,7 +2457,7 @@ namespace RVTFabExchange.Import
                         {                           
                             foreach (CreatedCurveSegment so in createdCurveSegments)
                             {
-                                if (so.IsLocateOn(pOrigin))
+                                if (so.IsLocatedOn(pOrigin))
                                 {
                                     Connector host = neighboredConnector;
                                     // A branch connector that belongs to a family cannot take a
