@@ -45,11 +45,11 @@ namespace RVTFabExchange.Export
             {
                 // Internal lengths are in feet. Multiplying by 304.8 gives millimetres and by 12
                 // gives inches. All lengths, locations and thicknesses are scaled by this factor.
-                this.conversionFactor = 304.8;
+                this.conversionFactor = Constants.FeetToMillimeters;
             }
             else
             {
-                this.conversionFactor = 12.0;
+                this.conversionFactor = Constants.FeetToInches;
             }
 
             // Only ".RIF" switches on the tagged output, and it always writes binary. With any
@@ -609,7 +609,7 @@ namespace RVTFabExchange.Export
 
             if (this.xml)
             {
-                xstm = new bXMLWrapper(this.fileLocation, 36);
+                xstm = new bXMLWrapper(this.fileLocation, (int)XmlTags.NO_OF_TAGS);
             }
             else
             {
@@ -622,8 +622,8 @@ namespace RVTFabExchange.Export
                 {
                     bXmlUtils.InitTagArray(xstm);
 
-                    IntPtr doc = xstm.AddRootElement(0);     // 0 - compress child elements
-                    richTrData = xstm.AddChildElement(doc, 1); // 1 - don't compress child elements
+                    IntPtr doc = xstm.AddRootElement((int)XmlTags.SLX_DOC);
+                    richTrData = xstm.AddChildElement(doc, (int)XmlTags.SLX_OBJECTS);
 
                     bool units = this.cmdData.Application.ActiveUIDocument.Document.DisplayUnitSystem == DisplayUnit.METRIC;
 
@@ -826,7 +826,7 @@ namespace RVTFabExchange.Export
                             data.InsulationThickness = RevitUtils.GetInsulationThickness(element) * this.conversionFactor;
                             data.LiningThickness = RevitUtils.GetLiningThickness(element) * this.conversionFactor;
 
-                            IntPtr datums = xstm.AddChildElement(richTrData, 2);
+                            IntPtr datums = xstm.AddChildElement(richTrData, (int)XmlTags.SLX_OBJECT);
                             data.WriteXml(xstm, datums);
 
                             prop_extractor.Write(element, datums);

@@ -35,11 +35,11 @@ namespace RVTFabExchange.Export
 			bXMLWriter = writer;
 			if (useMetric)
 			{
-				conversionFactor = 304.8;
+				conversionFactor = Constants.FeetToMillimeters;
 			}
 			else
 			{
-				conversionFactor = 12.0;
+				conversionFactor = Constants.FeetToInches;
 			}
 		}
         

@@ -36,12 +36,12 @@ namespace RVTFabExchange.Export
 			if (UseMetric)
 			{
 				altConversionFactor = 25.4;
-				conversionFactor = 304.8;
+				conversionFactor = Constants.FeetToMillimeters;
 			}
 			else
 			{
 				altConversionFactor = 1;
-				conversionFactor = 12.0;
+				conversionFactor = Constants.FeetToInches;
 			}
 		}
 
