@@ -130,11 +130,11 @@ namespace RVTFabExchange.Export
         }
 
         // Set the element insulation
-        IntPtr eleFabInsulatrion = bXMLWriter.AddChildElement(slx_root, bXMLManaged.Tag.FABRICATIONINSULATION);
-        IntPtr eleInsType = bXMLWriter.AddChildElement(eleFabInsulatrion, bXMLManaged.Tag.INSULATIONTYPE);
+        IntPtr eleFabInsulation = bXMLWriter.AddChildElement(slx_root, bXMLManaged.Tag.FABRICATIONINSULATION);
+        IntPtr eleInsType = bXMLWriter.AddChildElement(eleFabInsulation, bXMLManaged.Tag.INSULATIONTYPE);
         bXMLWriter.SetText(eleInsType, insulationType);
 
-        IntPtr eleInsThickness = bXMLWriter.AddChildElement(eleFabInsulatrion, bXMLManaged.Tag.INSULATIONTHICKNESS);
+        IntPtr eleInsThickness = bXMLWriter.AddChildElement(eleFabInsulation, bXMLManaged.Tag.INSULATIONTHICKNESS);
         bXMLWriter.SetReal(eleInsThickness, thickness);
       }
 

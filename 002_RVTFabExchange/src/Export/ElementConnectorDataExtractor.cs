@@ -284,7 +284,7 @@ namespace RVTFabExchange.Export
                                     {
                                         if (Math.Abs(refConnector.CoordinateSystem.BasisZ.Z) == 1)
                                         {
-                                            bool swapRequired1 = Math.Abs(connector.CoordinateSystem.BasisX.DotProduct(refConnector.CoordinateSystem.BasisX)) == 1;
+                                            bool xAxesParallel = Math.Abs(connector.CoordinateSystem.BasisX.DotProduct(refConnector.CoordinateSystem.BasisX)) == 1;
                                             // Every end connector overwrites the flag, so the
                                             // outcome reflects the last connected end whose
                                             // partner has a vertical axis (|BasisZ.Z| == 1). Both
@@ -293,7 +293,7 @@ namespace RVTFabExchange.Export
                                             // is wanted when the widths match but the X axes are
                                             // not parallel, or when the widths differ and the X
                                             // axes are parallel.
-                                            requiresSwap = (refConnector.Width == connector.Width && !swapRequired1) || (refConnector.Width != connector.Width && swapRequired1);
+                                            requiresSwap = (refConnector.Width == connector.Width && !xAxesParallel) || (refConnector.Width != connector.Width && xAxesParallel);
                                         }
                                     }
 
@@ -625,10 +625,10 @@ namespace RVTFabExchange.Export
                     IntPtr doc = xstm.AddRootElement((int)XmlTags.SLX_DOC);
                     richTrData = xstm.AddChildElement(doc, (int)XmlTags.SLX_OBJECTS);
 
-                    bool units = this.cmdData.Application.ActiveUIDocument.Document.DisplayUnitSystem == DisplayUnit.METRIC;
+                    bool useMetric = this.cmdData.Application.ActiveUIDocument.Document.DisplayUnitSystem == DisplayUnit.METRIC;
 
-                    geom_extractor = new ElementGraphicsExtractor(this.cmdData, Autodesk.Revit.DB.ViewDetailLevel.Fine, xstm, units);
-                    prop_extractor = new ElementPropertiesExtractor(this.cmdData, xstm, units);
+                    geom_extractor = new ElementGraphicsExtractor(this.cmdData, Autodesk.Revit.DB.ViewDetailLevel.Fine, xstm, useMetric);
+                    prop_extractor = new ElementPropertiesExtractor(this.cmdData, xstm, useMetric);
                 }
 
                 IEnumerable<Element> allElements;
@@ -730,9 +730,9 @@ namespace RVTFabExchange.Export
 
                             conMgr = crv.ConnectorManager;
 
-                            Domain companyDomain = RevitUtils.GetMepDomainFromConnector(conMgr);
+                            Domain mepDomain = RevitUtils.GetMepDomainFromConnector(conMgr);
 
-                            if (companyDomain == Domain.DomainHvac)
+                            if (mepDomain == Domain.DomainHvac)
                             {
                                 data.type1 = RevitUtils.GetMepShapeStringFromConnector(conMgr).Trim() + " " + crv.GetType().Name.Trim();
                             }

@@ -128,12 +128,12 @@ namespace RVTFabExchange.Export
 			// for y/z, return values in the uv match the parameters that are used by the cylindrical face if converted to 
 			// parameter space.
 
-			Autodesk.Revit.DB.Transform tranform = Transform.Identity;
-			tranform.BasisX = face.get_Radius(0).Normalize();
-			tranform.BasisY = face.get_Radius(1).Normalize();
-			tranform.BasisZ = face.Axis.Normalize();
-			tranform.Origin = face.Origin;
-			Coordinate = tranform.Inverse.OfPoint(Coordinate);
+			Autodesk.Revit.DB.Transform faceTransform = Transform.Identity;
+			faceTransform.BasisX = face.get_Radius(0).Normalize();
+			faceTransform.BasisY = face.get_Radius(1).Normalize();
+			faceTransform.BasisZ = face.Axis.Normalize();
+			faceTransform.Origin = face.Origin;
+			Coordinate = faceTransform.Inverse.OfPoint(Coordinate);
 			double y = Coordinate.Z;
 			double Major = face.get_Radius(0).GetLength();
 			double Minor = face.get_Radius(1).GetLength();
@@ -228,10 +228,10 @@ namespace RVTFabExchange.Export
 					if (isFromSurface)
                     {
                         int lastFoundIndex = 0;
-                        bool equalentUVVertexFound = false;
+                        bool equalVertexFound = false;
 						// Linear scan over all earlier vertices. Only curved-face vertices are
 						// candidates, so planar and curved faces never share a vertex.
-						for (int k = 0; (k < pVertList.Count && !equalentUVVertexFound); k++)
+						for (int k = 0; (k < pVertList.Count && !equalVertexFound); k++)
 						{
 							// check if it is a surface.
 							if (vertisSurface[k])
@@ -239,12 +239,12 @@ namespace RVTFabExchange.Export
 								XYZ testItem = pVertList[k];
 								if (testItem.IsAlmostEqualTo(vertex))
 								{
-									equalentUVVertexFound = true;
+									equalVertexFound = true;
 									lastFoundIndex = k;
 								}
 							}
 						}
-						if (!equalentUVVertexFound)
+						if (!equalVertexFound)
 						{
 							pVertList.Add(vertex);
 							vertisSurface.Add(isFromSurface);
