@@ -209,34 +209,34 @@ namespace RVTFabExchange
             panel.AddSeparator();
 
             // Graphics Items
-            PushButtonData graphicsDisplayButtonData = new PushButtonData(
+            PushButtonData graphicsStoreButtonData = new PushButtonData(
                 "Store Graphics Elements",
                 "Store Graphics Elements",
                 AssemblyPath,
                 "RVTFabExchange.StoreGraphicsElementsCmd");
-            graphicsDisplayButtonData.Image = getBitmapSource("RVTFabExchange.Resources.graphic.ico");
-            graphicsDisplayButtonData.ToolTip = "Stores currently selected elements to be exported as graphics.";
+            graphicsStoreButtonData.Image = getBitmapSource("RVTFabExchange.Resources.graphic.ico");
+            graphicsStoreButtonData.ToolTip = "Stores currently selected elements to be exported as graphics.";
 
-            PushButtonData graphicsClearButtonData1 = new PushButtonData(
+            PushButtonData graphicsDisplayButtonData = new PushButtonData(
                 "Display Graphics Selection",
                 "Display Graphics Selection",
                 AssemblyPath,
                 "RVTFabExchange.DispalyGraphicsElementsCmd");
-            graphicsClearButtonData1.Image = getBitmapSource("RVTFabExchange.Resources.display.ico");
-            graphicsClearButtonData1.ToolTip = "Highlights currently stored graphics elements.";
+            graphicsDisplayButtonData.Image = getBitmapSource("RVTFabExchange.Resources.display.ico");
+            graphicsDisplayButtonData.ToolTip = "Highlights currently stored graphics elements.";
 
-            PushButtonData designLineClearButtonData1 = new PushButtonData(
+            PushButtonData graphicsClearButtonData = new PushButtonData(
                 "Clear Graphics Selection",
                 "Clear Graphics Selection",
                 AssemblyPath,
                 "RVTFabExchange.ClearGraphicsElementsCmd");
-            designLineClearButtonData1.Image = getBitmapSource("RVTFabExchange.Resources.clear.ico");
-            designLineClearButtonData1.ToolTip = "Clears currently stored graphics elements.";
+            graphicsClearButtonData.Image = getBitmapSource("RVTFabExchange.Resources.clear.ico");
+            graphicsClearButtonData.ToolTip = "Clears currently stored graphics elements.";
 
             IList<RibbonItem> graphicsItems = panel.AddStackedItems(
+                graphicsStoreButtonData,
                 graphicsDisplayButtonData,
-                graphicsClearButtonData1,
-                designLineClearButtonData1);
+                graphicsClearButtonData);
             // Same ordering rule as the design line stack: index 1 is display and index 2 is
             // clear.
             GraphicsDisplayButton = graphicsItems[1];
