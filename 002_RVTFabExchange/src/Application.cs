@@ -368,8 +368,7 @@ namespace RVTFabExchange
                 }
             }
 
-            var path = ccLibraryPaths.First();
-            return path.Value;
+            return ccLibraryPaths.First().Value;
         }
 
         #region Import Plugin Expiry Code

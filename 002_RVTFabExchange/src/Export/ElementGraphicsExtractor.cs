@@ -28,9 +28,7 @@ namespace RVTFabExchange.Export
 		public ElementGraphicsExtractor(ExternalCommandData CmdData, ViewDetailLevel detail, bXMLWrapper writer, bool useMetric)
 		{
 			cmdData = CmdData;
-			UIApplication uiApp = cmdData.Application;
-			Autodesk.Revit.ApplicationServices.Application app = uiApp.Application;
-			options = app.Create.NewGeometryOptions();
+			options = cmdData.Application.Application.Create.NewGeometryOptions();
 			options.DetailLevel = detail;
 			bXMLWriter = writer;
 			if (useMetric)
@@ -64,8 +62,7 @@ namespace RVTFabExchange.Export
                     // Only the origin is scaled, so the basis stays a unit rotation. Example:
                     // origin (1, 2, 0) ft becomes (304.8, 609.6, 0) mm.
                     localTransform.Origin *= conversionFactor;
-                    double[] matrixArray = GetMatrixArray(localTransform);
-                    return matrixArray;
+                    return GetMatrixArray(localTransform);
                 }
             }
             return null;
@@ -213,7 +210,6 @@ namespace RVTFabExchange.Export
 				}
 
 				Dictionary<int, int> equalityLookupTable = new Dictionary<int, int>();
-				equalityLookupTable.Clear();
 
 				// test vertices for double double vertices
 				for (int i = 0; i < mesh.Vertices.Count; i++)

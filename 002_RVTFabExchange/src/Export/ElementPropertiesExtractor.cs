@@ -60,8 +60,7 @@ namespace RVTFabExchange.Export
 				if (RevitUtils.IsWantedParameter(parmDefinition))
 				{
 					// skip certain parameters - like geometry
-					StorageType storeType = parameter.StorageType;
-					switch(storeType)
+					switch(parameter.StorageType)
 					{
 						case StorageType.Double:
 							double value = parameter.AsDouble();

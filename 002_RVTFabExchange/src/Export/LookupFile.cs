@@ -29,10 +29,9 @@ namespace RVTFabExchange.Export
 			// enumeration order wins.
 			foreach (KeyValuePair<string, string> kvp in lookupTable)
 			{
-				string regExpString = kvp.Key;
 				try
 				{
-					Match match = Regex.Match(mString, regExpString);
+					Match match = Regex.Match(mString, kvp.Key);
 					if (match.Success)
 					{
 						return kvp.Value;
