@@ -28,14 +28,12 @@ namespace RVTFabExchange
 				openFileDialog.FileName = Path.GetFileName(RIFFileName);
 			}
 			openFileDialog.Filter = "Revit Import File (*.RIF)|*.RIF";
-			bool result;
 			if (openFileDialog.ShowDialog() != DialogResult.OK) {
-				result = false;
+				return false;
 			} else {
 				RIFFileName = openFileDialog.FileName;
-				result = true;
+				return true;
 			}
-			return result;
 		}
 		/// <summary>
 		/// Returns the last used mapping file, or creates an empty default one; the user is never
@@ -44,7 +42,6 @@ namespace RVTFabExchange
 		public static bool GetBIXFile(out string BIXFileName)
 		{
 			BIXFileName = Application.LastUsedBIXFile;
-			bool result;
 			// File.Exists returns false for a null path as well, so a missing or never-set last
 			// file also falls through to creating the default mapping file.
 			if (!File.Exists(BIXFileName)) {
@@ -61,12 +58,10 @@ namespace RVTFabExchange
 				}
 				catch (Exception) {
 					MessageBox.Show(string.Format("Error Creating Family mapping file\n{0}.", BIXFileName));
-					result = false;
-					return result;
+					return false;
 				}
 			}
-			result = true;
-			return result;
+			return true;
 		}
 		/// <summary>
 		/// Returns the chosen path and also writes it to familyFileName; on cancel returns an empty
@@ -75,10 +70,10 @@ namespace RVTFabExchange
 		public static string GetFamilyNameFromUser(string dboxTitle, ref string familyFileName)
 		{
 			OpenFileDialog openFileDialog = new OpenFileDialog();
-			string text = Application.FamilyLibraryPath();
+			string libraryPath = Application.FamilyLibraryPath();
 			// If the library path is empty, the dialog keeps its own default folder.
-			if (text.Length > 0) {
-				openFileDialog.InitialDirectory = text;
+			if (libraryPath.Length > 0) {
+				openFileDialog.InitialDirectory = libraryPath;
 			}
 			openFileDialog.CheckFileExists = true;
 			openFileDialog.AddExtension = true;
@@ -90,14 +85,12 @@ namespace RVTFabExchange
 			} else {
 				openFileDialog.Title = "Select a Revit Family file";
 			}
-			string result;
 			if (openFileDialog.ShowDialog() == DialogResult.OK) {
 				familyFileName = openFileDialog.FileName;
-				result = familyFileName;
+				return familyFileName;
 			} else {
-				result = "";
+				return "";
 			}
-			return result;
 		}
 		public static bool GetMappingDefinitionFileName(string dboxTitle, ref string mappingBIXFileName)
 		{
@@ -119,16 +112,14 @@ namespace RVTFabExchange
 			} else {
 				openFileDialog.Title = "Select a Mapping Definition File";
 			}
-			bool result;
 			if (openFileDialog.ShowDialog() == DialogResult.OK && File.Exists(openFileDialog.FileName)) {
 				mappingBIXFileName = openFileDialog.FileName;
 				// Only an existing, confirmed file is remembered as the last used mapping file.
 				Application.SetLastUsedBIXFile(mappingBIXFileName);
-				result = true;
+				return true;
 			} else {
-				result = false;
+				return false;
 			}
-			return result;
 		}
 		/// <summary>
 		/// Picks a save target; unlike the open variant the chosen file need not exist, and it is
@@ -150,14 +141,12 @@ namespace RVTFabExchange
 			} else {
 				saveFileDialog.Title = "Save Mapping Definition File as";
 			}
-			bool result;
 			if (saveFileDialog.ShowDialog() == DialogResult.OK) {
 				mappingBIXFileName = saveFileDialog.FileName;
-				result = true;
+				return true;
 			} else {
-				result = false;
+				return false;
 			}
-			return result;
 		}
 	}
 }
