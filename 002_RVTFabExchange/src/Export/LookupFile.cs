@@ -48,17 +48,17 @@ namespace RVTFabExchange.Export
 		{
 			using (streamReader = new StreamReader(fileName))
 			{
-				String text;
+				String line;
 
 				lookupTable = new Dictionary<string, string>();
 
-				while ((text = streamReader.ReadLine()) != null)
+				while ((line = streamReader.ReadLine()) != null)
 				{
-					int index = text.IndexOf(":");
+					int index = line.IndexOf(":");
 					if (index != -1)
 					{
-						string left = text.Substring(0, index);
-						string right = text.Substring(index + 1);
+						string left = line.Substring(0, index);
+						string right = line.Substring(index + 1);
 						// Wildcards become anchored patterns: "Pipe*" becomes "^Pipe.*$", and ?
 						// matches one character. Only text before the first colon is the key. A
 						// duplicate key keeps its first value.
