@@ -552,9 +552,7 @@ namespace RVTFabExchange.Export
                 }
                 else
                 {
-                    var fis = mepSystem.Elements;
-
-                    foreach (Element element in fis)
+                    foreach (Element element in mepSystem.Elements)
                     {
                         if (element.Id.IntegerValue == owner.Id.IntegerValue)
                         {
@@ -631,8 +629,7 @@ namespace RVTFabExchange.Export
                     prop_extractor = new ElementPropertiesExtractor(this.cmdData, xstm, useMetric);
                 }
 
-                IEnumerable<Element> allElements;
-                allElements = from element in this.designElements.Cast<Element>() select element;
+                IEnumerable<Element> allElements = from element in this.designElements.Cast<Element>() select element;
 
                 if (allElements.Count() != 0)
                 {
