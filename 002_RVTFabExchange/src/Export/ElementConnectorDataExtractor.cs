@@ -45,11 +45,11 @@ namespace RVTFabExchange.Export
             {
                 // Internal lengths are in feet. Multiplying by 304.8 gives millimetres and by 12
                 // gives inches. All lengths, locations and thicknesses are scaled by this factor.
-                this.conversionFactor = 304.8;
+                this.conversionFactor = Constants.FeetToMillimeters;
             }
             else
             {
-                this.conversionFactor = 12.0;
+                this.conversionFactor = Constants.FeetToInches;
             }
 
             // Only ".RIF" switches on the tagged output, and it always writes binary. With any
@@ -284,7 +284,7 @@ namespace RVTFabExchange.Export
                                     {
                                         if (Math.Abs(refConnector.CoordinateSystem.BasisZ.Z) == 1)
                                         {
-                                            bool swapRequired1 = Math.Abs(connector.CoordinateSystem.BasisX.DotProduct(refConnector.CoordinateSystem.BasisX)) == 1;
+                                            bool xAxesParallel = Math.Abs(connector.CoordinateSystem.BasisX.DotProduct(refConnector.CoordinateSystem.BasisX)) == 1;
                                             // Every end connector overwrites the flag, so the
                                             // outcome reflects the last connected end whose
                                             // partner has a vertical axis (|BasisZ.Z| == 1). Both
@@ -293,7 +293,7 @@ namespace RVTFabExchange.Export
                                             // is wanted when the widths match but the X axes are
                                             // not parallel, or when the widths differ and the X
                                             // axes are parallel.
-                                            requiresSwap = (refConnector.Width == connector.Width && !swapRequired1) || (refConnector.Width != connector.Width && swapRequired1);
+                                            requiresSwap = (refConnector.Width == connector.Width && !xAxesParallel) || (refConnector.Width != connector.Width && xAxesParallel);
                                         }
                                     }
 
@@ -552,9 +552,7 @@ namespace RVTFabExchange.Export
                 }
                 else
                 {
-                    var fis = mepSystem.Elements;
-
-                    foreach (Element element in fis)
+                    foreach (Element element in mepSystem.Elements)
                     {
                         if (element.Id.IntegerValue == owner.Id.IntegerValue)
                         {
@@ -609,7 +607,7 @@ namespace RVTFabExchange.Export
 
             if (this.xml)
             {
-                xstm = new bXMLWrapper(this.fileLocation, 36);
+                xstm = new bXMLWrapper(this.fileLocation, (int)XmlTags.NO_OF_TAGS);
             }
             else
             {
@@ -622,17 +620,16 @@ namespace RVTFabExchange.Export
                 {
                     bXmlUtils.InitTagArray(xstm);
 
-                    IntPtr doc = xstm.AddRootElement(0);     // 0 - compress child elements
-                    richTrData = xstm.AddChildElement(doc, 1); // 1 - don't compress child elements
+                    IntPtr doc = xstm.AddRootElement((int)XmlTags.SLX_DOC);
+                    richTrData = xstm.AddChildElement(doc, (int)XmlTags.SLX_OBJECTS);
 
-                    bool units = this.cmdData.Application.ActiveUIDocument.Document.DisplayUnitSystem == DisplayUnit.METRIC;
+                    bool useMetric = this.cmdData.Application.ActiveUIDocument.Document.DisplayUnitSystem == DisplayUnit.METRIC;
 
-                    geom_extractor = new ElementGraphicsExtractor(this.cmdData, Autodesk.Revit.DB.ViewDetailLevel.Fine, xstm, units);
-                    prop_extractor = new ElementPropertiesExtractor(this.cmdData, xstm, units);
+                    geom_extractor = new ElementGraphicsExtractor(this.cmdData, Autodesk.Revit.DB.ViewDetailLevel.Fine, xstm, useMetric);
+                    prop_extractor = new ElementPropertiesExtractor(this.cmdData, xstm, useMetric);
                 }
 
-                IEnumerable<Element> allElements;
-                allElements = from element in this.designElements.Cast<Element>() select element;
+                IEnumerable<Element> allElements = from element in this.designElements.Cast<Element>() select element;
 
                 if (allElements.Count() != 0)
                 {
@@ -730,9 +727,9 @@ namespace RVTFabExchange.Export
 
                             conMgr = crv.ConnectorManager;
 
-                            Domain companyDomain = RevitUtils.GetMepDomainFromConnector(conMgr);
+                            Domain mepDomain = RevitUtils.GetMepDomainFromConnector(conMgr);
 
-                            if (companyDomain == Domain.DomainHvac)
+                            if (mepDomain == Domain.DomainHvac)
                             {
                                 data.type1 = RevitUtils.GetMepShapeStringFromConnector(conMgr).Trim() + " " + crv.GetType().Name.Trim();
                             }
@@ -826,7 +823,7 @@ namespace RVTFabExchange.Export
                             data.InsulationThickness = RevitUtils.GetInsulationThickness(element) * this.conversionFactor;
                             data.LiningThickness = RevitUtils.GetLiningThickness(element) * this.conversionFactor;
 
-                            IntPtr datums = xstm.AddChildElement(richTrData, 2);
+                            IntPtr datums = xstm.AddChildElement(richTrData, (int)XmlTags.SLX_OBJECT);
                             data.WriteXml(xstm, datums);
 
                             prop_extractor.Write(element, datums);
