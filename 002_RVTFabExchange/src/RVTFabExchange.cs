@@ -288,64 +288,64 @@ namespace RVTFabExchange.Properties
 			get
 			{
 				// A null resourceCulture means the current UI culture is used for lookup.
-				object @object = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("clear", RVTFabExchange.Properties.Resources.resourceCulture);
-				return (Icon)@object;
+				object obj = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("clear", RVTFabExchange.Properties.Resources.resourceCulture);
+				return (Icon)obj;
 			}
 		}
 		internal static Icon design
 		{
 			get
 			{
-				object @object = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("design", RVTFabExchange.Properties.Resources.resourceCulture);
-				return (Icon)@object;
+				object obj = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("design", RVTFabExchange.Properties.Resources.resourceCulture);
+				return (Icon)obj;
 			}
 		}
 		internal static Icon display
 		{
 			get
 			{
-				object @object = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("display", RVTFabExchange.Properties.Resources.resourceCulture);
-				return (Icon)@object;
+				object obj = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("display", RVTFabExchange.Properties.Resources.resourceCulture);
+				return (Icon)obj;
 			}
 		}
 		internal static Icon export
 		{
 			get
 			{
-				object @object = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("export", RVTFabExchange.Properties.Resources.resourceCulture);
-				return (Icon)@object;
+				object obj = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("export", RVTFabExchange.Properties.Resources.resourceCulture);
+				return (Icon)obj;
 			}
 		}
 		internal static Icon export_small
 		{
 			get
 			{
-				object @object = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("export_small", RVTFabExchange.Properties.Resources.resourceCulture);
-				return (Icon)@object;
+				object obj = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("export_small", RVTFabExchange.Properties.Resources.resourceCulture);
+				return (Icon)obj;
 			}
 		}
 		internal static Icon graphic
 		{
 			get
 			{
-				object @object = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("graphic", RVTFabExchange.Properties.Resources.resourceCulture);
-				return (Icon)@object;
+				object obj = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("graphic", RVTFabExchange.Properties.Resources.resourceCulture);
+				return (Icon)obj;
 			}
 		}
 		internal static Icon import
 		{
 			get
 			{
-				object @object = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("import", RVTFabExchange.Properties.Resources.resourceCulture);
-				return (Icon)@object;
+				object obj = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("import", RVTFabExchange.Properties.Resources.resourceCulture);
+				return (Icon)obj;
 			}
 		}
 		internal static Icon import_small
 		{
 			get
 			{
-				object @object = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("import_small", RVTFabExchange.Properties.Resources.resourceCulture);
-				return (Icon)@object;
+				object obj = RVTFabExchange.Properties.Resources.ResourceManager.GetObject("import_small", RVTFabExchange.Properties.Resources.resourceCulture);
+				return (Icon)obj;
 			}
 		}
 		internal Resources()
